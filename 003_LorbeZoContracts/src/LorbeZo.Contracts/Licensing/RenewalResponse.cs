@@ -1,0 +1,8 @@
+namespace LorbeZo.Contracts.Licensing;
+
+/// <summary>
+/// Renewal cevabı: süreli entitlement.
+/// </summary>
+public sealed record RenewalResponse(
+    string Entitlement,
+    DateTimeOffset OfflineValidUntil);

@@ -1,0 +1,3 @@
+namespace LorbeZo.Contracts;
+
+public sealed record HealthResponse(string Status, string Version);

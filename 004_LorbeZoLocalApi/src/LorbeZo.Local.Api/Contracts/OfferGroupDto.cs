@@ -1,0 +1,5 @@
+namespace LorbeZo.Local.Api.Contracts;
+
+using LorbeZo.Local.Core.Catalog;
+
+public sealed record OfferGroupDto(ItemKind Kind, int Count, string Net);

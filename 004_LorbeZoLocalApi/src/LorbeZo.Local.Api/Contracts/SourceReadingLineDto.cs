@@ -1,0 +1,3 @@
+namespace LorbeZo.Local.Api.Contracts;
+
+public sealed record SourceReadingLineDto(string Text, ChecklistBoxDto Box, double? Confidence);

@@ -1,0 +1,31 @@
+using LorbeZo.Local.Core.Documents;
+using LorbeZo.Local.Core.Money;
+
+namespace LorbeZo.Local.Api.Contracts;
+
+/// <summary>
+/// Wire shape for <see cref="OfferDocumentTotals"/> — the Text model's
+/// derived section of the offer payload (02 §3, 00 §6 invariant 1). One
+/// <see cref="VatLineDto"/> per distinct VAT rate, with integer net/tax/gross
+/// cents summed across lines — no money ever crosses the wire as a float
+/// (00 §6 invariant 2).
+/// </summary>
+/// <param name="Net">Sum of all lines' net cents, as a %.2f decimal string.</param>
+/// <param name="Vat">One entry per distinct VAT rate, aggregated.</param>
+/// <param name="VatTotal">Sum of all VAT cents, as a %.2f decimal string.</param>
+/// <param name="Gross">Net plus VAT cents, as a %.2f decimal string.</param>
+/// <param name="VatToConfirm">
+/// True when any line carried an unrecognised VAT placeholder and its rate
+/// still has to be confirmed.
+/// </param>
+/// <param name="LinesToReview">
+/// Count of lines whose normal rate could not be resolved (no rate in the
+/// rate dictionary) — a distinct review signal from <paramref name="VatToConfirm"/>.
+/// </param>
+public sealed record TotalsDto(
+    string Net,
+    IReadOnlyList<VatLineDto> Vat,
+    string VatTotal,
+    string Gross,
+    bool VatToConfirm,
+    int LinesToReview = 0);

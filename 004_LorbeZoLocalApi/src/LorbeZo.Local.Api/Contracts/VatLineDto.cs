@@ -1,0 +1,3 @@
+namespace LorbeZo.Local.Api.Contracts;
+
+public sealed record VatLineDto(string TaxCode, string Label, string Net, string Vat);

@@ -1,0 +1,19 @@
+using System.Text.Json;
+using Microsoft.AspNetCore.Mvc;
+using Microsoft.AspNetCore.Routing;
+using Microsoft.Extensions.Options;
+using LorbeZo.Contracts.Sync;
+using LorbeZo.Local.Api.Contracts;
+using LorbeZo.Local.Infrastructure.HybridSync;
+using LorbeZo.Local.Infrastructure.Options;
+using LorbeZo.Local.Infrastructure.Sync.Signaling;
+
+namespace LorbeZo.Local.Api.Endpoints;
+
+public sealed record CreateSyncInviteInput(
+    PairingRelationship Relationship,
+    SyncScopePolicyDto OutboundScope);
+
+public sealed record ClaimSyncInviteInput(
+    string InviteCode,
+    SyncScopePolicyDto OutboundScope);

@@ -1,0 +1,7 @@
+namespace LorbeZo.Local.Infrastructure.Data;
+
+public enum ImportChangeKind
+{
+    Created,
+    Updated
+}

@@ -1,0 +1,8 @@
+namespace LorbeZo.Local.Infrastructure.Data;
+
+public enum SyncOutboxStatus
+{
+    Queued,
+    Delivered,
+    Failed
+}

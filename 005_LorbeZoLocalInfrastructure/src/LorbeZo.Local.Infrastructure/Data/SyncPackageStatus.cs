@@ -1,0 +1,9 @@
+namespace LorbeZo.Local.Infrastructure.Data;
+
+public enum SyncPackageStatus
+{
+    PendingReview,
+    Applied,
+    Rejected,
+    Undone
+}

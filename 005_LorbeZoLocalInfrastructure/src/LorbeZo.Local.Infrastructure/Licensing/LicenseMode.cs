@@ -1,0 +1,7 @@
+namespace LorbeZo.Local.Infrastructure.Licensing;
+
+public enum LicenseMode
+{
+    Development,
+    Enforced
+}

@@ -1,0 +1,8 @@
+namespace LorbeZo.Local.Infrastructure.Settings;
+
+public enum AutoBackupMode
+{
+    DailyOnExit,
+    WeeklyOnExit,
+    Off
+}

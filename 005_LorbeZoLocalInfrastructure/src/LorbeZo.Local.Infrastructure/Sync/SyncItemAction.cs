@@ -1,0 +1,10 @@
+namespace LorbeZo.Local.Infrastructure.Sync;
+
+public enum SyncItemAction
+{
+    Create,
+    Update,
+    FastForward,
+    ParallelConflict,
+    Unchanged
+}

@@ -1,0 +1,9 @@
+using System.Text.RegularExpressions;
+
+namespace LorbeZo.Services;
+
+public partial class TextTokenizer
+{
+    [GeneratedRegex(@"[^\p{L}\p{N}.]+|(?<!\d)\.|\.(?!\d)")]
+    private static partial Regex TokenRegex();
+}

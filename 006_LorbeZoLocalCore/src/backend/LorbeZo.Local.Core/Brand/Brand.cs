@@ -1,0 +1,54 @@
+namespace LorbeZo.Local.Core.Brand;
+
+/// <summary>Dane firmy widoczne w stopce dokumentu (Faza 10).</summary>
+public sealed record CompanyProfile
+{
+    public string Name { get; init; } = "";
+    public string? Tagline { get; init; }
+    public string? Address { get; init; }
+    public string? TaxId { get; init; }
+    public string? Phone { get; init; }
+    public string? Email { get; init; }
+    public string? Website { get; init; }
+}
+
+/// <summary>
+/// Handlowiec — ID proponowany w dossier oferty ze slugu ops_user (Faza 8),
+/// edytowalny. Dane na ofercie to snapshot — zmiana profilu nie rusza wystawionych.
+/// </summary>
+public sealed record SellerProfile
+{
+    public string? Name { get; init; }
+    public string? Role { get; init; }
+    public string? Phone { get; init; }
+    public string? Email { get; init; }
+    /// <summary>Wiersz linku w stopce — slot pod opcjonalny link handlowca.</summary>
+    public string? FooterLink { get; init; }
+    public string? PhotoAssetId { get; init; }
+}
+
+/// <summary>Wygląd dokumentu PDF. Watermarki draft/unseal — poza design tokens, udokumentowane.</summary>
+public sealed record DocumentDesign
+{
+    public const string DefaultColor = "#1E3A5F";
+
+    /// <summary>Kolor marki: tytuły, tabela, akcenty. Walidowany do #RRGGBB przy PUT.</summary>
+    public string BrandColor { get; init; } = DefaultColor;
+
+    /// <summary>null = profil (Inter, PDF.js-safe); ustawione = font wgrany (Faza 5.5) — na razie profil.</summary>
+    public DocumentFonts? Fonts { get; init; }
+
+    /// <summary>
+    /// Layout nagłówka (Faza 10, ADR-027): Logo — LogoAssetId 160×52pt i meta po prawej;
+    /// Centered — wyśrodkowany: tytuł, folder, logo 140px pod spodem, header 30pt.
+    /// ADR-N037: Banner — znak lewo + pasek firmy; Hero — znak nad linią (height 88pt).
+    /// </summary>
+    public HeaderLayout Header { get; init; } = HeaderLayout.Logo;
+
+    /// <summary>asset.role=logo — null lub nieistniejący asset → fallback tekst CompanyProfile.Name + iso-mark.</summary>
+    public string? LogoAssetId { get; init; }
+
+    public bool FooterCompanyData { get; init; } = true;
+    public bool FooterPageNumbers { get; init; } = true;
+    public bool SellerCard { get; init; } = true;
+}

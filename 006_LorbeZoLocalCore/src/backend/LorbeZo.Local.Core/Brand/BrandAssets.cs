@@ -1,0 +1,31 @@
+namespace LorbeZo.Local.Core.Brand;
+
+/// <summary>
+/// Biblioteka firmowa (Faza 10, ADR-027). Asset = bytes SHA-256-deduplikowane,
+/// rola nadawana dopiero przy użyciu — usunięcie roli/asetu blokuje się, gdy
+/// asset może być zużyty w jakimś PDF-ie (asset-used w DocumentGenerator).
+/// Mat.2: client_rep — profilowe po kliencie, zwykła galeria ją pomija
+/// (rep-leak guard wzorcem commercialFacts).
+/// </summary>
+public sealed record BrandAsset
+{
+    public required string Id { get; init; }
+    public required string Name { get; init; }
+    public BrandAssetRole Role { get; init; } = BrandAssetRole.None;
+    public string? Hint { get; init; }
+    public required string FileName { get; init; }
+    public required string ContentType { get; init; }
+    public long SizeBytes { get; init; }
+    public required string Sha256 { get; init; }
+    public DateTime CreatedAt { get; init; }
+    /// <summary>Archived = fizycznie nietykalny, ale nie wypełnia dropdownów roli (admin — pod spodem "Pokaż zarchiwizowane").</summary>
+    public bool Archived { get; init; }
+    /// <summary>Sanityzacja przy imporcie (ADR-N026): null = brak uwag,
+    /// w przeciwnym razie krótki komunikat (np. usunięto warstwę chronioną
+    /// hasłem / nie poradzono sobie — asset import i tak poszedł, tylko
+    /// mogło podejrzane wypaść poprawnie).</summary>
+    public string? SanitizeNote { get; init; }
+}
+
+/// <summary>Bytes + wykryty content-type — pipeline nie przyjmuje z zewnątrz stringa (ADR-027 magic-byte).</summary>
+public sealed record AssetContent(byte[] Bytes, string ContentType);
