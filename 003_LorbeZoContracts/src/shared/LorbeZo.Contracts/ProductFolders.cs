@@ -12,8 +12,8 @@ public static class ProductFolders
     private const string LegacyAppDataName = "LorbeZo.Data";
     private const string LegacyDocumentsName = "LorbeZo";
 
-    private static string LocalAppData => Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData);
-    private static string MyDocuments => Environment.GetFolderPath(Environment.SpecialFolder.MyDocuments);
+    private static string LocalAppData => Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData, Environment.SpecialFolderOption.DoNotVerify);
+    private static string MyDocuments => Environment.GetFolderPath(Environment.SpecialFolder.MyDocuments, Environment.SpecialFolderOption.DoNotVerify);
 
     /// <summary>Returns the new folder path; falls back to legacy if only legacy exists.</summary>
     public static string AppDataRoot() => Pick(LocalAppData, AppDataName, LegacyAppDataName);
