@@ -89,7 +89,7 @@ public sealed class VelopackUpdates : IUpdateService
 
         try
         {
-            await _manager.DownloadUpdatesAsync(_available, cancellationToken: cancellationToken);
+            await _manager.DownloadUpdatesAsync(_available, cancelToken: cancellationToken);
             lock (_gate)
             {
                 _downloaded = true;

@@ -36,9 +36,6 @@ internal sealed class PageOcr : IDisposable
 
     public (List<TextLine> Lines, double MeanConfidence) Read(byte[] pdf, int pageIndex, double width, double height)
     {
-        if (!OperatingSystem.IsWindows())
-            throw new PlatformNotSupportedException("Rozpoznawanie pisma działa na Windows.");
-
         // PdfPig nie renderuje stron, więc obraz strony daje PDFtoImage.
         using var stream = new MemoryStream(pdf, writable: false);
         using var bitmap = PDFtoImage.Conversion.ToImage(stream, pageIndex, leaveOpen: true, options: new RenderOptions(Dpi));
@@ -48,9 +45,6 @@ internal sealed class PageOcr : IDisposable
     /// <summary>Zdjęcie idzie przez ten sam potok co skan strony PDF.</summary>
     public (List<TextLine> Lines, double MeanConfidence) ReadImage(SKBitmap picture)
     {
-        if (!OperatingSystem.IsWindows())
-            throw new PlatformNotSupportedException("Rozpoznawanie pisma działa na Windows.");
-
         var scale = Math.Max(picture.Width, picture.Height) < UpscaleBelow ? 2 : 1;
         using var enlarged = new SKBitmap(new SKImageInfo(picture.Width * scale, picture.Height * scale,
             SKColorType.Rgba8888, SKAlphaType.Premul));

@@ -62,20 +62,20 @@ internal static class PdfText
                     warnings.Add(outlinedText
                         ? $"Tekst strony {number} zapisano jako grafikę — pobierz dane rozpoznawania pisma (Ustawienia → Lokalne AI), aby ją odczytać."
                         : $"Strona {number} to skan — pobierz dane rozpoznawania pisma (Ustawienia → Lokalne AI), aby ją odczytać.");
-                    pages.Add(new TextPage(number, page.Width, page.Height, [], PageSource.Skipped));
+                    pages.Add(new TextPage(number, page.Width, page.Height, [], PageSource.Unread));
                     continue;
                 }
 
                 if (number < ocrFrom)
                 {
-                    pages.Add(new TextPage(number, page.Width, page.Height, [], PageSource.Skipped));
+                    pages.Add(new TextPage(number, page.Width, page.Height, [], PageSource.Unread));
                     continue;
                 }
 
                 if (scannedPages >= 20)
                 {
                     warnings.Add(DocumentText.OcrLimitWarning(number));
-                    pages.Add(new TextPage(number, page.Width, page.Height, [], PageSource.Skipped));
+                    pages.Add(new TextPage(number, page.Width, page.Height, [], PageSource.Unread));
                     continue;
                 }
 

@@ -164,7 +164,9 @@ public static class LocalApi
         LicenseOptions licenseOptions = builder.Configuration.GetSection("License").Get<LicenseOptions>() ?? new LicenseOptions();
         builder.Services.AddSingleton(licenseOptions);
         builder.Services.AddSingleton(new LicenseStore(Path.Combine(paths.AppDataRoot, "license.json")));
-        builder.Services.AddSingleton<ISecretProtector, DpapiSecretProtector>();
+        // Off Windows there is no DPAPI: the Data Protection stand-in (stubs/SecretProtector) keeps its keys in AppData.
+        if (OperatingSystem.IsWindows()) builder.Services.AddSingleton<ISecretProtector, DpapiSecretProtector>();
+        else builder.Services.AddSingleton<ISecretProtector>(new DataProtectionSecretProtector(paths.AppDataRoot));
         if (!string.IsNullOrEmpty(licenseOptions.ServerUrl))
             builder.Services.AddSingleton<ILicenseClient>(_ => new LicenseClient(new HttpClient
                 {

@@ -267,6 +267,9 @@ public static partial class Tone
 
     private static bool IsSeparator(string paragraph) => paragraph == "---";
 
+    // A separator opens the drafted (target) part, so it stays.
+    private static bool InsideDrafting(string paragraph) => IsSeparator(paragraph);
+
     private static bool IsSalutationOrClosing(string paragraph) =>
         IsSalutation(paragraph) || IsClosing(paragraph);
 
@@ -328,6 +331,9 @@ public static partial class Tone
 
     [GeneratedRegex(@"^(BRIEF REVIEW REPORT|FULL-HOUSE HARDENING)", RegexOptions.IgnoreCase)]
     private static partial Regex DraftBoundary();
+
+    [GeneratedRegex(@"[ \u00A0]{2,}")]
+    private static partial Regex NbspMultiSpace();
 
     [GeneratedRegex(@"\b(wysyl\w*|wiad\w*|informuj\w*|przesl\w*|potwierdz\w*|dostarcz\w*)\b", RegexOptions.IgnoreCase)]
     private static partial Regex SendingVerb();

@@ -1,5 +1,3 @@
-using LorbeZo.Local.Core.Abstractions;
-
 namespace LorbeZo.Local.Core;
 
 /// <summary>Zbiera błędy walidacji pola-po-polu; rzuca jeden wyjątek z pełną listą.</summary>

@@ -76,7 +76,7 @@ public partial class App : Application
                 Dispatcher,
                 System.IO.Path.Combine(appDataRoot, "webview2-sources"),
                 new UrlGuard(null),
-                selfTestSourcePages == null ? null : "ofertify-selftest.example",
+                selfTestSourcePages == null ? null : SelfTest.SourceHost,
                 selfTestSourcePages);
             var licenseServerUrl = BuildSetting("LicenseServerUrl");
             var apiArgs = licenseServerUrl != null && startup.SelfTestDirectory == null
@@ -101,7 +101,7 @@ public partial class App : Application
             _selfTest = startup.SelfTestDirectory != null;
             await _api.StartAsync();
 
-            var window = new MainWindow(_api.GetBaseAddress(), token, paths, pdfExporter, startup,
+            var window = new MainWindow(_api.GetBaseAddress(), token, paths with { AppDataRoot = appDataRoot }, pdfExporter, startup,
                 updates, pageCapture);
             MainWindow = window;
             window.Show();

@@ -85,7 +85,7 @@ public sealed class WebView2PageCapture : IWebPageCapture
         // before the engine is touched.
         if (!IsSelfTest(url) && !await _guard.IsAllowedAsync(url, cancellationToken))
         {
-            throw WebCaptureException.For(WebCaptureFailure.BlockedAddress);
+            throw WebCaptureException.For(WebCaptureFailure.Blocked);
         }
 
         await _one.WaitAsync(cancellationToken);
@@ -233,7 +233,7 @@ public sealed class WebView2PageCapture : IWebPageCapture
 
             if (blocked)
             {
-                throw WebCaptureException.For(WebCaptureFailure.BlockedAddress);
+                throw WebCaptureException.For(WebCaptureFailure.Blocked);
             }
             if (login || result.HttpStatusCode is 401 or 407)
             {
@@ -247,7 +247,7 @@ public sealed class WebView2PageCapture : IWebPageCapture
             {
                 throw WebCaptureException.For(result.WebErrorStatus is CoreWebView2WebErrorStatus.Timeout
                     ? WebCaptureFailure.Timeout
-                    : WebCaptureFailure.NetworkFailure);
+                    : WebCaptureFailure.Network);
             }
 
             await SettleAsync(core, cancellationToken);
@@ -262,7 +262,7 @@ public sealed class WebView2PageCapture : IWebPageCapture
             }
             if (root.GetProperty("captcha").GetBoolean() && length < 1500)
             {
-                throw WebCaptureException.For(WebCaptureFailure.Captcha);
+                throw WebCaptureException.For(WebCaptureFailure.Challenge);
             }
 
             var blocks = root.GetProperty("blocks").EnumerateArray()
@@ -271,12 +271,12 @@ public sealed class WebView2PageCapture : IWebPageCapture
                 .ToList();
             if (blocks.Sum(b => b.Text.Length) < 20)
             {
-                throw WebCaptureException.For(WebCaptureFailure.NoReadableContent);
+                throw WebCaptureException.For(WebCaptureFailure.Empty);
             }
             var final = Uri.TryCreate(root.GetProperty("url").GetString(), UriKind.Absolute, out var reported) ? reported : url;
             if (!IsSelfTest(final) && !await _guard.IsAllowedAsync(final, cancellationToken))
             {
-                throw WebCaptureException.For(WebCaptureFailure.BlockedAddress);
+                throw WebCaptureException.For(WebCaptureFailure.Blocked);
             }
 
             var preview = await PreviewAsync(core, root.GetProperty("width").GetInt32(), root.GetProperty("height").GetInt32());

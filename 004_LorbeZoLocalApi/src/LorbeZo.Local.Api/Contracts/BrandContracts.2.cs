@@ -38,7 +38,7 @@ internal static class BrandMapping
             s.Company.Phone, s.Company.Email, s.Company.Website),
         new SellerProfileDto(s.Seller.Name, s.Seller.Role, s.Seller.Phone, s.Seller.Email,
             s.Seller.FooterLink, s.Seller.PhotoAssetId),
-        new DocumentDesignDto(s.Design.BrandColor, s.Design.Fonts, s.Design.Header,
+        new DocumentDesignDto(s.Design.BrandColor, s.Design.Fonts ?? DocumentFonts.Plex, s.Design.Header,
             s.Design.LogoAssetId, s.Design.FooterCompanyData, s.Design.FooterPageNumbers, s.Design.SellerCard),
         [.. assets.Select(a => a.ToDto())],
         [.. OfferTemplates.All.Select(t => new OfferTemplateDto(t.Id, t.OfferType, t.Name, t.Sections))]);

@@ -1,4 +1,3 @@
-using LorbeZo.Local.Core.Brief;
 using LorbeZo.Local.Core.Pricing;
 using LorbeZo.Local.Core.Sources;
 

@@ -55,7 +55,7 @@ internal static class Mapping
             items.Add("kiedy proponować");
         }
 
-        if (p.PriceType != PriceType.OnRequest && !p.SalePriceNet.HasValue)
+        if (p.PriceType != PriceType.Individual && !p.SalePriceNet.HasValue)
         {
             items.Add("cena");
         }
@@ -102,7 +102,7 @@ internal static class Mapping
             ClientDescription = Clean(input.ClientDescription),
             Tags = Clean(input.Tags),
             PriceType = input.PriceType,
-            SalePriceNet = input.PriceType == PriceType.OnRequest ? null : salePrice,
+            SalePriceNet = input.PriceType == PriceType.Individual ? null : salePrice,
             PurchasePriceNet = purchasePrice,
             Currency = string.IsNullOrWhiteSpace(input.Currency) ? "PLN" : input.Currency.Trim().ToUpperInvariant(),
             TaxCode = Clean(input.TaxCode),

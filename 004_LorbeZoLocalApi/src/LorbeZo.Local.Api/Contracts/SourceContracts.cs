@@ -50,5 +50,6 @@ public enum SourceStatus
     Ready,
     Failed,
     Canceled,
-    Excluded
+    Excluded,
+    Waiting
 }

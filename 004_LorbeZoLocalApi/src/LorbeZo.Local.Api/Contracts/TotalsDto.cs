@@ -1,5 +1,4 @@
 using LorbeZo.Local.Core.Documents;
-using LorbeZo.Local.Core.Money;
 
 namespace LorbeZo.Local.Api.Contracts;
 

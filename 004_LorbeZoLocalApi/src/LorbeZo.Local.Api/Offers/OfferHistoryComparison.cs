@@ -112,7 +112,7 @@ internal static class OfferHistoryComparison
             string[] list => string.Join(", ", list),
             OfferType t => t switch { OfferType.Materials => "Materiały", OfferType.Services => "Usługi", _ => "Materiały z wykonaniem" },
             ItemKind k => k == ItemKind.Material ? "Materiał" : "Usługa",
-            PriceType p => p switch { PriceType.Fixed => "Stała", PriceType.Indicative => "Od", _ => "Indywidualna" },
+            PriceType p => p switch { PriceType.Fixed => "Stała", PriceType.From => "Od", _ => "Indywidualna" },
             BillingBasis basis => basis == BillingBasis.Content ? "Zawartość" : "Opakowania",
             IFormattable f => f.ToString(null, System.Globalization.CultureInfo.InvariantCulture),
             _ => value.ToString()

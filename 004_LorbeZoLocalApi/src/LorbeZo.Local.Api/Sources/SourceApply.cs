@@ -79,9 +79,9 @@ internal static class SourceApply
             {
                 LineId = lineId,
                 Kind = line.Scope
-                    ? (meta.OfferType == OfferType.Sale ? ItemKind.Product : ItemKind.Service)
+                    ? (meta.OfferType == OfferType.Materials ? ItemKind.Material : ItemKind.Labor)
                     : (unit is "usl" or "godz" or "dzien" or "m2"
-                        ? ItemKind.Service : ItemKind.Product),
+                        ? ItemKind.Labor : ItemKind.Material),
                 NameSnapshot = line.Name,
                 DescriptionSnapshot = line.Stage is { } stg ? $"Etap: {stg}" : null,
                 Quantity = line.Quantity ?? 1m,
@@ -100,7 +100,7 @@ internal static class SourceApply
         var brief = meta.Brief ?? new OfferBrief();
         var terms = meta.PaymentTerms;
         bool briefChanged = false;
-        foreach (var p in selected.Where(p => p.Kind == ProposalKind.Internal))
+        foreach (var p in selected.Where(p => p.Kind == ProposalKind.Field))
         {
             var value = p.Item.ApplyValue ?? p.Item.Value;
             applied.Add(Record(p));
@@ -183,7 +183,7 @@ internal static class SourceApply
                 placements.Add(new Placement(p.Id, Effect.Block, BlockId: blocks[scopeIdx].Id));
         }
         foreach (var proposal in selected.Where(
-                     p => p.Kind == ProposalKind.Section && p.TargetBlockId is not null))
+                     p => p.Kind == ProposalKind.Content && p.TargetBlockId is not null))
         {
             applied.Add(Record(proposal));
             int idx = blocks.FindIndex(b => b.Id == proposal.TargetBlockId);

@@ -79,7 +79,7 @@ internal static class DuplicateEndpoints
             var result = await duplicates.MergeAsync(new MergeRequest(
                 request.TargetId, request.SourceId,
                 request.TargetVersion, request.SourceVersion,
-                request.Fields), ct);
+                request.Fields ?? new Dictionary<string, MergeSide>()), ct);
             return new MergeResultDto(result.MergeId, result.Target.ToDto(), result.SourceId, result.AliasCodes);
         })
         .WithName("mergeProducts");

@@ -431,9 +431,9 @@ public sealed class SyncCoordinatorService
     public async Task<(SyncOutboxItemDto Item, SyncEnvelopeFile Envelope)> PushToPeerAsync(
         Guid pairingId,
         SyncScopePolicyDto? overrideScope,
-        IReadOnlyList<MobileFieldDraftDto>? mobileDrafts,
-        IReadOnlyDictionary<string, string>? extraBlobs,
-        CancellationToken ct)
+        IReadOnlyList<MobileFieldDraftDto>? mobileDrafts = null,
+        IReadOnlyDictionary<string, string>? extraBlobs = null,
+        CancellationToken ct = default)
     {
         await using var db = await _dbFactory.CreateDbContextAsync(ct).ConfigureAwait(false);
 
@@ -458,11 +458,11 @@ public sealed class SyncCoordinatorService
             ct).ConfigureAwait(false);
 
         var summary = new SyncPackageSummaryDto(
-            Products: manifest.Products.Count, ProductsUpdated: 0,
-            Clients: manifest.Clients.Count, ClientsUpdated: 0,
-            Offers: manifest.Offers.Count, OffersUpdated: 0,
-            MobileFieldDrafts: manifest.MobileFieldDrafts.Count,
-            HasBrandUpdate: manifest.Brand is not null);
+            ProductsCreated: manifest.Products.Count, ProductsUpdated: 0,
+            ClientsCreated: manifest.Clients.Count, ClientsUpdated: 0,
+            OffersCreated: manifest.Offers.Count, OffersUpdated: 0,
+            MobileDraftsCreated: manifest.MobileFieldDrafts.Count,
+            BrandUpdated: manifest.Brand is not null);
 
         var summaryJson = JsonSerializer.Serialize(summary, Json);
 
@@ -546,7 +546,7 @@ public sealed class SyncCoordinatorService
             analyzed.Clients.Count(c => c.Action == SyncItemAction.Create),
             analyzed.Clients.Count(c => c.Action == SyncItemAction.Update),
             analyzed.Offers.Count(o => o.Action == SyncItemAction.Create),
-            analyzed.Offers.Count(o => o.Action is SyncItemAction.UpdateStatus or SyncItemAction.UpdateDraft),
+            analyzed.Offers.Count(o => o.Action is SyncItemAction.RevisionContinued or SyncItemAction.Conflict),
             analyzed.MobileFieldDrafts.Count,
             analyzed.HasBrandUpdate);
 

@@ -131,7 +131,7 @@ public sealed class SourceJobQueue(DataPaths paths, TimeProvider clock)
     }
 
     /// <summary>
-    /// Zadania przerwane przez zamknięcie aplikacji (<c>Running</c>, <c>AwaitingConsent</c>)
+    /// Zadania przerwane przez zamknięcie aplikacji (<c>Reading</c>, <c>Analyzing</c>)
     /// wracają do kolejki (T084). Stare ukończone zadania są przycinane, żeby plik
     /// nie rósł bez końca.
     /// </summary>
@@ -142,7 +142,7 @@ public sealed class SourceJobQueue(DataPaths paths, TimeProvider clock)
             var resumed = 0;
             for (var i = 0; i < jobs.Count; i++)
             {
-                if (jobs[i].State is SourceJobState.Running or SourceJobState.AwaitingConsent)
+                if (jobs[i].State is SourceJobState.Reading or SourceJobState.Analyzing)
                 {
                     jobs[i] = jobs[i] with
                     {

@@ -4,7 +4,6 @@ using Fastenshtein;
 using Microsoft.Data.Sqlite;
 using Microsoft.EntityFrameworkCore;
 using LorbeZo.Local.Core.Catalog;
-using LorbeZo.Local.Core.Contacts;
 
 namespace LorbeZo.Local.Infrastructure.Catalog;
 
@@ -28,3 +27,20 @@ public sealed record DuplicateHistoryEntry(
     string BName,
     DateTime CreatedAt,
     DateTime? UndoneAt);
+
+public enum DuplicateHistoryKind
+{
+    Merge,
+    DecidedSame,
+    DecidedDifferent,
+}
+
+public static partial class DuplicateFinder
+{
+    /// <summary>Podobieństwo dwóch znormalizowanych nazw: 1 − odległość Levenshteina / długość dłuższej.</summary>
+    public static double Similarity(string a, string b)
+    {
+        var length = Math.Max(a.Length, b.Length);
+        return length == 0 ? 1 : 1 - (double)Levenshtein.Distance(a, b) / length;
+    }
+}

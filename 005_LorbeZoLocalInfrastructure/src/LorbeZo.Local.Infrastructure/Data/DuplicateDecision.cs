@@ -2,6 +2,6 @@ namespace LorbeZo.Local.Infrastructure.Data;
 
 public enum DuplicateDecision
 {
-    KeepBoth,
-    NotDuplicate
+    SameProduct,
+    DifferentProducts
 }

@@ -282,7 +282,7 @@ public static partial class OfferMarkdownSerializer
                 RestoredFromRevision = RestoredFromRevision,
                 Number = Required(Number, "number"),
                 Title = Title,
-                OfferType = ParseEnum(OfferType, OfferTypeKind.Budget, "offer_type"),
+                OfferType = ParseEnum(OfferType, OfferTypeKind.Mixed, "offer_type"),
                 Status = ParseEnum(Status, OfferStatus.Draft, "status"),
                 Archived = Archived == true,
                 Currency = Currency,
@@ -330,7 +330,7 @@ public static partial class OfferMarkdownSerializer
                     FileName = Required(Reference.FileName, "reference.file_name"),
                     Sha256 = Required(Reference.Sha256, "reference.sha256"),
                     SizeBytes = Reference.SizeBytes,
-                    Intents = Reference.Intents.Select(i => ParseEnum(i, ReferenceIntent.ReplaceThisOffer, "reference.intents")).ToList()
+                    Intents = Reference.Intents.Select(i => ParseEnum(i, ReferenceIntent.Content, "reference.intents")).ToList()
                 }, ParseTimestamp(CreatedAt, "created_at"))];
             }
 
@@ -377,11 +377,11 @@ public static partial class OfferMarkdownSerializer
             return new SourceMaterial
             {
                 Id = id,
-                Kind = ParseEnum(Kind, SourceKind.ReferenceDocument, "references.kind"),
+                Kind = ParseEnum(Kind, SourceKind.File, "references.kind"),
                 Name = Required(Name, "references.name"),
                 AddedAt = ParseTimestamp(AddedAt, "references.added_at"),
                 Excluded = Excluded == true,
-                Intents = (Intents ?? new()).Select(i => ParseEnum(i, ReferenceIntent.ReplaceThisOffer, "references.intents")).ToList(),
+                Intents = (Intents ?? new()).Select(i => ParseEnum(i, ReferenceIntent.Content, "references.intents")).ToList(),
                 Versions = versions
             };
         }
@@ -569,7 +569,7 @@ public static partial class OfferMarkdownSerializer
             UnitPriceNet = DecimalText.Format(i.UnitPriceNet),
             DiscountRate = i.DiscountRate == 0 ? null : DecimalText.Format(i.DiscountRate),
             TaxCode = i.TaxCode,
-            PriceType = i.PriceType == CatalogPriceType.Unknown ? null : EnumText(i.PriceType),
+            PriceType = i.PriceType == CatalogPriceType.Fixed ? null : EnumText(i.PriceType),
             PriceDate = FormatDate(i.PriceDate),
             PriceSource = Text(i.PriceSource),
             QuantityBasis = i.QuantityBasis is { } basis ? Basis.From(basis) : null,
@@ -582,7 +582,7 @@ public static partial class OfferMarkdownSerializer
             {
                 LineId = Required(LineId, "line_id"),
                 ProductId = ProductId,
-                Kind = ParseEnum(Kind, ItemKind.Product, "kind"),
+                Kind = ParseEnum(Kind, ItemKind.Material, "kind"),
                 NameSnapshot = NameSnapshot,
                 DescriptionSnapshot = DescriptionSnapshot,
                 Quantity = DecimalText.Parse(Required(Quantity, "quantity"), "quantity"),
@@ -590,7 +590,7 @@ public static partial class OfferMarkdownSerializer
                 UnitPriceNet = DecimalText.Parse(Required(UnitPriceNet, "unit_price_net"), "unit_price_net"),
                 DiscountRate = DiscountRate is null ? 0 : DecimalText.Parse(DiscountRate, "discount_rate"),
                 TaxCode = TaxCode,
-                PriceType = ParseEnum(PriceType, CatalogPriceType.Unknown, "price_type"),
+                PriceType = ParseEnum(PriceType, CatalogPriceType.Fixed, "price_type"),
                 PriceDate = ParseDate(PriceDate, "price_date"),
                 PriceSource = PriceSource,
                 QuantityBasis = QuantityBasis?.ToBasis(),
@@ -638,7 +638,7 @@ public static partial class OfferMarkdownSerializer
                     Required(pack.ContentUnit, "content_unit"),
                     pack.RoundUpToPackages)
                 : null,
-            ParseEnum(BillingBasis, BillingBasisKind.Net, "billing_basis"));
+            ParseEnum(BillingBasis, BillingBasisKind.Content, "billing_basis"));
     }
 
     private sealed class Pack

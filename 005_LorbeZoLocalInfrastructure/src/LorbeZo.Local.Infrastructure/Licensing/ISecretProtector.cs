@@ -3,5 +3,5 @@ namespace LorbeZo.Local.Infrastructure.Licensing;
 public interface ISecretProtector
 {
     string Protect(string secret);
-    string Unprotect(string protectedSecret);
+    string? Unprotect(string protectedSecret);
 }

@@ -57,7 +57,7 @@ public sealed class LicenseService
     /// </summary>
     public LicenseStatus Status()
     {
-        if (_options.Mode == LicenseMode.Dev)
+        if (_options.Mode == LicenseMode.Development)
         {
             return new LicenseStatus(LicenseState.Development, null, null, null, null, null,
                 LicenseFeatures.All, null, null);
@@ -159,7 +159,7 @@ public sealed class LicenseService
     /// </summary>
     public async Task<LicenseStatus> RenewAsync(CancellationToken ct)
     {
-        if (_options.Mode == LicenseMode.Dev || _client is null) return Status();
+        if (_options.Mode == LicenseMode.Development || _client is null) return Status();
 
         await _gate.WaitAsync(ct);
         try
@@ -257,7 +257,7 @@ public sealed class LicenseService
     /// <summary>Whether a renewal attempt would make sense right now. Bounds the background job.</summary>
     public bool RenewalDue()
     {
-        if (_options.Mode == LicenseMode.Dev || _client is null) return false;
+        if (_options.Mode == LicenseMode.Development || _client is null) return false;
         var record = _store.Load();
         if (record.ActivationId is null || record.RevokedCode is not null) return false;
         var now = _clock.GetUtcNow();
@@ -271,7 +271,7 @@ public sealed class LicenseService
     /// <summary>Records "the process is up". This is what makes the clock-rollback check work.</summary>
     public void Touch()
     {
-        if (_options.Mode == LicenseMode.Dev) return;
+        if (_options.Mode == LicenseMode.Development) return;
         var record = _store.Load();
         var now = _clock.GetUtcNow();
         if (record.MaxSeenAt is { } seen && now <= seen) return;

@@ -277,7 +277,7 @@ public static class OfferHtmlRenderer
                 sb.Append("</td><td class=\"num\">").Append(Quantity(line.Quantity)).Append("</td>")
                     .Append("<td>").Append(E(line.Unit)).Append("</td>")
                     .Append("<td class=\"num\">")
-                    .Append(line.PriceType == PriceType.Estimate ? "od " : "")
+                    .Append(line.PriceType == PriceType.From ? "od " : "")
                     .Append(Money(line.UnitPriceNet, offer.Currency))
                     .Append("</td>");
                 if (hasDiscounts)

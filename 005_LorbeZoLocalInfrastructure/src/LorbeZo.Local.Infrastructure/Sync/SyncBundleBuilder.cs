@@ -174,7 +174,7 @@ public sealed class SyncBundleBuilder
                         var content = await File.ReadAllBytesAsync(file, ct);
                         var md5 = Convert.ToHexStringLower(System.Security.Cryptography.SHA256.HashData(content));
                         blobs[md5] = Convert.ToBase64String(content);
-                        brandAssets.Add(new OfferFileRefDto(rel, md5, IsReadonlyReferenceAsset: false, IsExportedPdf: false));
+                        brandAssets.Add(new OfferFileRefDto(rel, md5, IsSourceReference: false, IsExportedPdf: false));
                     }
                 }
                 brand = new BrandSyncDto(markaJson, brandAssets);
@@ -252,9 +252,9 @@ public sealed class SyncBundleBuilder
             deviceName,
             _clock.GetUtcNow(),
             Clients: manifest.Clients,
-            Products: manifest.Products,
+            Catalog: manifest.Products,
             Offers: offerSummaries,
-            Blobs: pdfBlobs);
+            ExportedPdfBlobs: pdfBlobs);
     }
 
     // ------------------------------------------------------------------ helpers
@@ -352,7 +352,7 @@ public sealed class SyncBundleBuilder
                     var content = File.ReadAllBytes(file);
                     var hash = Convert.ToHexStringLower(System.Security.Cryptography.SHA256.HashData(content));
                     blobs[hash] = Convert.ToBase64String(content);
-                    files.Add(new OfferFileRefDto(rel, hash, IsReadonlyReferenceAsset: false, IsExportedPdf: true));
+                    files.Add(new OfferFileRefDto(rel, hash, IsSourceReference: false, IsExportedPdf: true));
                 }
             }
         }

@@ -4,7 +4,7 @@ public enum SyncItemAction
 {
     Create,
     Update,
-    FastForward,
-    ParallelConflict,
+    RevisionContinued,
+    Conflict,
     Unchanged
 }

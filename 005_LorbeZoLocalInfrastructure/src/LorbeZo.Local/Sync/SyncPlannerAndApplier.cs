@@ -83,22 +83,22 @@ public sealed class SyncPlannerAndApplier
             if (local is null)
                 productDiffs.Add(new SyncProductDiffDto(
                     incoming.Id,
-                    IncomingProductId: incoming.Id,
+                    LocalTargetId: incoming.Id,
                     incoming.Name,
                     incoming.Sku,
                     incoming.Category,
                     incoming.Unit,
                     SyncItemAction.Create,
-                    Before: null,
-                    After: incoming.SalePriceNet,
-                    BeforePurchase: null,
-                    AfterPurchase: incoming.PurchasePriceNet));
+                    OldSalePriceNet: null,
+                    NewSalePriceNet: incoming.SalePriceNet,
+                    OldPurchasePriceNet: null,
+                    NewPurchasePriceNet: incoming.PurchasePriceNet));
             else
             {
                 var changed = ProductChanged(local, incoming);
                 productDiffs.Add(new SyncProductDiffDto(
                     incoming.Id,
-                    IncomingProductId: local.Id,
+                    LocalTargetId: local.Id,
                     incoming.Name,
                     incoming.Sku,
                     incoming.Category,
@@ -207,6 +207,7 @@ public sealed class SyncPlannerAndApplier
                 {
                     var product = FromProductDto(incoming, now);
                     db.Products.Add(product);
+                    await CatalogRepository.UpsertSearchRowAsync(db, product, ct);
                     localById[product.Id] = product;
                     changes.Add(new SyncApplyChange { ApplyId = applyId, EntityType = "Product", EntityId = product.Id,
                         Kind = ImportChangeKind.Created, VersionAfter = product.Version });
@@ -218,6 +219,7 @@ public sealed class SyncPlannerAndApplier
                 {
                     var before = JsonSerializer.Serialize(SyncBundleBuilder.ToProductDto(local), Json);
                     UpdateProductFromDto(local, incoming, now);
+                    await CatalogRepository.UpsertSearchRowAsync(db, local, ct);
                     changes.Add(new SyncApplyChange { ApplyId = applyId, EntityType = "Product", EntityId = local.Id,
                         Kind = ImportChangeKind.Updated, VersionAfter = local.Version, BeforeJson = before });
                     productsUpdated++;
@@ -418,7 +420,7 @@ public sealed class SyncPlannerAndApplier
             Unit = string.IsNullOrWhiteSpace(m.Unit) ? "szt" : m.Unit,
             UnitPriceNet = m.UnitPriceNet ?? 0m,
             // pomiar bez ceny — pozycja do wyceny przez właściciela
-            PriceType = m.UnitPriceNet is null or 0m ? PriceType.Appraisal : PriceType.List,
+            PriceType = m.UnitPriceNet is null or 0m ? PriceType.Individual : PriceType.Fixed,
             ReviewNote = m.Note ?? "Pomiar z aplikacji mobilnej — do weryfikacji na komputerze.",
         }).ToList();
 
@@ -437,7 +439,7 @@ public sealed class SyncPlannerAndApplier
                     string.IsNullOrWhiteSpace(safeName) ? "notatka.jpg" : safeName, stream, ct);
                 references.Add(new SourceMaterial
                 {
-                    Id = materialId, Kind = SourceKind.OwnerNote,
+                    Id = materialId, Kind = SourceKind.File,
                     Name = string.IsNullOrWhiteSpace(safeName) ? "notatka.jpg" : safeName, AddedAt = now,
                     Versions = [new SourceVersion { Number = 1, File = file, Sha256 = sha256, SizeBytes = size, AddedAt = now }],
                 });
@@ -504,11 +506,12 @@ public sealed class SyncPlannerAndApplier
                 case "Product":
                     var createdProduct = await db.Products.Include(p => p.Parameters).FirstOrDefaultAsync(p => p.Id == change.EntityId, ct);
                     if (createdProduct is null) continue;
-                    if (change.Kind == ImportChangeKind.Created) { db.Products.Remove(createdProduct); continue; }
+                    if (change.Kind == ImportChangeKind.Created) { db.Products.Remove(createdProduct); await CatalogRepository.DeleteSearchRowAsync(db, createdProduct.Id, ct); continue; }
                     if (change.BeforeJson is null) continue;
                     var productSnapshot = JsonSerializer.Deserialize<ProductSyncDto>(change.BeforeJson, Json);
                     if (productSnapshot is null) continue;
                     RestoreProductFromDto(createdProduct, productSnapshot, now);
+                    await CatalogRepository.UpsertSearchRowAsync(db, createdProduct, ct);
                     break;
                 case "Client":
                     var createdClient = await db.Clients.Include(c => c.Investments).FirstOrDefaultAsync(c => c.Id == change.EntityId, ct);

@@ -1,4 +1,5 @@
 using System.Diagnostics.CodeAnalysis;
+using System.Security.Cryptography;
 using System.Text.Json;
 using System.Text.Json.Serialization;
 
@@ -46,4 +47,39 @@ public sealed class ComponentException : Exception
         : base(message, inner) => Code = code;
 
     public string Code { get; }
+}
+
+/// <summary>
+/// Lista komponentów jest przyjmowana tylko z ważnym podpisem: ECDSA P-256 / SHA-256, podpis DER w base64
+/// nad dokładnymi bajtami pliku, sprawdzany kluczami publicznymi (PEM) zaufanymi przez aplikację.
+/// </summary>
+public static class ManifestSignature
+{
+    private static readonly JsonSerializerOptions Json = new(JsonSerializerDefaults.Web)
+    {
+        Converters = { new JsonStringEnumConverter(JsonNamingPolicy.CamelCase) }
+    };
+
+    public static ComponentManifest LoadVerified(byte[] manifest, string signature, IReadOnlyList<string> trustedPems)
+    {
+        try
+        {
+            byte[] sig = Convert.FromBase64String(signature.Trim());
+            if (!trustedPems.Any(pem => Verifies(pem, manifest, sig)))
+                throw new ComponentException("Podpis listy komponentów AI jest nieprawidłowy.");
+            return JsonSerializer.Deserialize<ComponentManifest>(manifest, Json)
+                ?? throw new ComponentException("Lista komponentów AI jest pusta.");
+        }
+        catch (Exception exception) when (exception is FormatException or JsonException or CryptographicException or ArgumentException)
+        {
+            throw new ComponentException("Nie można odczytać listy komponentów AI: " + exception.Message, exception);
+        }
+    }
+
+    private static bool Verifies(string pem, byte[] data, byte[] signature)
+    {
+        using ECDsa key = ECDsa.Create();
+        key.ImportFromPem(pem);
+        return key.VerifyData(data, signature, HashAlgorithmName.SHA256, DSASignatureFormat.Rfc3279DerSequence);
+    }
 }

@@ -1,6 +1,5 @@
 using System;
 using System.Collections.Generic;
-using LorbeZo.Contracts.Documents;
 using LorbeZo.Local.Core.Offers;
 
 namespace LorbeZo.Local.Core.Documents

@@ -244,7 +244,7 @@ public static partial class ReferenceChecklistBuilder
             }
         }
 
-        var scanPages = text.Pages.Where(p => p.Source != PageSource.Native)
+        var scanPages = text.Pages.Where(p => p.Source != PageSource.Text)
             .Select(p => new ScanPage(p.Number, p.Source == PageSource.Ocr,
                 p.Confidence, Weak: p.Source == PageSource.Ocr && p.Confidence < 0.7))
             .ToList();
@@ -267,13 +267,13 @@ public static partial class ReferenceChecklistBuilder
         return new ReferenceChecklist(
             reference.Sha256,
             reference.FileName,
-            Selectable: text.Pages.Any(p => p.Lines.Any(l => l.Box is not null)),
-            PageCount: text.Pages.Count,
+            HasLayout: text.Pages.Any(p => p.Lines.Any(l => l.Box is not null)),
+            Pages: text.Pages.Count,
             Items: items,
-            Injected: injected,
+            Injections: injected,
             Warnings: warnings.Distinct().ToList(),
             CreatedAt: input.Now,
-            ScanPages: scanPages);
+            Scans: scanPages);
     }
 
     private static ChecklistItem TableItem(string id, TableRow row, CatalogMatch? product, HashSet<string> inOffer)
@@ -397,7 +397,7 @@ public static partial class ReferenceChecklistBuilder
         string apply, string offerValue, string group = GroupTerms)
         => new(id, group, label, value, ChecklistStatus.Need, source,
             $"Konflikt: w ofercie jest „{offerValue}”. Potwierdź, aby zastąpić tę wartość, albo pomiń, aby ją zostawić.",
-            Apply: apply, ApplyValue: value, OfferValue: offerValue);
+            Apply: apply, ApplyValue: value, Conflict: offerValue);
 
     private static bool SameText(string a, string b) => SourceReader.SameText(a, b);
 

@@ -35,6 +35,6 @@ public sealed record OfferMetadata
 
 public static class OfferStatusRules
 {
-    public static bool IsIssued(OfferStatus status) => status is OfferStatus.Issued
-        or OfferStatus.Sent or OfferStatus.Expired or OfferStatus.Archived;
+    public static bool IsIssued(OfferStatus status) => status is OfferStatus.Sent
+        or OfferStatus.Accepted or OfferStatus.Rejected or OfferStatus.Expired;
 }

@@ -3,8 +3,6 @@ using System.Security.Cryptography;
 using LorbeZo.Contracts;
 using System.Text.Json.Nodes;
 using System.Text.Json;
-using LorbeZo.Models;
-using LorbeZo.Semantics;
 
 namespace LorbeZo.Services;
 

@@ -39,7 +39,7 @@ namespace LorbeZo.Local.Core.Sources;
         public int OcrFrom { get; init; } = 1;
         public DateTime CreatedAt { get; init; }
         public DateTime UpdatedAt { get; init; }
-        public bool IsActive => State is SourceJobState.Queued or SourceJobState.Fetching or SourceJobState.Analyzing;
+        public bool IsActive => State is SourceJobState.Queued or SourceJobState.Reading or SourceJobState.Analyzing;
     }
 
     public sealed record SourceVersion

@@ -27,6 +27,6 @@ public sealed record SourceAnalysis
     public int AnalyzedLines { get; init; }
     public int TotalLines { get; init; }
 
-    public IReadOnlyList<ChecklistItem> LegacyItems { get; init; } = [];
-    public IReadOnlyList<ChecklistSource> LegacyInjections { get; init; } = [];
+    public IReadOnlyList<ChecklistItem>? LegacyItems { get; init; }
+    public IReadOnlyList<ChecklistSource>? LegacyInjections { get; init; }
 }

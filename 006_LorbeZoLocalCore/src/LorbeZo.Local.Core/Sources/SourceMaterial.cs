@@ -46,7 +46,7 @@ public static class SourceMaterials
         }],
     };
 
-    public static SourceFormat FormatOf(SourceKind kind, string file) => kind == SourceKind.Link ? SourceFormat.WebPage
+    public static SourceFormat FormatOf(SourceKind kind, string file) => kind == SourceKind.Web ? SourceFormat.WebPage
         : Path.GetExtension(file).ToLowerInvariant() switch
         {
             ".pdf" => SourceFormat.Pdf,

@@ -70,7 +70,7 @@ public static partial class SourceReader
                 LineRole.Criterion => RequirementKind.Criterion,
                 _ when DeadlinePhrase(text) is not null || DateWords().IsMatch(FactGuard.Fold(text))
                     => RequirementKind.Deadline,
-                _ => RequirementKind.Obligation,
+                _ => RequirementKind.Requirement,
             }, text, source));
         }
         return new SourceLinesReading(reading, requests, items, lines.Count, Math.Max(totalLines, lines.Count));
@@ -204,7 +204,7 @@ public static partial class SourceReader
 
 public sealed record WebBlock(string Kind, string Text);
 
-public sealed record WebCapture(Uri RequestedUrl, Uri FinalUrl, string? Title, IReadOnlyList<WebBlock> Blocks, byte[] Preview, DateTime FetchedAt);
+public sealed record WebCapture(Uri RequestedUrl, Uri FinalUrl, string? Title, IReadOnlyList<WebBlock> Blocks, byte[]? Preview, DateTime FetchedAt);
 
 /// <summary>A web page that could not be captured, with a message the user can act on.</summary>
 public sealed class WebCaptureException : Exception

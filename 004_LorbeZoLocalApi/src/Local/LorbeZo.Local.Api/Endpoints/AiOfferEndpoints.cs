@@ -101,7 +101,7 @@ internal static partial class AiOfferEndpoints
                     // Wstęp może powstać nawet bez danych o tytule i nagłówku, dlatego dla niego dopuszczamy pustą odpowiedź.
                     var title = Title(block);
                     var draft = await operations.GenerateSectionAsync(OfferAiFacts.ForSection(offer, block.Id),
-                        title, OfferAiFacts.Purpose(block.Id, title), ct, allowEmpty: block.Id == "intro", brief: OfferAiFacts.IsShort(block.Id));
+                        title, OfferAiFacts.Purpose(block.Id, title), ct, keepGreeting: block.Id == "intro", @short: OfferAiFacts.IsShort(block.Id));
                     // Szablon nosi nagłówki ustawione do wstawienia; propozycja je dostaje, zapis podstawi tekst.
                     var heading = HeadingLine(block.Markdown);
                     await SendAsync("section", new AiSectionProposalDto(block.Id, title, heading is null ? draft.Markdown : heading + "\n\n" + draft.Markdown,
@@ -149,13 +149,13 @@ internal static partial class AiOfferEndpoints
     }
 
     /// <summary>Refuses before any prompt is built when the local model was never installed.</summary>
-    private static void EnsureAvailable(IServiceProvider services)
+    internal static void EnsureAvailable(IServiceProvider services)
     {
         if (services.GetRequiredService<Core.Ai.ILocalModelClient>() is LocalAiEngine { IsAvailable: false })
             throw new AiUnavailableException();
     }
 
-    private static async Task<T> RunAsync<T>(IServiceProvider services, Func<Task<T>> operation)
+    internal static async Task<T> RunAsync<T>(IServiceProvider services, Func<Task<T>> operation)
     {
         try { return await operation(); }
         // Zajęty model to nie błędna odpowiedź, więc nie zamieniamy go w AiFailedException.

@@ -66,22 +66,17 @@ internal static class ImportEndpoints
                 draft.FileName,
                 draft.Pages,
                 draft.Candidates.Select(c => new PdfCandidateDto(
-                    c.EuropartsArticle,
-                    c.Ean,
-                    c.BorgWarnerCode,
+                    c.Index,
+                    SourceEndpoints.Source(c.Source),
                     c.Name,
-                    c.Category,
-                    c.Car,
-                    c.AltCodes,
-                    c.PriceText,
-                    c.PriceNet,
-                    c.CurrencySymbol,
-                    c.UnitText,
-                    c.DiscountText,
-                    c.DiscountPercent,
-                    c.Selectable,
-                    c.MissingReason,
-                    c.Page)).ToList(),
+                    c.Quantity is { } quantity ? DecimalInput.Quantity(quantity) : "",
+                    c.Unit ?? "",
+                    c.Price ?? "",
+                    c.PriceValue is not null,
+                    c.SimilarProductId,
+                    c.SimilarName,
+                    c.Flags,
+                    c.SelectedByDefault)).ToList(),
                 draft.Warnings);
             return Results.Created($"/api/imports/{draft.Id}", dto);
         }).DisableAntiforgery().Produces<PdfImportDto>(StatusCodes.Status201Created).WithName("uploadPdfImport");
@@ -142,10 +137,10 @@ internal static class ImportEndpoints
                 new ImportCountsDto(
                     candidates.Count,
                     candidates.Count(c => c.Change == CandidateChange.New),
-                    candidates.Count(c => c.Change == CandidateChange.PriceUpdate),
+                    candidates.Count(c => c.Change == CandidateChange.Update),
                     candidates.Count(c => c.Change == CandidateChange.Conflict),
                     candidates.Count(c => c.Issues.Any(i => i.StartsWith("Brak", StringComparison.Ordinal))),
-                    candidates.Count(c => c.Change == CandidateChange.Unchanged)));
+                    candidates.Count(c => c.Change == CandidateChange.Same)));
         }).WithName("analyzeImport");
 
         group.MapPost("/{importId}/apply", async (

@@ -87,7 +87,7 @@ internal static class CatalogEndpoints
                 return new ReferenceDataResponse(
                     Units: UnitCatalog.All.Select(u =>
                         new UnitDto(u.Code, u.Symbol, u.Name, u.Kind)).ToList(),
-                    Vat: TaxRates.All.Select(t =>
+                    TaxRates: TaxRates.All.Select(t =>
                         new TaxRateDto(t.Code, t.Label, t.Description)).ToList(),
                     Categories: categories);
             })

@@ -110,7 +110,7 @@ internal sealed partial class SourceService
             (cached.OcrAvailable || !ocr || !cached.Text.HasScans))
             return cached;
         var legacy = cached is null ? await SourceStore.LoadAsync<DocumentText>(store.LegacyTextPath(job.OfferId, version), cancellationToken) : null;
-        if (legacy is not null && (!legacy.HasScans || legacy.Pages.All(p => p.Source != PageSource.None) || !ocr))
+        if (legacy is not null && (!legacy.HasScans || legacy.Pages.All(p => p.Source != PageSource.Unread) || !ocr))
         {
             var imported = new StoredReading("m19-1", ocr, legacy, clock.GetUtcNow().UtcDateTime);
             await store.SaveReadingAsync(job.OfferId, material.Id, version.Number, imported, cancellationToken);
@@ -123,7 +123,7 @@ internal sealed partial class SourceService
     }
 
     /// <summary>False only when the local engine reports itself unavailable.</summary>
-    private bool ModelAvailable => services.GetRequiredService<ILocalModelClient>() is not LocalAiEngine { IsAvailable: false };
+    public bool AiAvailable => services.GetRequiredService<ILocalModelClient>() is not LocalAiEngine { IsAvailable: false };
 
     private async Task<SourceAnalysis> EnsureAnalysisAsync(
         SourceJob job, OfferDocument offer, SourceMaterial material, SourceVersion version,
@@ -131,7 +131,7 @@ internal sealed partial class SourceService
     {
         var offerId = job.OfferId;
         var readingHash = SourceStore.ReadingHash(reading.Text);
-        var model = ModelAvailable;
+        var model = AiAvailable;
         if (await store.AnalysisAsync(offerId, material.Id, version.Number, cancellationToken) is { } cached
             && !job.Force && cached.LegacyItems is null && cached.Sha256 == version.Sha256
             && cached.ReadingHash == readingHash && cached.PromptVersion == "m19-1"
@@ -205,7 +205,7 @@ internal sealed partial class SourceService
                 warnings.Add("Nie udało się rozdzielić ustaleń klienta na zakres i terminy — sprawdź je w treści ustaleń.");
             }
         }
-        foreach (var part in parts.Where(p => p.Kind == RequestPartKind.ScopeItem))
+        foreach (var part in parts.Where(p => p.Kind == RequestPartKind.Scope))
             await MatchScopeAsync(part.Name);
 
         // Requirements: the AI only classifies against similar offer text, locally;

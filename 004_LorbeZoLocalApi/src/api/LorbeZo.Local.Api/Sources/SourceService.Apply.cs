@@ -53,7 +53,7 @@ internal sealed partial class SourceService
             var proposal = current.View.Proposals.FirstOrDefault(p => p.Id == proposalId)
                 ?? throw new EntityNotFoundException("Nie znaleziono propozycji.");
             if (proposal.AppliedIn is not null) throw new ConcurrencyConflictException("Ta propozycja jest już w ofercie — zmieniaj ją w pozycjach i treści.");
-            validation.AddIf(decision.Status < ChecklistStatus.Accepted, "status", "Zaakceptuj albo odrzuć propozycję.");
+            validation.AddIf(decision.Status < ChecklistStatus.Ok, "status", "Zaakceptuj albo odrzuć propozycję.");
             string? unit = null;
             if (decision.Unit is { } enteredUnit)
             {
@@ -78,11 +78,11 @@ internal sealed partial class SourceService
             }
             // A fixable row proposal accepted without a fix: a missing unit or quantity needs a
             // value to land in the offer.
-            if (decision.Status == ChecklistStatus.Accepted && proposal.Item.Fix != ChecklistFix.None
+            if (decision.Status == ChecklistStatus.Ok && proposal.Item.Fix != ChecklistFix.None
                 && proposal.Item.Line is { } sourceRow)
             {
-                validation.AddIf(proposal.Item.Fix == ChecklistFix.AddUnit && (unit ?? sourceRow.Unit) is null, "unit", "Wybierz jednostkę, aby zaakceptować pozycję.");
-                validation.AddIf(proposal.Item.Fix == ChecklistFix.FillQuantity && (decision.Quantity ?? sourceRow.Quantity) is null, "quantity", "Wpisz ilość, aby zaakceptować pozycję.");
+                validation.AddIf(proposal.Item.Fix == ChecklistFix.Unit && (unit ?? sourceRow.Unit) is null, "unit", "Wybierz jednostkę, aby zaakceptować pozycję.");
+                validation.AddIf(proposal.Item.Fix == ChecklistFix.Quantity && (decision.Quantity ?? sourceRow.Quantity) is null, "quantity", "Wpisz ilość, aby zaakceptować pozycję.");
             }
             accepted[proposalId] = decision with { Unit = unit, Name = decision.Name?.Trim(), Value = decision.Value?.Trim(), DecidedAt = now };
         }
@@ -92,9 +92,9 @@ internal sealed partial class SourceService
         foreach (var (proposalId, decision) in accepted.ToList())
         {
             var proposal = current.View.Proposals.First(p => p.Id == proposalId);
-            if (decision.Status == ChecklistStatus.Accepted && proposal.Kind == ProposalKind.ScopeField)
+            if (decision.Status == ChecklistStatus.Ok && proposal.Kind == ProposalKind.Field)
                 foreach (var other in proposal.ConflictsWith.Where(id => !accepted.ContainsKey(id)))
-                    accepted[other] = new ProposalDecision(ChecklistStatus.Rejected, null, null, null, null, now);
+                    accepted[other] = new ProposalDecision(ChecklistStatus.Skip, null, null, null, null, now);
         }
         await store.UpdateStateAsync(offerId, s =>
         {
@@ -137,7 +137,7 @@ internal sealed partial class SourceService
         var selected = current.View.ToApply.ToList();
         // An accepted value conflicting with another accepted proposal of the same single-value
         // field is rejected explicitly, not applied in arbitrary order.
-        var clash = selected.Where(p => p.Kind == ProposalKind.ScopeField && SourceProposalBuilder.SingleValueFields.Contains(p.Item.Apply))
+        var clash = selected.Where(p => p.Kind == ProposalKind.Field && SourceProposalBuilder.SingleValueFields.Contains(p.Item.Apply))
             .GroupBy(p => p.Item.Apply, StringComparer.Ordinal).FirstOrDefault(g => g.Select(p => SourceProposalBuilder.Normalized(p.Item.ApplyValue ?? p.Item.Value)).Distinct(StringComparer.Ordinal).Count() > 1);
         if (clash is not null) throw Invalid("proposals", $"Zaakceptowano różne wartości pola „{clash.First().Item.Label}” — zostaw jedną.");
         if (selected.Count == 0) return current.Offer;
@@ -205,7 +205,7 @@ internal sealed partial class SourceService
         var selected = current.View.ToApply.Concat(ticked.Where(p => p.AppliedIn is null && p.Item.Apply is not null))
             .DistinctBy(p => p.Id).ToList();
         var warnings = new List<string>();
-        foreach (var clash in selected.Where(p => p.Kind == ProposalKind.ScopeField && SourceProposalBuilder.SingleValueFields.Contains(p.Item.Apply))
+        foreach (var clash in selected.Where(p => p.Kind == ProposalKind.Field && SourceProposalBuilder.SingleValueFields.Contains(p.Item.Apply))
             .GroupBy(p => p.Item.Apply, StringComparer.Ordinal)
             .Where(g => g.Select(p => SourceProposalBuilder.Normalized(p.Item.ApplyValue ?? p.Item.Value)).Distinct(StringComparer.Ordinal).Count() > 1)
             .ToList())

@@ -52,6 +52,22 @@ internal sealed partial class SourceService
 
     // ---------------------------------------------------------------- persistence helpers
 
+    /// <summary>Marks the offer's v1 reference (a material whose file has no folder) as imported, once:
+    /// it is read and analysed like any other material.</summary>
+    private async Task ImportLegacyAsync(StoredOffer stored, CancellationToken cancellationToken)
+    {
+        var state = await store.StateAsync(stored.Id, cancellationToken);
+        var legacy = stored.Document.Metadata.References
+            .Where(m => !m.Current.File.Contains('/', StringComparison.Ordinal) && !state.LegacyImported.Contains(m.Id))
+            .Select(m => m.Id).ToList();
+        if (legacy.Count == 0) return;
+        await store.UpdateStateAsync(stored.Id, s =>
+        {
+            s.LegacyImported.AddRange(legacy.Where(id => !s.LegacyImported.Contains(id)));
+            return s;
+        }, cancellationToken);
+    }
+
     private static SourceState Confirm(SourceState state, string applicationId, OfferVersion version)
     {
         var index = state.Applications.FindIndex(a => a.Id == applicationId);

@@ -299,7 +299,7 @@ internal sealed partial class SourceService(
                 return page with
                 {
                     Lines = [.. edited.Select(line => byText.TryGetValue(line, out var kept) ? kept : new TextLine(line, null, null))],
-                    Source = page.Source == PageSource.None && edited.Count > 0 ? PageSource.Text : page.Source,
+                    Source = page.Source == PageSource.Unread && edited.Count > 0 ? PageSource.Text : page.Source,
                     // A corrected OCR page is raised to the doubtful-page threshold, so the page check passes.
                     Confidence = page.Source == PageSource.Ocr && edited.Count > 0 ? Math.Max(page.Confidence ?? 0, 0.7) : page.Confidence
                 };
@@ -333,9 +333,9 @@ internal sealed partial class SourceService(
     {
         var capture = services.GetService<IWebPageCapture>() ?? throw new LinksUnavailableException();
         if (!await services.GetRequiredService<UrlGuard>().IsAllowedAsync(uri, cancellationToken))
-            throw WebCaptureException.For(WebCaptureFailure.NotAllowed);
+            throw WebCaptureException.For(WebCaptureFailure.Blocked);
         var result = await capture.CaptureAsync(uri, cancellationToken);
-        if (result.Blocks.Sum(b => b.Text.Length) < 20) throw WebCaptureException.For(WebCaptureFailure.NeedsLogin);
+        if (result.Blocks.Sum(b => b.Text.Length) < 20) throw WebCaptureException.For(WebCaptureFailure.LoginRequired);
         return result;
     }
 

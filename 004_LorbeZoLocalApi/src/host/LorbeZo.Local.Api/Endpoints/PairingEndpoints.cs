@@ -4,9 +4,6 @@ using Microsoft.AspNetCore.Routing;
 using Microsoft.Extensions.Options;
 using LorbeZo.Contracts.Sync;
 using LorbeZo.Local.Api.Contracts;
-using LorbeZo.Local.Infrastructure.HybridSync;
-using LorbeZo.Local.Infrastructure.Options;
-using LorbeZo.Local.Infrastructure.Sync.Signaling;
 
 namespace LorbeZo.Local.Api.Endpoints;
 

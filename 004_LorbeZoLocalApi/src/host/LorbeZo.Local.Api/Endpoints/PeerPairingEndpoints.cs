@@ -2,10 +2,6 @@ using Microsoft.AspNetCore.Mvc;
 using Microsoft.AspNetCore.Routing;
 using LorbeZo.Contracts.Sync;
 using LorbeZo.Local.Api.Contracts;
-using LorbeZo.Local.Core.DevicePairing;
-using LorbeZo.Local.Core.InventoryCommunityListings;
-using LorbeZo.Local.Infrastructure.HybridSync;
-using LorbeZo.Local.Infrastructure.Sync.Signaling;
 using System.Text.Json;
 
 namespace LorbeZo.Local.Api.Endpoints;

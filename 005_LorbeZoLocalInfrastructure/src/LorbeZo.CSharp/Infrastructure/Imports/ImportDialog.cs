@@ -7,12 +7,12 @@ public sealed record ImportDraft(
     string Id,
     string FileName,
     long SizeBytes,
-    IReadOnlyList<(string Name, int DataRows)> Sheets,
-    CatalogImportSummary SameFileImport);
+    IReadOnlyList<(string Name, int RowCount)> Sheets,
+    CatalogImportSummary? SameFileImport);
 
 /// <summary>Column names from a file's header rows plus the suggested settings.</summary>
 public sealed record ImportColumns(
-    IReadOnlyList<(int Index, string Original, string Display)> Columns,
+    IReadOnlyList<(int Index, string Letter, string Title)> Columns,
     ImportSettings Suggested,
     bool RememberedMapping);
 

@@ -7,7 +7,7 @@ public sealed class OfferRenderService(IBrandStore brand)
 {
     // Dokument wystawiony wczesniej historycznie renderuje w marce z chwili wystawienia (numer szablonu),
     // dane sprzedawcy bierze z niego — a nie biezace ustawienia i kontakty po drodze.
-    public async Task<(BrandSettings brand, bool historical)> HistoricalBrandAsync(
+    public async Task<(BrandSettings Brand, bool Historical)> HistoricalBrandAsync(
         OfferMetadata metadata, CancellationToken ct)
     {
         var historical = metadata.TemplateVersion > 0
@@ -123,11 +123,11 @@ public sealed class OfferRenderService(IBrandStore brand)
         }
 
         return new BrandProfile(
-            Company: company.Name,
-            Accent: design.BrandColor,
-            Logo: await DataUriAsync(design.LogoAssetId, cancellationToken))
+            CompanyName: company.Name,
+            BrandColor: design.BrandColor,
+            LogoDataUri: await DataUriAsync(design.LogoAssetId, cancellationToken))
         {
-            Fonts = design.Fonts,
+            Fonts = design.Fonts ?? default,
             Header = design.Header,
             Tagline = company.Tagline,
             FooterCompanyLine = string.IsNullOrWhiteSpace(footerLine) ? null : footerLine,

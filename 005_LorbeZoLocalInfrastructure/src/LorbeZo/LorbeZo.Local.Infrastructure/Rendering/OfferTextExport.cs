@@ -58,7 +58,7 @@ public static class OfferTextExport
                 {
                     sb.Append(line.Position).Append(". ").Append(line.Name).Append(" — ")
                         .Append(Quantity(line.Quantity)).Append(' ').Append(line.Unit).Append(" × ")
-                        .Append(line.PriceType == PriceType.StartingFrom ? "od " : "")
+                        .Append(line.PriceType == PriceType.From ? "od " : "")
                         .Append(OfferHtmlRenderer.Money(line.UnitPriceNet, offer.Currency));
                     if (line.DiscountRate != 0)
                         sb.Append(", rabat ").Append((line.DiscountRate * 100).ToString("0.##", Pl)).Append('%');
@@ -83,7 +83,7 @@ public static class OfferTextExport
             var name = line.Description is { } desc ? line.Name + "<br>" + desc : line.Name;
             sb.Append("| ").Append(line.Position).Append(" | ").Append(Cell(name)).Append(" | ")
                 .Append(Quantity(line.Quantity)).Append(" | ").Append(Cell(line.Unit)).Append(" | ")
-                .Append(line.PriceType == PriceType.StartingFrom ? "od " : "").Append(OfferHtmlRenderer.Money(line.UnitPriceNet, offer.Currency)).Append(" |");
+                .Append(line.PriceType == PriceType.From ? "od " : "").Append(OfferHtmlRenderer.Money(line.UnitPriceNet, offer.Currency)).Append(" |");
             if (hasDiscount) sb.Append(' ').Append(line.DiscountRate == 0 ? "—" : (line.DiscountRate * 100).ToString("0.##", Pl) + "%").Append(" |");
             sb.Append(' ').Append(line.TaxLabel).Append(" | ").Append(OfferHtmlRenderer.Money(line.Net, offer.Currency)).AppendLine(" |");
         }

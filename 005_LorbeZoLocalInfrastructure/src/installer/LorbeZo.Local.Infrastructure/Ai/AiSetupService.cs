@@ -68,7 +68,7 @@ public sealed class AiSetupService(AiManifestSource source, ComponentManager com
     {
         try
         {
-            ComponentEntry? pack = Manifest().Components.FirstOrDefault(c => c is not null && c.Kind == ComponentKind.Ocr && c.Default && components.Status(c).State == ComponentState.Installed);
+            ComponentEntry? pack = Manifest().Components.FirstOrDefault(c => c is not null && c.Kind == ComponentKind.OcrData && c.Default && components.Status(c).State == ComponentState.Installed);
             return pack is null ? null : Path.GetDirectoryName(components.InstallPath(pack));
         }
         catch (ComponentException) { return null; }
@@ -80,7 +80,7 @@ public sealed class AiSetupService(AiManifestSource source, ComponentManager com
         var stopwatch = System.Diagnostics.Stopwatch.StartNew();
         try
         {
-            ModelCompletion completion = await engine.CompleteJsonAsync(new ModelRequest(
+            ModelResult completion = await engine.CompleteJsonAsync(new ModelRequest(
                 "Odpowiadasz krótko po polsku.",
                 "Napisz jedno zdanie zachęcające klienta do kontaktu w sprawie oferty remontowej.",
                 """{"type":"object","properties":{"text":{"type":"string"}},"required":["text"],"additionalProperties":false}""",

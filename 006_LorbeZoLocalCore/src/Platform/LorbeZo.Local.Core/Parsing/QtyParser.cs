@@ -28,4 +28,8 @@ public static partial class QtyParser
 
         return OperationResult<decimal>.Success(decimal.Round(qty, 2, MidpointRounding.AwayFromZero));
     }
+
+    // A number, optionally followed by one of Keywords (longest first) and a dot.
+    [GeneratedRegex(@"^(?<number>[0-9][0-9.,]*)\s*(?:mb|m2|sztuk|szt|kpl|kg|godz|m|l)?\.?$", RegexOptions.IgnoreCase)]
+    private static partial Regex BuildKeywordRegex();
 }

@@ -13,8 +13,8 @@ public sealed record ChecklistLine(
     string Name,
     decimal? Quantity,
     string? Unit,
-    string? ProductId,
-    string? ProductName,
+    string? ProductId = null,
+    string? ProductName = null,
     string? Stage = null,
     bool Scope = false);
 
@@ -26,10 +26,10 @@ public sealed record ChecklistItem(
     ChecklistStatus Status,
     ChecklistSource Source,
     string? Note,
-    ChecklistFix Fix,
-    string? Apply,
-    string? ApplyValue,
-    ChecklistLine Line,
+    ChecklistFix Fix = ChecklistFix.None,
+    string? Apply = null,
+    string? ApplyValue = null,
+    ChecklistLine? Line = null,
     string? Conflict = null);
 
 public sealed record ReferenceChecklist(

@@ -29,3 +29,6 @@ public sealed record BrandAsset
 
 /// <summary>Bytes + wykryty content-type — pipeline nie przyjmuje z zewnątrz stringa (ADR-027 magic-byte).</summary>
 public sealed record AssetContent(byte[] Bytes, string ContentType);
+
+/// <summary>Obraz do dodania: bajty pliku, nazwa, pod którą go podano, nazwa w bibliotece, rola i podpowiedź.</summary>
+public sealed record NewAsset(string FileName, byte[] Bytes, string Name, BrandAssetRole Role, string? Hint);

@@ -1,5 +1,3 @@
-using LorbeZo.Contracts.Models;
-
 namespace LorbeZo.Local.Core.Ai;
 
 /// <summary>The three text tasks the local model is asked to do, each with its own prompt and grounding.</summary>

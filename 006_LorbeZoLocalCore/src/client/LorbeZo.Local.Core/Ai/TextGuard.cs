@@ -13,11 +13,11 @@ public enum TextProblem
 public enum ViolationKind
 {
     /// <summary>A figure in the text the sources do not contain.</summary>
-    NumberNotInSources,
+    InventedNumber,
     /// <summary>An amount of money in fragment text: prices are placed by code, never generated.</summary>
-    MoneyInText,
+    InventedPrice,
     /// <summary>A commitment phrase the sources do not contain.</summary>
-    CommitmentNotInSources,
+    InventedCommitment,
     /// <summary>A figure the sources contain but the last version had not: changing it is allowed, changing it silently is not.</summary>
-    NumberChanged
+    DisallowedQuantity
 }

@@ -1,6 +1,3 @@
-using LorbeZo.Contracts.Assets;
-using LorbeZo.Contracts.Brand;
-
 namespace LorbeZo.Local.Core.Brand;
 
 /// <summary>

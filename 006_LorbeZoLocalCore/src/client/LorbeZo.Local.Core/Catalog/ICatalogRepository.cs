@@ -8,7 +8,7 @@ namespace LorbeZo.Local.Core.Catalog;
 public interface ICatalogRepository
 {
     /// <summary>Returns the stored product, or <c>null</c> when there is none.</summary>
-    Task<Product> FindAsync(string productId, CancellationToken cancellationToken);
+    Task<Product?> FindAsync(string productId, CancellationToken cancellationToken);
 
     /// <summary>Products matching <paramref name="query"/> on what was asked, without deciding the order.</summary>
     Task<IReadOnlyList<Product>> QueryAsync(ProductQuery query, CancellationToken cancellationToken);

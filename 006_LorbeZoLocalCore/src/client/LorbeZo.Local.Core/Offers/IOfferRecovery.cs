@@ -7,5 +7,5 @@ namespace LorbeZo.Local.Core.Offers;
 /// </summary>
 public interface IOfferRecovery
 {
-    Task RecoverAsync(string offerId, CancellationToken cancellationToken);
+    Task RecoverAsync(string? offerId, CancellationToken cancellationToken);
 }

@@ -10,7 +10,7 @@ public enum ProposalKind { Line, Field, Content, Info }
 public enum SourceFormat { Pdf, Image, Docx, Text, Markdown, WebPage }
 
 /// <summary>Whether a source is a file or a link.</summary>
-public enum SourceKind { File, Link }
+public enum SourceKind { File, Web }
 
 /// <summary>Why a web page could not be read.</summary>
 public enum WebCaptureFailure { Blocked, LoginRequired, Challenge, Empty, NotFound, Timeout, Network }

@@ -16,8 +16,8 @@ internal static class OfferAiFacts
 
     public static string TypeLabel(OfferType type) => type switch
     {
-        OfferType.MaterialSupply => "Materiały",
-        OfferType.ServiceWork => "Usługi budowlane",
+        OfferType.Materials => "Materiały",
+        OfferType.Services => "Usługi budowlane",
         _ => "Materiały z wykonaniem",
     };
 
@@ -145,8 +145,8 @@ internal static class OfferAiFacts
     public static CandidateKind KindOf(ItemKind kind) => kind switch
     {
         ItemKind.Material => CandidateKind.Material,
-        ItemKind.Work => CandidateKind.Service,
-        _ => CandidateKind.Generic,
+        ItemKind.Labor => CandidateKind.Work,
+        _ => CandidateKind.Delivery,
     };
 
     public static CatalogCandidate Candidate(Product p) => new(

@@ -1,4 +1,3 @@
-using LorbeZo.Contracts.Sources;
 using LorbeZo.Local.Core.Sources;
 using LorbeZo.Local.Infrastructure.Sources;
 
@@ -20,61 +19,70 @@ internal sealed class SourceProcessor : BackgroundService
     protected override async Task ExecuteAsync(CancellationToken stoppingToken)
     {
         // A crash or restart leaves half-finished jobs behind; settle them first.
-        int recovered = await sources.RecoverAfterRestartAsync(stoppingToken).ConfigureAwait(false);
+        int recovered = await queue.ResumeInterruptedAsync(stoppingToken).ConfigureAwait(false);
         if (recovered > 0) log.LogInformation("Recovered {Count} interrupted source jobs", recovered);
 
-        while (await queue.Reader.WaitToReadAsync(stoppingToken).ConfigureAwait(false))
+        while (!stoppingToken.IsCancellationRequested)
         {
-            while (queue.Reader.TryRead(out var id))
+            SourceJob? job;
+            try
             {
-                SourceJob? job;
-                try
+                job = await queue.NextAsync(stoppingToken).ConfigureAwait(false);
+                if (job is null)
                 {
-                    job = await sources.ClaimJobAsync(id, stoppingToken).ConfigureAwait(false);
-                    if (job is null) continue; // cancelled, or already claimed
-                }
-                catch (Exception ex)
-                {
-                    // A store hiccup must not end the worker; the job stays Queued for a retry.
-                    log.LogError(ex, "Could not claim source job {Id}", id);
+                    await queue.WaitAsync(TimeSpan.FromSeconds(30), stoppingToken).ConfigureAwait(false);
                     continue;
                 }
+            }
+            catch (OperationCanceledException) when (stoppingToken.IsCancellationRequested) { break; }
+            catch (Exception ex)
+            {
+                // A store hiccup must not end the worker; the job stays Queued for a retry.
+                log.LogError(ex, "Could not claim a source job");
+                await Task.Delay(TimeSpan.FromSeconds(1), stoppingToken).ConfigureAwait(false);
+                continue;
+            }
 
-                using var cts = CancellationTokenSource.CreateLinkedTokenSource(stoppingToken);
+            var id = job.Id;
+            using var cts = queue.Track(id, stoppingToken);
+            try
+            {
+                await sources.ProcessAsync(job, cts.Token).ConfigureAwait(false);
+            }
+            catch (OperationCanceledException) when (!stoppingToken.IsCancellationRequested)
+            {
+                // A user cancel reached the running worker. If the job is still active,
+                // settle it as cancelled so the analysis can be retried.
                 try
                 {
-                    await sources.ProcessAsync(job, sources.LocalLlm, cts.Token).ConfigureAwait(false);
-                }
-                catch (OperationCanceledException) when (!stoppingToken.IsCancellationRequested)
-                {
-                    // A user cancel reached the running worker. If the job is still active,
-                    // settle it as cancelled so the analysis can be retried.
-                    try
+                    await queue.UpdateAsync(id, j => !j.IsActive ? j : j with
                     {
-                        await sources.CompleteAsync(id, j => !j.IsActive ? j : j with
+                        State = SourceJobState.Cancelled,
+                        Detail = "Anulowano — możesz ponowić analizę",
+                    }, CancellationToken.None).ConfigureAwait(false);
+                }
+                catch (Exception ex) { log.LogError(ex, "Could not settle cancelled source job {Id}", id); }
+            }
+            catch (OperationCanceledException) { break; }
+            catch (Exception ex)
+            {
+                // ProcessAsync owns its own outcomes; this is the last resort, so the job cannot
+                // be stranded in a processing state.
+                log.LogError(ex, "Failed to process source job {Id}", id);
+                try
+                {
+                    await queue.UpdateAsync(id, j => j with
                         {
-                            State = SourceJobState.Cancelled,
-                            Detail = "Anulowano — możesz ponowić analizę",
-                        }, CancellationToken.None).ConfigureAwait(false);
-                    }
-                    catch (Exception ex) { log.LogError(ex, "Could not settle cancelled source job {Id}", id); }
+                            State = SourceJobState.Failed,
+                            Error = "Nie udało się przetworzyć materiału.",
+                        }, CancellationToken.None)
+                        .ConfigureAwait(false);
                 }
-                catch (Exception ex)
-                {
-                    // ProcessAsync owns its own outcomes; this is the last resort, so the job cannot
-                    // be stranded in a processing state.
-                    log.LogError(ex, "Failed to process source job {Id}", id);
-                    try
-                    {
-                        await sources.CompleteAsync(id, j => j with
-                            {
-                                State = SourceJobState.Failed,
-                                Error = "Nie udało się przetworzyć materiału.",
-                            }, CancellationToken.None)
-                            .ConfigureAwait(false);
-                    }
-                    catch (Exception inner) { log.LogError(inner, "Could not settle failed source job {Id}", id); }
-                }
+                catch (Exception inner) { log.LogError(inner, "Could not settle failed source job {Id}", id); }
+            }
+            finally
+            {
+                queue.Untrack(id);
             }
         }
     }

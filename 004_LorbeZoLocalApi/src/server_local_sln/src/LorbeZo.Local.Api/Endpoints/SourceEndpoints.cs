@@ -1,5 +1,4 @@
 using Microsoft.AspNetCore.Mvc;
-using LorbeZo.Local.Api.Common;
 using LorbeZo.Local.Api.Contracts;
 using LorbeZo.Local.Api.Licensing;
 using LorbeZo.Local.Api.Offers;
@@ -11,7 +10,6 @@ using LorbeZo.Local.Core.Catalog;
 using LorbeZo.Local.Core.Documents;
 using LorbeZo.Local.Core.Offers;
 using LorbeZo.Local.Core.Sources;
-using LorbeZo.Local.Infrastructure.AI;
 using LorbeZo.Local.Infrastructure.Rendering;
 
 namespace LorbeZo.Local.Api.Endpoints;
@@ -157,7 +155,7 @@ internal static class SourceEndpoints
                 CancellationToken ct) =>
             {
                 var (material, item, _, _) = await sources.ReadingAsync(offerId, materialId, version, ct);
-                if (material.Kind == SourceKind.Image)
+                if (material.Kind == SourceKind.Web)
                 {
                     var preview = sources.PreviewPath(offerId, materialId, version);
                     if (!File.Exists(preview)) throw new EntityNotFoundException("Podgląd strony jest niedostępny.");
@@ -225,7 +223,7 @@ internal static class SourceEndpoints
                 CancellationToken ct) =>
             {
                 ValidationErrors errors = new();
-                var quantity = DecimalInput.Parse(request.Quantity, "quantity", errors, allowNegative: false);
+                var quantity = DecimalInput.Parse(request.Quantity, "quantity", errors);
                 errors.ThrowIfAny();
                 var state = await sources.DecideAsync(
                     offerId, proposalId,
@@ -380,8 +378,8 @@ internal static class SourceEndpoints
     {
         var entries = await sources.LibraryAsync(offerId, ct);
         var materials = entries.Select(ToDto).ToList();
-        var analysis = (SourceAnalyzer)services.GetService(typeof(SourceAnalyzer))!;
-        return new SourceLibraryDto(materials, analysis.Configured(), materials.Any(m => m.Processing));
+        return new SourceLibraryDto(materials, sources.LinksAvailable, sources.OcrAvailable, sources.AiAvailable,
+            SourceMaterials.FileExtensions, SourceMaterials.MaxFileBytes);
     }
 
     private static async Task<SourceMaterialDto> MaterialAsync(
@@ -396,12 +394,12 @@ internal static class SourceEndpoints
         var material = entry.Material;
         var reading = entry.Reading?.Text;
         var status = material.Excluded ? SourceStatus.Excluded
-            : entry.Job is { } job && job.Version == material.Current.Number && job.State != SourceJobState.Ready
+            : entry.Job is { } job && job.Version == material.Current.Number && job.State != SourceJobState.Done
                 ? job.State switch
                 {
                     SourceJobState.Queued => SourceStatus.Queued,
                     SourceJobState.Reading => SourceStatus.Reading,
-                    SourceJobState.Review => SourceStatus.Review,
+                    SourceJobState.NeedsConfirmation => SourceStatus.Review,
                     SourceJobState.Analyzing => SourceStatus.Analyzing,
                     SourceJobState.Failed => SourceStatus.Failed,
                     _ => SourceStatus.Canceled
@@ -488,7 +486,7 @@ internal static class SourceEndpoints
             state.View.ToApply.Count(), state.Processing, applications);
     }
 
-    private static ChecklistSourceDto Source(ChecklistSource s) =>
+    internal static ChecklistSourceDto Source(ChecklistSource s) =>
         new(s.Page, Box(s.Box), s.Quote, s.Confidence);
 
     private static ChecklistBoxDto? Box(TextBox? b) => b is null

@@ -78,7 +78,7 @@ public sealed class CatalogImportService
             FileName = safeName,
             FileSha256 = hash,
             SizeBytes = content.Length,
-            Status = CatalogImportStatus.Uploaded,
+            Status = CatalogImportStatus.Draft,
             CreatedAt = clock.GetUtcNow().UtcDateTime,
         });
         await db.SaveChangesAsync(cancellationToken);
@@ -260,7 +260,7 @@ public sealed class CatalogImportService
         await using var tx = await db.Database.BeginTransactionAsync(cancellationToken);
 
         var entry = await db.CatalogImports.FirstAsync(i => i.Id == importId, cancellationToken);
-        if (entry.Status != CatalogImportStatus.Uploaded)
+        if (entry.Status != CatalogImportStatus.Draft)
             throw new ConcurrencyConflictException("Ten import został już zatwierdzony.");
 
         // We analyse what we are asked for now, not what the screen had after the first scan.
@@ -311,7 +311,7 @@ public sealed class CatalogImportService
                 if (row.SalePrice is { } sale)
                 {
                     product.SalePriceNet = sale;
-                    product.PriceType = product.PriceType == PriceType.NotSet ? PriceType.Net : product.PriceType;
+                    product.PriceType = product.PriceType == PriceType.Individual ? PriceType.Fixed : product.PriceType;
                 }
                 if (row.PurchasePrice is { } purchase) product.PurchasePriceNet = purchase;
                 product.PriceDate = settings.PriceDate;
@@ -341,10 +341,10 @@ public sealed class CatalogImportService
                 created,
                 updated,
                 analysis.Candidates.Count(c => c.Change == CandidateChange.Conflict),
-                analysis.Candidates.Count(c => c.Change == CandidateChange.Unchanged),
+                analysis.Candidates.Count(c => c.Change == CandidateChange.Same),
                 analysis.Candidates.Count - created - updated
                     - analysis.Candidates.Count(c => c.Change == CandidateChange.Conflict)
-                    - analysis.Candidates.Count(c => c.Change == CandidateChange.Unchanged),
+                    - analysis.Candidates.Count(c => c.Change == CandidateChange.Same),
                 notes),
             Json);
 
@@ -446,7 +446,7 @@ public sealed class CatalogImportService
     {
         await using var db = await factory.CreateDbContextAsync(cancellationToken);
         var entries = await db.CatalogImports.AsNoTracking()
-            .Where(i => i.Status != CatalogImportStatus.Uploaded)
+            .Where(i => i.Status != CatalogImportStatus.Draft)
             .OrderByDescending(i => i.Number)
             .Take(100)
             .ToListAsync(cancellationToken);
@@ -476,7 +476,7 @@ public sealed class CatalogImportService
         {
             Id = Ids.Product(),
             Kind = service ? ProductKind.Service : ProductKind.Product,
-            ItemKind = service ? ItemKind.Service : ItemKind.Inventory,
+            ItemKind = service ? ItemKind.Labor : ItemKind.Material,
             Name = row.Name.Trim(),
             Sku = row.SupplierCode,
             SupplierCode = row.SupplierCode,
@@ -485,7 +485,7 @@ public sealed class CatalogImportService
             Category = row.Category,
             Unit = unit,
             ClientDescription = row.ClientDescription,
-            PriceType = row.SalePrice is null ? PriceType.NotSet : PriceType.Net,
+            PriceType = row.SalePrice is null ? PriceType.Individual : PriceType.Fixed,
             SalePriceNet = row.SalePrice,
             PurchasePriceNet = row.PurchasePrice,
             TaxCode = row.TaxCode,
@@ -532,7 +532,7 @@ public sealed class CatalogImportService
             .AddIf(!settings.Columns.Any(c => c.Field is ImportField.SupplierCode or ImportField.Ean),
                 "columns", "Wskaż kolumnę z indeksem dostawcy lub EAN — po niej rozpoznajemy pozycje przy kolejnych importach.");
         foreach (var group in settings.Columns
-                     .Where(c => c.Field is not ImportField.Ignore and not ImportField.Parameter)
+                     .Where(c => c.Field is not ImportField.Skip and not ImportField.Parameter)
                      .GroupBy(c => c.Field)
                      .Where(g => g.Count() > 1))
             errors.Add("columns", "Pole „" + CatalogImportPlanner.Label(group.Key) + "” przypisano do kilku kolumn.");
@@ -546,7 +546,7 @@ public sealed class CatalogImportService
     private static string SupplierKey(string supplier) =>
         SearchText.Normalize(supplier).Replace(" ", "", StringComparison.Ordinal);
 
-    private static CatalogImportSummary Summary(CatalogImportEntry e)
+    internal static CatalogImportSummary Summary(CatalogImportEntry e)
     {
         var counts = e.SummaryJson is null
             ? new Counts(0, 0, 0, 0, 0, [])
@@ -576,7 +576,7 @@ public sealed class CatalogImportService
         DateOnly? PriceDate,
         string? PriceSource);
 
-    private sealed record Counts(
+    internal sealed record Counts(
         int Created,
         int Updated,
         int Conflicts,

@@ -6,6 +6,7 @@ using LorbeZo.Local.Core;
 using LorbeZo.Local.Core.Catalog;
 using LorbeZo.Local.Core.Documents;
 using LorbeZo.Local.Core.Imports;
+using LorbeZo.Local.Core.Units;
 using LorbeZo.Local.Infrastructure.Data;
 using LorbeZo.Local.Infrastructure.Documents;
 
@@ -51,7 +52,7 @@ public sealed class PdfCatalogImportService(
                 FileName = safeName,
                 FileSha256 = Convert.ToHexStringLower(SHA256.HashData(content)),
                 SizeBytes = content.Length,
-                Status = CatalogImportStatus.Parsed,
+                Status = CatalogImportStatus.Draft,
                 CreatedAt = clock.GetUtcNow().UtcDateTime,
             });
             await db.SaveChangesAsync(cancellationToken);
@@ -69,6 +70,79 @@ public sealed class PdfCatalogImportService(
         return new PdfImportDraft(id, safeName, text.Pages.Count, candidates, messages);
     }
 
+    /// <summary>
+    /// Zapisuje zatwierdzone pozycje w katalogu jako nowe produkty, w jednej transakcji, z zapisem zmian do cofnięcia
+    /// (cofnięcie jak przy imporcie arkusza).
+    /// </summary>
+    public async Task<CatalogImportSummary> ApplyAsync(
+        string importId, IReadOnlyList<PdfApproval> approvals, CancellationToken cancellationToken)
+    {
+        var path = Path.Combine(paths.ImportsRoot, Path.GetFileName(importId), "candidates.json");
+        if (!File.Exists(path))
+        {
+            throw new EntityNotFoundException("Nie znaleziono importu.");
+        }
+
+        var candidates = JsonSerializer.Deserialize<List<PdfCandidate>>(
+            await File.ReadAllTextAsync(path, cancellationToken), Json)!;
+
+        await using var db = await factory.CreateDbContextAsync(cancellationToken);
+        await using var tx = await db.Database.BeginTransactionAsync(cancellationToken);
+        var entry = await db.CatalogImports.FirstOrDefaultAsync(i => i.Id == importId, cancellationToken)
+            ?? throw new EntityNotFoundException("Nie znaleziono importu.");
+        if (entry.Status != CatalogImportStatus.Draft)
+        {
+            throw new ConcurrencyConflictException("Ten import został już zatwierdzony.");
+        }
+
+        entry.Number = await db.CatalogImports.MaxAsync(i => (int?)i.Number, cancellationToken) + 1 ?? 1;
+        var now = clock.GetUtcNow().UtcDateTime;
+        var source = $"Oferta PDF — import nr {entry.Number} ({entry.FileName})";
+        var created = 0;
+        foreach (var (candidate, approval) in candidates.Join(approvals, c => c.Index, a => a.Index, (c, a) => (c, a)))
+        {
+            var withPrice = approval.WithPrice && candidate.PriceValue is not null;
+            var product = new Product
+            {
+                Id = Ids.Product(),
+                Kind = ProductKind.Product,
+                ItemKind = ItemKind.Material,
+                Name = candidate.Name.Trim(),
+                Unit = candidate.Unit is not null && UnitCatalog.TryGet(candidate.Unit, out _) ? candidate.Unit : "szt",
+                PriceType = withPrice ? PriceType.Fixed : PriceType.Individual,
+                SalePriceNet = withPrice ? candidate.PriceValue : null,
+                PriceDate = withPrice ? DateOnly.FromDateTime(now) : null,
+                PriceSource = withPrice ? source : null,
+                CreatedAt = now,
+                UpdatedAt = now,
+                Version = 1,
+            };
+            ProductRules.Validate(product);
+            db.Products.Add(product);
+            await db.SaveChangesAsync(cancellationToken);
+            await CatalogRepository.UpsertSearchRowAsync(db, product, cancellationToken);
+
+            db.CatalogImportChanges.Add(new CatalogImportChange
+            {
+                ImportId = importId,
+                ProductId = product.Id,
+                Kind = ImportChangeKind.Created,
+                Row = candidate.Index,
+                VersionAfter = product.Version,
+            });
+            created++;
+        }
+
+        entry.Status = CatalogImportStatus.Applied;
+        entry.AppliedAt = now;
+        entry.SummaryJson = JsonSerializer.Serialize(
+            new CatalogImportService.Counts(created, 0, 0, 0, candidates.Count - created, []), Json);
+        await db.SaveChangesAsync(cancellationToken);
+        await tx.CommitAsync(cancellationToken);
+
+        return CatalogImportService.Summary(entry);
+    }
+
     private async Task<List<PdfCandidate>> CandidatesAsync(DocumentText text, CancellationToken cancellationToken)
     {
         var result = new List<PdfCandidate>();
@@ -83,7 +157,7 @@ public sealed class PdfCatalogImportService(
                 .OrderByDescending(x => x.Overlap)
                 .Select(x => x.Product)
                 .FirstOrDefault();
-            var price = row.Price is null ? default : ImportValues.ParseNumber(new SheetCell(row.Price), DecimalSeparator.Automatic);
+            var price = row.Price is null ? default : ImportValues.ParseNumber(new SheetCell(row.Price), ImportValues.DetectSeparator([row.Price]));
             var notes = new List<string>();
             if (match is not null)
             {

@@ -1,3 +1,5 @@
+#nullable disable
+
 using Microsoft.EntityFrameworkCore;
 
 namespace LorbeZo.Local.Infrastructure.Data;

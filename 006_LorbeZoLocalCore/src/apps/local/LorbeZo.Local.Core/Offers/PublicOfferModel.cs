@@ -43,8 +43,8 @@ public static class PublicOfferProjection
                 PriceType: item.PriceType,
                 DiscountRate: item.DiscountRate,
                 Discount: total.Discount,
-                TaxRate: TaxRates.Get(item.TaxCode).Label,
-                LineNet: total.Net);
+                TaxLabel: TaxRates.Get(item.TaxCode).Label,
+                Net: total.Net);
         }).ToList();
 
         SellerSnapshot seller = metadata.Seller;
@@ -58,14 +58,14 @@ public static class PublicOfferProjection
             Title: metadata.Title,
             OfferType: metadata.OfferType,
             Currency: metadata.Currency,
-            IssuedOn: issued,
+            IssueDate: issued,
             ValidUntil: metadata.ValidUntil,
             Customer: metadata.Customer,
             Investment: metadata.Investment,
             Seller: new PublicSeller(seller.CompanyName, seller.CompanyAddress, seller.CompanyTaxId,
                 seller.PersonName, seller.PersonRole, seller.Email, seller.Phone),
             PaymentTerms: metadata.PaymentTerms,
-            Items: lines,
+            Lines: lines,
             Totals: new PublicTotals(
                 totals.Net,
                 totals.VatGroups.Select(g => new PublicVatLine(g.Label, g.Net, g.Vat)).ToList(),

@@ -87,7 +87,7 @@ public sealed class DatabaseInitializer
             await db.Database.ExecuteSqlRawAsync("PRAGMA journal_mode=WAL;", cancellationToken);
         }
 
-        await _recovery.RecoverAsync(requestId: null, cancellationToken);
+        await _recovery.RecoverAsync(null, cancellationToken);
 
         // Rebuild the search index when it is empty but offer data exists.
         await using (var db = await _factory.CreateDbContextAsync(cancellationToken))

@@ -125,7 +125,7 @@ public static partial class ReferenceScope
         for (var i = 0; i < lines.Count; i++)
         {
             var line = lines[i];
-            var role = i < roles.Count ? roles[i] : LineRole.Unknown;
+            var role = i < roles.Count ? roles[i] : LineRole.Other;
             if (role == LineRole.Stage && !line.Text.Any(char.IsLower)) role = LineRole.Title;
             switch (role)
             {
@@ -206,7 +206,7 @@ public static partial class ReferenceScope
     /// no box, or on a page with no extent, has no reach.</summary>
     private static Func<ReferenceLine, double?> LineWidths(IReadOnlyList<ReferenceLine> lines, IReadOnlyList<LineRole> roles)
     {
-        var columns = lines.Select((line, i) => (line, role: i < roles.Count ? roles[i] : LineRole.Unknown))
+        var columns = lines.Select((line, i) => (line, role: i < roles.Count ? roles[i] : LineRole.Other))
             .Where(x => x.role is LineRole.Scope or LineRole.Continuation && x.line.Line.Box is not null && !x.line.Line.Text.Contains('|'))
             .GroupBy(x => x.line.Page)
             .ToDictionary(g => g.Key, g => (left: g.Min(x => x.line.Line.Box!.X), right: g.Max(x => x.line.Line.Box!.X + x.line.Line.Box!.Width)));

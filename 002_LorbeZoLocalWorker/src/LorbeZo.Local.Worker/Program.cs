@@ -1,0 +1,1 @@
+return await LorbeZo.Local.Worker.WorkerProgram.RunAsync(args);
