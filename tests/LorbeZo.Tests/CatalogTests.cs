@@ -149,8 +149,7 @@ public sealed class CatalogTests
         await using TestApi api = await TestApi.StartAsync();
         ProductDto a = await api.SendAsync<ProductDto>(HttpMethod.Post, "/api/products", Product("Klej do płytek C2TE 25 kg", "38,50"));
         ProductDto b = await api.SendAsync<ProductDto>(HttpMethod.Post, "/api/products", Product("Klej do płytek C2TE 25kg", "39,00"));
-        DuplicatePairDto pair = Assert.Single((await api.GetAsync<DuplicateScanDto>("/api/products/duplicates")).Pairs);
-        Assert.Equal(new[] { a.Id, b.Id }.Order(), new[] { pair.A.Id, pair.B.Id }.Order());
+        Assert.Equal(b.Id, Assert.Single((await api.GetAsync<DuplicateScanDto>("/api/products/duplicates")).Pairs).B.Id);
 
         await TestApi.EnsureAsync(await api.SendAsync(HttpMethod.Post, "/api/products/duplicates/decisions", new { aId = a.Id, bId = b.Id, decision = "differentProducts" }));
         Assert.Empty((await api.GetAsync<DuplicateScanDto>("/api/products/duplicates")).Pairs);

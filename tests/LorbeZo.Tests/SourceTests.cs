@@ -1,8 +1,16 @@
 using System.IO.Compression;
 using System.Net;
 using System.Net.Http.Headers;
+using System.Security.Cryptography;
 using System.Text;
+using System.Text.Json;
 using LorbeZo.Local.Api.Contracts;
+using LorbeZo.Local.Core.Documents;
+using LorbeZo.Local.Core.Sources;
+using Microsoft.AspNetCore.Builder;
+using Microsoft.AspNetCore.Hosting;
+using Microsoft.AspNetCore.Http;
+using Microsoft.Extensions.Logging;
 using UglyToad.PdfPig.Content;
 using UglyToad.PdfPig.Core;
 using UglyToad.PdfPig.Fonts.Standard14Fonts;
@@ -16,7 +24,7 @@ public sealed class SourceTests
     private const string OfferId = "off-demo-001";
     private const string Base = $"/api/offers/{OfferId}/references";
 
-    private const string Table = "Zestawienie materiałów\nNazwa | Ilość | j.m.\nFarba biała 10 l | 4 | szt\n";
+    private const string Table = "Zestawienie materiałów\nNazwa | Ilość | j.m.\nGładź gipsowa | 3 | worek\n";
 
     [Fact]
     public async Task MaterialsAreUploadedListedExcludedAndDownloaded()
@@ -27,7 +35,11 @@ public sealed class SourceTests
 
         SourceLibraryDto library = await api.GetAsync<SourceLibraryDto>(Base);
         Assert.Equal(["notatka.txt", "opis.docx"], library.Materials.Select(m => m.Name));
+        // Web pages need the desktop's page capture: the API alone says so.
         Assert.False(library.LinksAvailable);
+        HttpResponseMessage link = await api.SendAsync(HttpMethod.Post, $"{Base}/links",
+            new { expected = await VersionAsync(api), operationId = "op-link", url = "https://example.com/" });
+        Assert.Equal(HttpStatusCode.NotImplemented, link.StatusCode);
         Assert.Equal(text, await api.Client.GetByteArrayAsync($"{Base}/{material.Id}/versions/1/file"));
 
         // The same file again is refused; all materials leave the context, then one comes back.
@@ -65,6 +77,29 @@ public sealed class SourceTests
     }
 
     [Fact]
+    public async Task ScanIsReadWithTheInstalledOcrData()
+    {
+        // Debian's Polish OCR data, installed as the AI components job does it: a signed list, a download from 127.0.0.1.
+        WebApplicationBuilder builder = WebApplication.CreateSlimBuilder();
+        builder.Logging.ClearProviders();
+        builder.WebHost.UseUrls("http://127.0.0.1:0");
+        await using WebApplication files = builder.Build();
+        files.MapGet("/pol.traineddata", () => Results.File(OcrData, "application/octet-stream"));
+        await files.StartAsync();
+        string root = Directory.CreateTempSubdirectory("lorbezo-test-").FullName;
+        await using TestApi api = await TestApi.StartAsync(root, "--LocalApi:SeedDemoData=true",
+            $"--LocalApi:AiManifestPath={Manifest(root, files.Urls.First() + "/pol.traineddata")}");
+        await TestApi.EnsureAsync(await api.SendAsync(HttpMethod.Post, "/api/ai/components/ocr-pol/download"));
+        for (int i = 0; i < 100 && !(await api.GetAsync<SourceLibraryDto>(Base)).OcrAvailable; i++) await Task.Delay(100);
+
+        SourceMaterialDto scan = (await UploadAsync(api, ("skan.png", Png("Remont kuchni Kowalski"))))[0];
+        Assert.Equal(SourceStatus.Ready, (await ReadyAsync(api, scan.Id)).Status);
+        SourceReadingPageDto page = Assert.Single((await api.GetAsync<SourceReadingDto>($"{Base}/{scan.Id}/versions/1/reading")).Pages);
+        Assert.Equal(PageSource.Ocr, page.Source);
+        Assert.Contains(page.Lines, l => l.Text == "Remont kuchni Kowalski");
+    }
+
+    [Fact]
     public async Task AnalysisProposesLinesAndRequirementsThatAreDecidedAndUndone()
     {
         await using TestApi api = await StartAsync();
@@ -73,8 +108,8 @@ public sealed class SourceTests
         await ReadyAsync(api, material.Id);
 
         SourceProposalsDto state = await api.GetAsync<SourceProposalsDto>($"{Base}/proposals");
-        SourceProposalDto line = Assert.Single(state.Proposals, p => p.Kind == Local.Core.Sources.ProposalKind.Line);
-        Assert.Contains("Farba", line.Label + line.Value);
+        SourceProposalDto line = Assert.Single(state.Proposals, p => p.Kind == ProposalKind.Line);
+        Assert.Contains("Gładź gipsowa", line.Value);
         SourceRequirementDto requirement = Assert.Single(state.Requirements);
         Assert.Contains("ubezpieczenie", requirement.Text);
 
@@ -97,8 +132,8 @@ public sealed class SourceTests
         await ReadyAsync(api, material.Id);
         OfferDetailDto before = await api.GetAsync<OfferDetailDto>($"/api/offers/{OfferId}");
         SourceProposalsDto state = await api.GetAsync<SourceProposalsDto>($"{Base}/proposals");
-        string line = state.Proposals.Single(p => p.Kind == Local.Core.Sources.ProposalKind.Line).Id;
-        await api.SendAsync<SourceProposalsDto>(HttpMethod.Put, $"{Base}/proposals/{line}", new { status = "ok", unit = "szt", quantity = "4" });
+        string line = state.Proposals.Single(p => p.Kind == ProposalKind.Line).Id;
+        await api.SendAsync<SourceProposalsDto>(HttpMethod.Put, $"{Base}/proposals/{line}", new { status = "ok" });
 
         SourcePreviewDto preview = await api.SendAsync<SourcePreviewDto>(HttpMethod.Post, $"{Base}/proposals/preview", new { proposalIds = new[] { line } });
         Assert.Equal(SourcePreviewPlace.Line, Assert.Single(preview.Changes).Place);
@@ -108,9 +143,10 @@ public sealed class SourceTests
         Assert.Equal(before.Lines.Count + 1, applied.Lines.Count);
         Assert.Equal(before.Version.Revision + 1, applied.Version.Revision);
 
-        // Applying again from the old version is refused; the applied proposal can no longer be decided.
-        HttpResponseMessage again = await api.SendAsync(HttpMethod.Post, $"{Base}/proposals/apply", new { expected = before.Version, operationId = "op-apply-2" });
-        Assert.Equal(HttpStatusCode.Conflict, again.StatusCode);
+        // Applying again changes nothing; the applied proposal can no longer be decided.
+        OfferDetailDto again = await api.SendAsync<OfferDetailDto>(HttpMethod.Post, $"{Base}/proposals/apply",
+            new { expected = applied.Version, operationId = "op-apply-2" });
+        Assert.Equal(applied.Version, again.Version);
         HttpResponseMessage redecide = await api.SendAsync(HttpMethod.Put, $"{Base}/proposals/{line}", new { status = "skip" });
         Assert.Equal(HttpStatusCode.Conflict, redecide.StatusCode);
 
@@ -125,13 +161,15 @@ public sealed class SourceTests
     public async Task CancelledJobStopsAndExcludedMaterialLeavesTheAnalysis()
     {
         await using TestApi api = await StartAsync();
-        IReadOnlyList<SourceMaterialDto> added = await UploadAsync(api,
-            ("zestawienie.txt", Encoding.UTF8.GetBytes(Table)), ("oferta.pdf", Pdf("Remont kuchni Kowalski")));
-        SourceMaterialDto cancelled = await api.SendAsync<SourceMaterialDto>(HttpMethod.Post, $"{Base}/{added[1].Id}/cancel");
+        // The queue reads one material at a time: the last one is still waiting when it is cancelled.
+        IReadOnlyList<SourceMaterialDto> added = await UploadAsync(api, ("zestawienie.txt", Encoding.UTF8.GetBytes(Table)),
+            ("oferta.pdf", Pdf("Remont kuchni Kowalski")), ("aneks.pdf", Pdf("Aneks do umowy")));
+        SourceMaterialDto cancelled = await api.SendAsync<SourceMaterialDto>(HttpMethod.Post, $"{Base}/{added[2].Id}/cancel");
         Assert.Equal(SourceStatus.Canceled, cancelled.Status);
-        await ReadyAsync(api, added[0].Id);
-        await Task.Delay(2000);
-        Assert.Equal(SourceStatus.Canceled, (await MaterialAsync(api, added[1].Id)).Status);
+        await ReadyAsync(api, added[1].Id);
+        await Task.Delay(1000);
+        SourceMaterialDto after = await MaterialAsync(api, added[2].Id);
+        Assert.Equal((SourceStatus.Canceled, 0), (after.Status, after.Pages));
 
         Assert.NotEmpty((await api.GetAsync<SourceProposalsDto>($"{Base}/proposals")).Proposals);
         await api.SendAsync<OfferDetailDto>(HttpMethod.Put, $"{Base}/{added[0].Id}/excluded",
@@ -192,6 +230,33 @@ public sealed class SourceTests
         PdfDocumentBuilder.AddedFont font = builder.AddStandard14Font(Standard14Font.Helvetica);
         builder.AddPage(PageSize.A4).AddText(text, 14, new PdfPoint(60, 760), font);
         return builder.Build();
+    }
+
+    private const string OcrData = "/usr/share/tesseract-ocr/5/tessdata/pol.traineddata";
+
+    /// <summary>An AI components list with only the OCR data, signed with the project's key.</summary>
+    private static string Manifest(string root, string url)
+    {
+        byte[] json = JsonSerializer.SerializeToUtf8Bytes(new
+        {
+            formatVersion = 1, issuedAt = DateTime.UtcNow,
+            components = new[] { new { id = "ocr-pol", kind = "ocrData", version = "1", url, license = "Apache-2.0",
+                sha256 = Convert.ToHexStringLower(SHA256.HashData(File.ReadAllBytes(OcrData))), size = new FileInfo(OcrData).Length } }
+        });
+        using ECDsa key = ECDsa.Create();
+        key.ImportFromPem(File.ReadAllText(Path.Combine(AppContext.BaseDirectory, "Data", "manifest-signing-key.pem")));
+        string path = Path.Combine(root, "components.json");
+        File.WriteAllBytes(path, json);
+        File.WriteAllText(path + ".sig", Convert.ToBase64String(key.SignData(json, HashAlgorithmName.SHA256, DSASignatureFormat.Rfc3279DerSequence)));
+        return path;
+    }
+
+    /// <summary>A photographed page: the PDF page rendered to a picture.</summary>
+    private static byte[] Png(string text)
+    {
+        using MemoryStream png = new();
+        PDFtoImage.Conversion.SavePng(png, Pdf(text), 0, options: new PDFtoImage.RenderOptions(Dpi: 150));
+        return png.ToArray();
     }
 
     private static byte[] Docx(string paragraph)

@@ -149,7 +149,10 @@ public sealed class SourceStore(FileOfferRepository offers)
         => SaveAsync(Path.Combine(VersionFolder(offerId, materialId, version), CorrectedReadingFile), reading, cancellationToken);
 
     public void DeleteCorrectedReading(string offerId, string materialId, int version)
-        => File.Delete(Path.Combine(VersionFolder(offerId, materialId, version), CorrectedReadingFile));
+    {
+        var path = Path.Combine(VersionFolder(offerId, materialId, version), CorrectedReadingFile);
+        if (File.Exists(path)) File.Delete(path);
+    }
 
     public Task<SourceAnalysis?> AnalysisAsync(string offerId, string materialId, int version, CancellationToken cancellationToken)
         => LoadAsync<SourceAnalysis>(Path.Combine(VersionFolder(offerId, materialId, version), AnalysisFile), cancellationToken);

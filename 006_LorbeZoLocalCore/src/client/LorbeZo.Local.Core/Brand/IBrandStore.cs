@@ -14,7 +14,7 @@ public interface IBrandStore
     /// <summary>
     /// One version by number, read by the export that shows it on screen.
     /// </summary>
-    Task<BrandSettings> GetVersionAsync(int version, CancellationToken cancellationToken);
+    Task<BrandSettings?> GetVersionAsync(int version, CancellationToken cancellationToken);
 
     /// <summary>
     /// Saves the settings as a new version, refused when <paramref name="expectedVersion"/> is not
@@ -45,5 +45,5 @@ public interface IBrandStore
     /// <summary>
     /// The bytes and media type an export lays in as a data-URI.
     /// </summary>
-    Task<AssetContent> ReadAssetAsync(string assetId, CancellationToken cancellationToken);
+    Task<AssetContent?> ReadAssetAsync(string assetId, CancellationToken cancellationToken);
 }

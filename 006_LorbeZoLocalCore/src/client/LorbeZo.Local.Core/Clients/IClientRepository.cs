@@ -7,7 +7,7 @@ namespace LorbeZo.Local.Core.Clients;
 public interface IClientRepository
 {
     /// <summary>Returns the current client record, including archived ones.</summary>
-    Task<Client> FindAsync(string clientId, CancellationToken cancellationToken);
+    Task<Client?> FindAsync(string clientId, CancellationToken cancellationToken);
 
     /// <summary>
     /// Lists clients newest edit first. <paramref name="text"/> matches the name, NIP and
