@@ -114,7 +114,7 @@ public static class LocalApi
         DataPaths paths = new(
             Path.GetFullPath(options.DocumentsRoot ?? savedRoot ?? defaultPaths.DocumentsRoot),
             appData,
-            Path.GetFullPath(options.ComponentsRoot ?? defaultPaths.ComponentsRoot));
+            options.ComponentsRoot is null ? null : Path.GetFullPath(options.ComponentsRoot));
 
         builder.Services.AddLocalInfrastructure(paths);
 

@@ -272,7 +272,7 @@ internal static class SyncEndpoints
                 var item = await coordinator.ReceiveEnvelopeAsync(envelope, "Lan", ct);
                 return Results.Ok(item);
             }
-            catch (Exception ex) when (ex is System.Security.Cryptography.CryptographicException or InvalidOperationException)
+            catch (Exception ex) when (ex is System.Security.Cryptography.CryptographicException or InvalidOperationException or ArgumentException)
             {
                 var message = ex.Message;
                 return Results.Problem(detail: message, statusCode: StatusCodes.Status403Forbidden);
