@@ -5,7 +5,8 @@
 //   POST /v1/chat/completions  an object filling the `response_format` JSON schema it is sent, usage counts, timings,
 //                              finish_reason "length" (content cut) past max_tokens; one request at a time.
 // The "model" writes no prose of its own: `text`/`lines` give back the ZAZNACZONY FRAGMENT block of the prompt,
-// `markdown` one sentence naming the section the prompt asks for, enums their first value, booleans true.
+// `markdown` one sentence naming the section the prompt asks for (else, like `text`, the prompt's last line),
+// enums their first value, booleans true.
 // Put in place as <ComponentsRoot>/engines/<id>/llama-server.exe: a script `exec dotnet <this>.dll "$@"` (see README).
 using System.Diagnostics;
 using System.Text.Json;
@@ -128,7 +129,7 @@ static string Sentence(string prompt)
     Match section = SectionTitle().Match(prompt);
     return section.Success
         ? $"Ta część oferty opisuje {section.Groups[1].Value} na podstawie przekazanych danych."
-        : "Zapraszamy do kontaktu w sprawie przygotowanej oferty.";
+        : prompt.Trim().Split('\n')[^1];
 }
 
 internal partial class Program

@@ -54,16 +54,9 @@ public sealed class AiTests
 
         Assert.Equal(ComponentState.Installed, (await api.SendAsync<AiComponentDto>(HttpMethod.Post, "/api/ai/components/model-test/verify")).State);
         // The downloaded engine and model run together.
-        Assert.True((await api.SendAsync<AiTestResult>(HttpMethod.Post, "/api/ai/test")).Ok);
-    }
-
-    [Fact]
-    public async Task Ai_test_answers_through_the_engine()
-    {
-        await using TestApi api = await StartWithEngineAsync();
-        AiTestResult result = await api.SendAsync<AiTestResult>(HttpMethod.Post, "/api/ai/test");
-        Assert.True(result.Ok, result.Message);
-        Assert.False(string.IsNullOrWhiteSpace(result.Sample));
+        AiTestResult test = await api.SendAsync<AiTestResult>(HttpMethod.Post, "/api/ai/test");
+        Assert.True(test.Ok, test.Message);
+        Assert.False(string.IsNullOrWhiteSpace(test.Sample));
     }
 
     [Fact]
@@ -275,16 +268,16 @@ public sealed class AiTests
         private async Task ServeAsync(string name, HttpContext http)
         {
             byte[] data = Files[name];
-            string range = http.Request.Headers.Range.ToString();
-            Ranges.Enqueue(range);
-            int from = range.StartsWith("bytes=", StringComparison.Ordinal) ? int.Parse(range[6..].TrimEnd('-')) : 0;
-            http.Response.StatusCode = from > 0 ? StatusCodes.Status206PartialContent : StatusCodes.Status200OK;
-            if (from > 0) http.Response.Headers.ContentRange = $"bytes {from}-{data.Length - 1}/{data.Length}";
-            http.Response.ContentLength = data.Length - from;
-            int until = name == Gated && from == 0 ? data.Length / 2 : data.Length;
-            await http.Response.Body.WriteAsync(data.AsMemory(from, until - from));
+            Ranges.Enqueue(http.Request.Headers.Range.ToString());
+            if (name != Gated || http.Request.Headers.Range.Count > 0)
+            {
+                await Results.Bytes(data, enableRangeProcessing: true).ExecuteAsync(http);
+                return;
+            }
+            http.Response.ContentLength = data.Length;
+            await http.Response.Body.WriteAsync(data.AsMemory(0, data.Length / 2));
             await http.Response.Body.FlushAsync();
-            if (until < data.Length) await Task.Delay(Timeout.Infinite, http.RequestAborted);
+            await Task.Delay(Timeout.Infinite, http.RequestAborted);
         }
 
         public async ValueTask DisposeAsync() => await _app.DisposeAsync();

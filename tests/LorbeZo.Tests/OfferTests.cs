@@ -221,9 +221,11 @@ public sealed class OfferTests
         Assert.Equal(HttpStatusCode.BadRequest, noTitle.StatusCode);
         Assert.Contains("\"title\"", await noTitle.Content.ReadAsStringAsync());
 
-        HttpResponseMessage badQuantity = await api.SendAsync(HttpMethod.Put, $"{Demo}/lines", new { expected = offer.Version, operationId = "op-2", lines = new[] { Line("l1", "Grunt", "dwa", "40", "") } });
+        HttpResponseMessage badQuantity = await api.SendAsync(HttpMethod.Put, $"{Demo}/lines", new { expected = offer.Version, operationId = "op-2", lines = new[] { Line("l1", "Grunt", "dwa", "40", ""), Line("l2", "Farba", "-2", "150", "") } });
         Assert.Equal(HttpStatusCode.BadRequest, badQuantity.StatusCode);
-        Assert.Contains("\"lines[0].quantity\"", await badQuantity.Content.ReadAsStringAsync());
+        string errors = await badQuantity.Content.ReadAsStringAsync();
+        Assert.Contains("\"lines[0].quantity\"", errors);
+        Assert.Contains("\"lines[1]\"", errors);
         Assert.Equal(1, (await OpenAsync(api)).Version.Revision);
     }
 

@@ -143,7 +143,8 @@ public sealed class SourceTests
         Assert.Equal(before.Lines.Count + 1, applied.Lines.Count);
         Assert.Equal(before.Version.Revision + 1, applied.Version.Revision);
 
-        // Applying again changes nothing; the applied proposal can no longer be decided.
+        // Applying again is not refused: nothing is left to apply, so the offer keeps its version and no
+        // second application is recorded; the applied proposal can no longer be decided.
         OfferDetailDto again = await api.SendAsync<OfferDetailDto>(HttpMethod.Post, $"{Base}/proposals/apply",
             new { expected = applied.Version, operationId = "op-apply-2" });
         Assert.Equal(applied.Version, again.Version);

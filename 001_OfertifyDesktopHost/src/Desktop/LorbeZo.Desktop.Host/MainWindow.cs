@@ -60,11 +60,7 @@ public sealed class MainWindow : Window
 
             core.AddWebResourceRequestedFilter(_origin + "/api/*", CoreWebView2WebResourceContext.All);
             core.AddWebResourceRequestedFilter(_origin + "/render/*", CoreWebView2WebResourceContext.All);
-            core.WebResourceRequested += (_, args) =>
-            {
-                if (IsOwn(args.Request.Uri))
-                    args.Request.Headers.SetHeader("X-OB-Session", _token);
-            };
+            core.WebResourceRequested += (_, args) => args.Request.Headers.SetHeader("X-OB-Session", _token);
             core.NavigationStarting += (_, args) =>
             {
                 if (IsOwn(args.Uri)) return;

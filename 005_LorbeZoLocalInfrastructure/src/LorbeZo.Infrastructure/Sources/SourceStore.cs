@@ -15,7 +15,7 @@ namespace LorbeZo.Local.Infrastructure.Sources;
 /// </summary>
 public sealed class SourceStore(FileOfferRepository offers)
 {
-    public const string MaterialsFolder = "materials";
+    private const string MaterialsFolder = "materials";
     private const string ReadingFile = "reading.json";
     private const string CorrectedReadingFile = "reading.corrected.json";
     private const string AnalysisFile = "analysis.json";
@@ -59,11 +59,7 @@ public sealed class SourceStore(FileOfferRepository offers)
     public string ReferencesFolder(string offerId) => Path.Combine(offers.OfferFolder(offerId), MaterialsFolder);
 
     private string VersionFolder(string offerId, string materialId, int version)
-    {
-        if (!SourceMaterials.IsSafeRelativePath(materialId) || materialId.Contains('/') || materialId.Contains('\\'))
-            throw new ArgumentException("Niepoprawny identyfikator materiału.", nameof(materialId));
-        return Path.Combine(ReferencesFolder(offerId), materialId, "v" + version);
-    }
+        => Path.Combine(ReferencesFolder(offerId), materialId, "v" + version);
 
     private static string Relative(string materialId, int version, string fileName)
         => $"{MaterialsFolder}/{materialId}/v{version}/{fileName}";
@@ -77,20 +73,9 @@ public sealed class SourceStore(FileOfferRepository offers)
             throw new ArgumentException("Niepoprawna nazwa pliku materiału.", nameof(fileName));
         var path = Path.Combine(offers.OfferFolder(offerId), relative);
         Directory.CreateDirectory(Path.GetDirectoryName(path)!);
-        using var sha = IncrementalHash.CreateHash(HashAlgorithmName.SHA256);
-        long size = 0;
         await using (var file = new FileStream(path, FileMode.Create, FileAccess.Write, FileShare.None))
-        {
-            var buffer = new byte[81920];
-            int read;
-            while ((read = await content.ReadAsync(buffer, cancellationToken)) > 0)
-            {
-                sha.AppendData(buffer, 0, read);
-                await file.WriteAsync(buffer.AsMemory(0, read), cancellationToken);
-                size += read;
-            }
-        }
-        return (relative, Convert.ToHexStringLower(sha.GetHashAndReset()), size);
+            await content.CopyToAsync(file, cancellationToken);
+        return (relative, await Sha256Async(path, cancellationToken), new FileInfo(path).Length);
     }
 
     /// <summary>Zamraża pobraną stronę: tekst jako JSON (to plik wersji) i zrzut jako PNG.</summary>
@@ -98,7 +83,6 @@ public sealed class SourceStore(FileOfferRepository offers)
         string offerId, string materialId, int version, WebCapture capture, CancellationToken cancellationToken)
     {
         var folder = VersionFolder(offerId, materialId, version);
-        Directory.CreateDirectory(folder);
         var json = JsonSerializer.Serialize(capture with { Preview = null }, Json);
         var path = Path.Combine(folder, CaptureFile);
         await AtomicFile.WriteAllTextAsync(path, json, cancellationToken);
@@ -110,8 +94,9 @@ public sealed class SourceStore(FileOfferRepository offers)
     /// <summary>Zamrożona strona wersji (ze zrzutem, jeśli jest) albo null.</summary>
     public async Task<WebCapture?> WebCaptureAsync(string offerId, SourceVersion version, CancellationToken cancellationToken)
     {
-        var capture = await LoadAsync<WebCapture>(OriginalPath(offerId, version), cancellationToken);
-        var preview = Path.Combine(Path.GetDirectoryName(OriginalPath(offerId, version))!, PreviewFile);
+        var path = OriginalPath(offerId, version);
+        var capture = await LoadAsync<WebCapture>(path, cancellationToken);
+        var preview = Path.Combine(Path.GetDirectoryName(path)!, PreviewFile);
         return capture is not null && File.Exists(preview)
             ? capture with { Preview = await File.ReadAllBytesAsync(preview, cancellationToken) }
             : capture;
@@ -119,11 +104,7 @@ public sealed class SourceStore(FileOfferRepository offers)
 
     /// <summary>Ścieżka pliku wersji; materiał z v1 (sama nazwa pliku) leży w folderze oferty.</summary>
     public string OriginalPath(string offerId, SourceVersion version)
-    {
-        if (!SourceMaterials.IsSafeRelativePath(version.File))
-            throw new ArgumentException("Niepoprawna ścieżka materiału.", nameof(version));
-        return Path.Combine(offers.OfferFolder(offerId), version.File.Replace('/', Path.DirectorySeparatorChar));
-    }
+        => Path.Combine(offers.OfferFolder(offerId), version.File.Replace('/', Path.DirectorySeparatorChar));
 
     public string PreviewPath(string offerId, string materialId, int version)
         => Path.Combine(VersionFolder(offerId, materialId, version), PreviewFile);

@@ -1,3 +1,4 @@
+using System.Buffers.Text;
 using System.Security.Cryptography;
 using System.Text;
 using System.Text.Json;
@@ -17,7 +18,7 @@ public static class CompactJws
         if (parts.Length != 3) return null;
         try
         {
-            using var header = JsonDocument.Parse(Base64UrlDecode(parts[0]));
+            using var header = JsonDocument.Parse(Base64Url.DecodeFromChars(parts[0]));
             if (!header.RootElement.TryGetProperty("alg", out var alg) || alg.GetString() != "ES256"
                 || !header.RootElement.TryGetProperty("kid", out var kid)
                 || kid.GetString() is not { } keyId || !keys.TryGetValue(keyId, out var key))
@@ -25,19 +26,13 @@ public static class CompactJws
 
             // ES256 signatures are r||s, 64 bytes (IEEE P1363) — the .NET default format.
             var signed = Encoding.ASCII.GetBytes(parts[0] + "." + parts[1]);
-            if (!key.VerifyData(signed, Base64UrlDecode(parts[2]), HashAlgorithmName.SHA256)) return null;
+            if (!key.VerifyData(signed, Base64Url.DecodeFromChars(parts[2]), HashAlgorithmName.SHA256)) return null;
 
-            return JsonSerializer.Deserialize<T>(Base64UrlDecode(parts[1]));
+            return JsonSerializer.Deserialize<T>(Base64Url.DecodeFromChars(parts[1]));
         }
         catch (Exception ex) when (ex is FormatException or JsonException or CryptographicException or InvalidOperationException)
         {
             return null;
         }
-    }
-
-    private static byte[] Base64UrlDecode(string value)
-    {
-        var s = value.Replace('-', '+').Replace('_', '/');
-        return Convert.FromBase64String(s.PadRight(s.Length + (4 - s.Length % 4) % 4, '='));
     }
 }

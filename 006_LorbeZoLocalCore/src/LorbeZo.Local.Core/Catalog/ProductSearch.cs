@@ -59,7 +59,7 @@ public static partial class NameMatch
 
     // Words are alike when they share a prefix of PrefixLength letters (or the whole shorter word),
     // so inflected forms join: "stalowy" / "stalowa". Folding is shared with FactGuard.Fold.
-    private static bool Alike(string a, string b)
+    internal static bool Alike(string a, string b)
     {
         var n = 0;
         while (n < a.Length && n < b.Length && a[n] == b[n])

@@ -298,7 +298,7 @@ public static partial class SourceProposalBuilder
                                         : new ChecklistItem("request-content", GroupContent,
                                             $"Sekcja „{Title(termsBlock)}”", sentence, ChecklistStatus.Need, source,
                                             $"Konflikt: w treści oferty jest „{existing!.Trim()}”. Potwierdź, aby zmienić termin w tekście, albo pomiń, aby go zostawić.",
-                                            ChecklistFix.None, Apply: "content", ApplyValue: sentence), termsBlock.Id, existing);
+                                            ChecklistFix.None, Apply: "content", ApplyValue: sentence, Conflict: existing!.Trim()), termsBlock.Id, existing);
                             }
                         }
                         break;

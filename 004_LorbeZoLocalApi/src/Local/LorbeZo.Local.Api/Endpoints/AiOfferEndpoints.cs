@@ -200,7 +200,7 @@ internal static partial class AiOfferEndpoints
             ? markdown.Replace("\r\n", "\n", StringComparison.Ordinal).Split('\n').First(l => l.Trim().Length > 0).Trim()
             : null;
 
-    private static string Title(OfferBlock block)
+    internal static string Title(OfferBlock block)
     {
         var title = OfferBlockText.Title(block.Markdown);
         if (title is null && block.Id != "intro") return "Sekcja oferty";

@@ -4,7 +4,6 @@ using LorbeZo.Local.Api.Endpoints;
 using LorbeZo.Local.Api.Offers;
 using LorbeZo.Local.Core.Ai;
 using LorbeZo.Local.Core.Export;
-using LorbeZo.Local.Core.Offers;
 using LorbeZo.Local.Infrastructure.Ai;
 using LorbeZo.Local.Infrastructure.Demo;
 
@@ -26,7 +25,7 @@ internal static class SpikeEndpoints
             AiOfferEndpoints.EnsureAvailable(services);
             var offer = DemoData.Offer();
             var block = offer.Blocks.First(b => b.Id == "overview");
-            var title = OfferBlockText.Title(block.Markdown) ?? "Sekcja oferty";
+            var title = AiOfferEndpoints.Title(block);
             var stopwatch = Stopwatch.StartNew();
             var draft = await AiOfferEndpoints.RunAsync(services, () => services.GetRequiredService<AiOperations>()
                 .GenerateSectionAsync(OfferAiFacts.ForSection(offer, block.Id), title, OfferAiFacts.Purpose(block.Id, title), ct));

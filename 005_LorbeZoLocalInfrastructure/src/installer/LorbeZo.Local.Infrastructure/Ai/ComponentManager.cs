@@ -2,8 +2,8 @@ using System.Collections.Concurrent;
 using System.IO.Compression;
 using System.Net;
 using System.Net.Http.Headers;
-using System.Security.Cryptography;
 using LorbeZo.Local.Core.Ai;
+using LorbeZo.Local.Infrastructure.Sources;
 
 namespace LorbeZo.Local.Infrastructure.Ai;
 
@@ -44,7 +44,7 @@ public sealed class ComponentManager(DataPaths paths, HttpClient http)
     }
 
     /// <summary>Downloads (or resumes) the component and puts it in place; a second call for a running one returns at once.</summary>
-    public async Task DownloadAsync(ComponentEntry entry, IProgress<long>? progress = null, CancellationToken cancellationToken = default)
+    public async Task DownloadAsync(ComponentEntry entry, CancellationToken cancellationToken = default)
     {
         if (!_running.TryAdd(entry.Id, 0)) return;
         try
@@ -74,7 +74,6 @@ public sealed class ComponentManager(DataPaths paths, HttpClient http)
                         await file.WriteAsync(buffer.AsMemory(0, read), cancellationToken);
                         have += read;
                         _running[entry.Id] = have;
-                        progress?.Report(have);
                     }
                 }
                 catch (Exception exception) when (exception is HttpRequestException or NotSupportedException or InvalidOperationException)
@@ -83,7 +82,7 @@ public sealed class ComponentManager(DataPaths paths, HttpClient http)
                 }
             }
 
-            if (!string.Equals(await HashAsync(part, cancellationToken), entry.Sha256, StringComparison.OrdinalIgnoreCase))
+            if (!string.Equals(await SourceStore.Sha256Async(part, cancellationToken), entry.Sha256, StringComparison.OrdinalIgnoreCase))
             {
                 File.Delete(part);
                 throw new ComponentException("Pobrany plik komponentu " + entry.Id + " ma złą sumę kontrolną.", null, "checksum");
@@ -107,7 +106,7 @@ public sealed class ComponentManager(DataPaths paths, HttpClient http)
         {
             string[] pair = line.Split(' ', 2);
             string file = Path.Combine(root, pair[1]);
-            intact &= File.Exists(file) && string.Equals(await HashAsync(file, cancellationToken), pair[0], StringComparison.OrdinalIgnoreCase);
+            intact &= File.Exists(file) && string.Equals(await SourceStore.Sha256Async(file, cancellationToken), pair[0], StringComparison.OrdinalIgnoreCase);
         }
         await File.WriteAllLinesAsync(intact ? receipt : corrupted, lines, cancellationToken);
         File.Delete(intact ? corrupted : receipt);
@@ -130,7 +129,7 @@ public sealed class ComponentManager(DataPaths paths, HttpClient http)
                 throw new ComponentException("Archiwum komponentu " + entry.Id + " jest uszkodzone.", exception);
             }
             foreach (string file in Directory.EnumerateFiles(install, "*", SearchOption.AllDirectories))
-                receipt.Add($"{await HashAsync(file, cancellationToken)} {Path.GetRelativePath(install, file)}");
+                receipt.Add($"{await SourceStore.Sha256Async(file, cancellationToken)} {Path.GetRelativePath(install, file)}");
             File.Delete(part);
         }
         else
@@ -139,11 +138,5 @@ public sealed class ComponentManager(DataPaths paths, HttpClient http)
             receipt.Add($"{entry.Sha256.ToLowerInvariant()} {Path.GetFileName(install)}");
         }
         await File.WriteAllLinesAsync(ReceiptPath(entry), receipt, cancellationToken);
-    }
-
-    private static async Task<string> HashAsync(string file, CancellationToken cancellationToken)
-    {
-        await using FileStream stream = File.OpenRead(file);
-        return Convert.ToHexStringLower(await SHA256.HashDataAsync(stream, cancellationToken));
     }
 }

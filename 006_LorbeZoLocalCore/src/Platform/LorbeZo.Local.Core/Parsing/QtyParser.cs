@@ -30,6 +30,6 @@ public static partial class QtyParser
     }
 
     // A number, optionally followed by one of Keywords (longest first) and a dot.
-    [GeneratedRegex(@"^(?<number>[0-9][0-9.,]*)\s*(?:mb|m2|sztuk|szt|kpl|kg|godz|m|l)?\.?$", RegexOptions.IgnoreCase)]
-    private static partial Regex BuildKeywordRegex();
+    private static Regex BuildKeywordRegex() => new(
+        $@"^(?<number>[0-9][0-9.,]*)\s*(?:{string.Join('|', Keywords.Select(Regex.Escape))})?\.?$", RegexOptions.IgnoreCase);
 }

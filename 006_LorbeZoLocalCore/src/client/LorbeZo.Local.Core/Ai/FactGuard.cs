@@ -46,11 +46,7 @@ public static partial class FactGuard
         if (needle.Length == 0) return false;
         var haystack = Words(text);
         for (var start = 0; start + needle.Length <= haystack.Length; start++)
-        {
-            var n = 0;
-            while (n < needle.Length && haystack[start + n] == needle[n]) n++;
-            if (n == needle.Length) return true;
-        }
+            if (haystack.AsSpan(start, needle.Length).SequenceEqual(needle)) return true;
         return false;
     }
 
@@ -69,7 +65,7 @@ public static partial class FactGuard
     {
         var quoted = Words(quote);
         var words = Words(name);
-        return words.Length > 0 && words.All(w => quoted.Any(q => Alike(w, q)));
+        return words.Length > 0 && words.All(w => quoted.Any(q => Catalog.NameMatch.Alike(w, q)));
     }
 
     /// <summary>Checks a generated section against the offer's facts.</summary>
@@ -135,14 +131,6 @@ public static partial class FactGuard
 
     private static string[] Words(string text) =>
         Word().Matches(Fold(text)).Select(m => m.Value).ToArray();
-
-    private static bool Alike(string a, string b)
-    {
-        var n = 0;
-        while (n < a.Length && n < b.Length && a[n] == b[n])
-            n += 1;
-        return n >= Math.Min(4, Math.Min(a.Length, b.Length));
-    }
 
     [GeneratedRegex(@"(?<![\p{L}\d])(?:\d{1,3}(?:[ \u00A0\u202F]\d{3})+|\d+)(?:[.,]\d+)?")]
     private static partial Regex Number();

@@ -21,5 +21,3 @@ public sealed record ClientSyncDto
 }
 
 public sealed record InvestmentSyncDto(string Id, string ClientId, string Name, string? Address, string? Notes, DateTime CreatedAt);
-
-public sealed record ProductCodeAliasSyncDto(string Code, string ProductId, DateTime CreatedAt);

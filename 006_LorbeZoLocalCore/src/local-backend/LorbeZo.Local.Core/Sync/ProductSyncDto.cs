@@ -37,3 +37,5 @@ public sealed record ProductSyncDto
 public sealed record ProductParameterSyncDto(string Name, string? Value, string? Unit, int Order);
 
 public sealed record ProductIdAliasSyncDto(string AliasId, string ProductId, DateTime CreatedAt);
+
+public sealed record ProductCodeAliasSyncDto(string Code, string ProductId, DateTime CreatedAt);

@@ -286,21 +286,7 @@ public sealed class CatalogImportService
             var row = candidate.Row;
             if (candidate.Change == CandidateChange.New)
             {
-                var product = NewProduct(row, settings, source, now);
-                ProductRules.Validate(product);
-                db.Products.Add(product);
-                // Save the product first so its search row can refer to it.
-                await db.SaveChangesAsync(cancellationToken);
-                await CatalogRepository.UpsertSearchRowAsync(db, product, cancellationToken);
-
-                db.CatalogImportChanges.Add(new CatalogImportChange
-                {
-                    ImportId = importId,
-                    ProductId = product.Id,
-                    Kind = ImportChangeKind.Created,
-                    Row = row.Row,
-                    VersionAfter = product.Version,
-                });
+                await AddCreatedAsync(db, importId, row.Row, NewProduct(row, settings, source, now), cancellationToken);
                 created++;
             }
             else
@@ -461,6 +447,33 @@ public sealed class CatalogImportService
             .OrderBy(m => m.Supplier)
             .Select(m => m.Supplier)
             .ToListAsync(cancellationToken);
+    }
+
+    /// <summary>
+    /// Saves a product the import creates, with its search row and the change that undo removes again
+    /// (also for the PDF import).
+    /// </summary>
+    internal static async Task AddCreatedAsync(
+        LorbeZoDbContext db,
+        string importId,
+        int row,
+        Product product,
+        CancellationToken cancellationToken)
+    {
+        ProductRules.Validate(product);
+        db.Products.Add(product);
+        // Save the product first so its search row can refer to it.
+        await db.SaveChangesAsync(cancellationToken);
+        await CatalogRepository.UpsertSearchRowAsync(db, product, cancellationToken);
+
+        db.CatalogImportChanges.Add(new CatalogImportChange
+        {
+            ImportId = importId,
+            ProductId = product.Id,
+            Kind = ImportChangeKind.Created,
+            Row = row,
+            VersionAfter = product.Version,
+        });
     }
 
     private static Product NewProduct(

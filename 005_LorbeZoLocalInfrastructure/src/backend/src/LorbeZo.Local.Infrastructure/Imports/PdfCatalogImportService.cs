@@ -6,7 +6,6 @@ using LorbeZo.Local.Core;
 using LorbeZo.Local.Core.Catalog;
 using LorbeZo.Local.Core.Documents;
 using LorbeZo.Local.Core.Imports;
-using LorbeZo.Local.Core.Units;
 using LorbeZo.Local.Infrastructure.Data;
 using LorbeZo.Local.Infrastructure.Documents;
 
@@ -108,7 +107,7 @@ public sealed class PdfCatalogImportService(
                 Kind = ProductKind.Product,
                 ItemKind = ItemKind.Material,
                 Name = candidate.Name.Trim(),
-                Unit = candidate.Unit is not null && UnitCatalog.TryGet(candidate.Unit, out _) ? candidate.Unit : "szt",
+                Unit = candidate.Unit ?? "szt",
                 PriceType = withPrice ? PriceType.Fixed : PriceType.Individual,
                 SalePriceNet = withPrice ? candidate.PriceValue : null,
                 PriceDate = withPrice ? DateOnly.FromDateTime(now) : null,
@@ -117,19 +116,7 @@ public sealed class PdfCatalogImportService(
                 UpdatedAt = now,
                 Version = 1,
             };
-            ProductRules.Validate(product);
-            db.Products.Add(product);
-            await db.SaveChangesAsync(cancellationToken);
-            await CatalogRepository.UpsertSearchRowAsync(db, product, cancellationToken);
-
-            db.CatalogImportChanges.Add(new CatalogImportChange
-            {
-                ImportId = importId,
-                ProductId = product.Id,
-                Kind = ImportChangeKind.Created,
-                Row = candidate.Index,
-                VersionAfter = product.Version,
-            });
+            await CatalogImportService.AddCreatedAsync(db, importId, candidate.Index, product, cancellationToken);
             created++;
         }
 
