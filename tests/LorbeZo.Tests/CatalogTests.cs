@@ -41,8 +41,8 @@ public sealed class CatalogTests
         var hits = await api.Services.GetRequiredService<ICatalogRepository>().SearchAsync("wkręt drewna", 5, default);
         Assert.Equal(created.Id, Assert.Single(hits).Product.Id);
 
-        ProductDto edited = await api.SendAsync<ProductDto>(HttpMethod.Put, $"/api/products/{created.Id}", Product("Wkręt do drewna 4x40", "0,40", version: 1));
-        Assert.Equal((2, "0.40"), (edited.Version, edited.SalePriceNet));
+        ProductDto edited = await api.SendAsync<ProductDto>(HttpMethod.Put, $"/api/products/{created.Id}", Product("Wkręt do drewna 4x40", "0,399995", version: 1));
+        Assert.Equal((2, "0.40"), (edited.Version, edited.SalePriceNet)); // a sixth decimal is rounded to the stored four
         Assert.Equal(HttpStatusCode.Conflict, (await api.SendAsync(HttpMethod.Put, $"/api/products/{created.Id}", Product("X", "1", version: 1))).StatusCode);
 
         await api.SendAsync<ProductDto>(HttpMethod.Post, $"/api/products/{created.Id}/archive", new { archived = true });

@@ -140,6 +140,8 @@ public sealed class OfferTests
         OfferDetailDto sent = await api.SendAsync<OfferDetailDto>(HttpMethod.Post, $"{Demo}/status", new { expected = offer.Version, operationId = "op-s", status = "sent" });
         Assert.Equal((LorbeZo.Local.Core.Offers.OfferStatus.Sent, true), (sent.Status, sent.Template.Frozen));
         Assert.NotNull(sent.SentAt);
+        OfferListItemDto draftCopy = await api.SendAsync<OfferListItemDto>(HttpMethod.Post, $"{Demo}/duplicate");
+        Assert.Null((await OpenAsync(api, $"/api/offers/{draftCopy.Id}")).SentAt);
     }
 
     [Fact]
@@ -147,7 +149,7 @@ public sealed class OfferTests
     {
         await using TestApi api = await StartAsync();
         OfferDetailDto offer = await OpenAsync(api);
-        offer = await api.SendAsync<OfferDetailDto>(HttpMethod.Put, $"{Demo}/title", new { expected = offer.Version, operationId = "op-1", title = "Zmieniony" });
+        offer = await api.SendAsync<OfferDetailDto>(HttpMethod.Put, $"{Demo}/details", new { expected = offer.Version, operationId = "op-1", offerType = "mixed", title = "Zmieniony", validUntil = "2027-01-31" });
 
         List<OfferRevisionDto> revisions = await api.GetAsync<List<OfferRevisionDto>>($"{Demo}/revisions");
         Assert.Equal([2, 1], revisions.Select(r => r.Revision));
@@ -155,6 +157,7 @@ public sealed class OfferTests
         Assert.Equal("Malowanie wnętrz z materiałami", first.Offer.Title);
         OfferHistoryComparisonDto comparison = await api.GetAsync<OfferHistoryComparisonDto>($"{Demo}/revisions/1/comparison");
         Assert.Contains(comparison.Changes, c => c.Label == "Tytuł" && c.After == "Zmieniony");
+        Assert.Contains(comparison.Changes, c => c.Label == "Ważna do" && c.After == "31.01.2027");
         Assert.Contains("OF/2026/001", await api.Client.GetStringAsync($"{Demo}/revisions/1/preview/html"));
 
         OfferDetailDto restored = await api.SendAsync<OfferDetailDto>(HttpMethod.Post, $"{Demo}/revisions/1/restore", new { expected = offer.Version, operationId = "op-r" });

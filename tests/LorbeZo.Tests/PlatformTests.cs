@@ -4,9 +4,11 @@ using System.Net.Http.Json;
 using System.Text.Json;
 using LorbeZo.Contracts;
 using LorbeZo.Contracts.App;
+using LorbeZo.Contracts.Sync;
 using LorbeZo.Local.Api;
 using LorbeZo.Local.Api.Endpoints;
 using LorbeZo.Local.Core.App;
+using LorbeZo.Local.Core.Sync;
 using LorbeZo.Local.Infrastructure;
 using LorbeZo.Local.Infrastructure.Backup;
 using LorbeZo.Stubs.LicenseServer;
@@ -90,6 +92,11 @@ public sealed class PlatformTests
         Assert.Equal(LicenseState.Broken, (await api.SendAsync<LicenseStatusDto>(HttpMethod.Post, "/api/license/release")).State);
         Assert.Equal(HttpStatusCode.OK, (await api.SendAsync(HttpMethod.Post, "/api/backups/restore/cancel")).StatusCode);
         Assert.Equal(LicenseState.Broken, (await api.GetAsync<AppStatusResponse>("/api/app/status")).LicenseState);
+        // A peer's envelope reaches the sync coordinator (which refuses an unknown sender), not the write guard.
+        HttpResponseMessage envelope = await api.SendAsync(HttpMethod.Post, "/api/sync/p2p/envelope", new SyncEnvelopeFile(new SyncEnvelopeHeader(
+            1, "senv_obcy", Guid.NewGuid(), "obcy", "Telefon", DevicePlatform.Android, "ja", DateTimeOffset.UtcNow, "", "", "", ""), ""));
+        Assert.Equal(HttpStatusCode.Forbidden, envelope.StatusCode);
+        Assert.Null(await CodeAsync(envelope));
     }
 
     [Fact]

@@ -57,8 +57,9 @@ public sealed class SourceTests
     public async Task MaterialsAreReadByTheWorkerAndCorrected()
     {
         await using TestApi api = await StartAsync();
+        // The note is saved as Windows ANSI (code page 1250), where "ż" is 0xBF.
         IReadOnlyList<SourceMaterialDto> added = await UploadAsync(api,
-            ("oferta.pdf", Pdf("Remont kuchni Kowalski")), ("opis.docx", Docx("Wymiana instalacji elektrycznej")), ("notatka.md", Encoding.UTF8.GetBytes("Montaż drzwi")));
+            ("oferta.pdf", Pdf("Remont kuchni Kowalski")), ("opis.docx", Docx("Wymiana instalacji elektrycznej")), ("notatka.md", [.. "Monta"u8, 0xBF, .. " drzwi"u8]));
 
         foreach ((SourceMaterialDto material, string expected) in added.Zip(["Remont kuchni Kowalski", "Wymiana instalacji elektrycznej", "Montaż drzwi"]))
         {
@@ -176,6 +177,22 @@ public sealed class SourceTests
         await api.SendAsync<OfferDetailDto>(HttpMethod.Put, $"{Base}/{added[0].Id}/excluded",
             new { expected = await VersionAsync(api), operationId = "op-ex", excluded = true });
         Assert.Empty((await api.GetAsync<SourceProposalsDto>($"{Base}/proposals")).Proposals);
+    }
+
+    [Fact]
+    public async Task ConflictingValuesOfTwoMaterialsAskForAChoiceAndTheOtherIsSkipped()
+    {
+        await using TestApi api = await StartAsync();
+        IReadOnlyList<SourceMaterialDto> added = await UploadAsync(api, ("a.txt", Encoding.UTF8.GetBytes("Termin wykonania: do końca kwietnia.\n")),
+            ("b.txt", Encoding.UTF8.GetBytes("Termin realizacji: do 15 marca 2027.\n")));
+        foreach (SourceMaterialDto material in added) await ReadyAsync(api, material.Id);
+
+        SourceProposalsDto state = await api.GetAsync<SourceProposalsDto>($"{Base}/proposals");
+        SourceProposalDto[] deadlines = [.. state.Proposals.Where(p => p.Kind == ProposalKind.Field)];
+        Assert.Equal(2, deadlines.Length);
+        Assert.All(deadlines, p => Assert.StartsWith("Konflikt między materiałami — wybierz jedną wartość. W materiale „", p.Note));
+        state = await api.SendAsync<SourceProposalsDto>(HttpMethod.Put, $"{Base}/proposals/{deadlines[0].Id}", new { status = "ok" });
+        Assert.Equal(ChecklistStatus.Skip, state.Proposals.Single(p => p.Id == deadlines[1].Id).Status);
     }
 
     // ---------------------------------------------------------------- helpers

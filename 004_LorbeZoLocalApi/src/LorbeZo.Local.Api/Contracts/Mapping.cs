@@ -69,13 +69,14 @@ internal static class Mapping
     public static Product ToProduct(this ProductInput input, string? id = null)
     {
         var errors = new ValidationErrors();
-        var salePrice = DecimalInput.Parse(input.SalePriceNet, "salePriceNet", errors);
-        var purchasePrice = DecimalInput.Parse(input.PurchasePriceNet, "purchasePriceNet", errors);
+        // Ceny katalogu zapisujemy z 4 miejscami po przecinku, a zawartość opakowania z 3 (ScaledDecimal), jak koszt pozycji oferty.
+        var salePrice = DecimalInput.Parse(input.SalePriceNet, "salePriceNet", errors) is { } sale ? Math.Round(sale, 4, MidpointRounding.AwayFromZero) : (decimal?)null;
+        var purchasePrice = DecimalInput.Parse(input.PurchasePriceNet, "purchasePriceNet", errors) is { } purchase ? Math.Round(purchase, 4, MidpointRounding.AwayFromZero) : (decimal?)null;
         ProductPackaging? packaging = null;
         if (input.Packaging is { } packagingInput)
         {
-            var content = DecimalInput.Parse(packagingInput.ContentPerPackage, "packaging.contentPerPackage", errors, required: true)
-                          ?? 0m;
+            var content = Math.Round(DecimalInput.Parse(packagingInput.ContentPerPackage, "packaging.contentPerPackage", errors, required: true)
+                          ?? 0m, 3, MidpointRounding.AwayFromZero);
             packaging = new ProductPackaging
             {
                 PackageUnit = packagingInput.PackageUnit,

@@ -114,6 +114,7 @@ internal static class OfferHistoryComparison
             ItemKind k => k == ItemKind.Material ? "Materiał" : "Usługa",
             PriceType p => p switch { PriceType.Fixed => "Stała", PriceType.From => "Od", _ => "Indywidualna" },
             BillingBasis basis => basis == BillingBasis.Content ? "Zawartość" : "Opakowania",
+            DateOnly date => date.ToString("dd.MM.yyyy", System.Globalization.CultureInfo.InvariantCulture),
             IFormattable f => f.ToString(null, System.Globalization.CultureInfo.InvariantCulture),
             _ => value.ToString()
         };

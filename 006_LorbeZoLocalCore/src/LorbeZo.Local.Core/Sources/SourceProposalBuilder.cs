@@ -609,7 +609,7 @@ public static partial class SourceProposalBuilder
 
     private static string? Join(string? first, string? second) => string.IsNullOrEmpty(second)
         ? first ?? ""
-        : string.IsNullOrEmpty(first) ? second : first + ". " + second;
+        : string.IsNullOrEmpty(first) ? second : first + (first.EndsWith('.') ? " " : ". ") + second;
 
     private static string Hash(string text)
     {

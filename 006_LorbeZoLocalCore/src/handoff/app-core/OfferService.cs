@@ -127,7 +127,7 @@ public sealed class OfferService
         var metadata = source.Document.Metadata with
         {
             Id = Ids.Offer(), Number = number, Revision = 1, Status = OfferStatus.Draft, Archived = false,
-            CreatedAt = now, UpdatedAt = now, LastOperationId = null, RestoredFromRevision = null,
+            CreatedAt = now, UpdatedAt = now, SentAt = null, LastOperationId = null, RestoredFromRevision = null,
             // A copy has its own material register: it must not inherit the source's attachments.
             Title = source.Document.Metadata.Title is { } title ? title + " (kopia)" : null,
             References = [],

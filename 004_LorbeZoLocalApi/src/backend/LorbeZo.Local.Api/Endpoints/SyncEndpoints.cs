@@ -278,6 +278,7 @@ internal static class SyncEndpoints
                 return Results.Problem(detail: message, statusCode: StatusCodes.Status403Forbidden);
             }
         })
+        .AllowWhenReadOnly()
         .WithName("receiveP2pSyncEnvelope");
 
         group.MapGet("/mobile/{pairingId:guid}/snapshot", async (

@@ -95,7 +95,7 @@ public static class SpreadsheetReader
         _ => new SheetCell(Convert.ToString(value, CultureInfo.InvariantCulture) ?? ""),
     };
 
-    private static bool IsUtf8(byte[] content)
+    internal static bool IsUtf8(byte[] content)
     {
         try
         {
