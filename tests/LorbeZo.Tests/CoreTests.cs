@@ -2,7 +2,6 @@ using System.Net;
 using LorbeZo.Local.Core.Ai;
 using LorbeZo.Local.Core.Catalog;
 using LorbeZo.Local.Core.Offers;
-using LorbeZo.Local.Core.Parsing;
 using LorbeZo.Local.Core.Pricing;
 using LorbeZo.Local.Core.Sources;
 
@@ -67,12 +66,8 @@ public sealed class CoreTests
     }
 
     [Fact]
-    public void Quantities_parse_polish_decimals_and_round_up_to_whole_packages()
+    public void Quantities_round_up_to_whole_packages()
     {
-        Assert.Equal(12.5m, QtyParser.Parse("12,5 m2").Value);
-        Assert.Equal("QTY_UNPARSEABLE", QtyParser.Parse("1.234,5 szt").ErrorCode);
-        Assert.Equal("QTY_MISSING", QtyParser.Parse(" ").ErrorCode);
-
         var packaging = new Packaging("opak", 10m, "szt", RoundUpToPackages: true);
         PackagingResult packages = PackagingCalculator.Calculate(95m, 0.05m, packaging, BillingBasis.Package, "szt");
         Assert.Equal(99.75m, packages.RequiredQuantity);

@@ -92,11 +92,11 @@ public sealed class PlatformTests
         Assert.Equal(LicenseState.Broken, (await api.SendAsync<LicenseStatusDto>(HttpMethod.Post, "/api/license/release")).State);
         Assert.Equal(HttpStatusCode.OK, (await api.SendAsync(HttpMethod.Post, "/api/backups/restore/cancel")).StatusCode);
         Assert.Equal(LicenseState.Broken, (await api.GetAsync<AppStatusResponse>("/api/app/status")).LicenseState);
-        // A peer's envelope reaches the sync coordinator (which refuses an unknown sender), not the write guard.
+        // An install that may not edit takes no peer envelope into its inbox.
         HttpResponseMessage envelope = await api.SendAsync(HttpMethod.Post, "/api/sync/p2p/envelope", new SyncEnvelopeFile(new SyncEnvelopeHeader(
             1, "senv_obcy", Guid.NewGuid(), "obcy", "Telefon", DevicePlatform.Android, "ja", DateTimeOffset.UtcNow, "", "", "", ""), ""));
         Assert.Equal(HttpStatusCode.Forbidden, envelope.StatusCode);
-        Assert.Null(await CodeAsync(envelope));
+        Assert.Equal("license_read_only", await CodeAsync(envelope));
     }
 
     [Fact]

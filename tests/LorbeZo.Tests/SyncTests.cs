@@ -183,6 +183,7 @@ public sealed class SyncTests
 
         MobileFieldDraftDto draft = new()
         {
+            OfferId = "off_" + Guid.NewGuid().ToString("N"),
             Title = "Wizja lokalna — łazienka",
             MeasuredItems = [new MobileMeasuredItemDto("", ItemKind.Material, "Płytki ścienne", 12.5m, "m2")],
         };
@@ -190,6 +191,13 @@ public sealed class SyncTests
             $"/api/sync/mobile/{id}/capture", new MobileFieldCaptureInput(draft));
         Assert.Equal(1, captured.Summary.MobileDraftsCreated);
         Assert.Contains(draft.Title, await a.Client.GetStringAsync("/api/offers"));
+
+        // The phone's next capture of the same offer replaces it as its next revision, under the same number.
+        OfferDetailDto first = await a.GetAsync<OfferDetailDto>($"/api/offers/{draft.OfferId}");
+        await a.SendAsync<SyncApplyHistoryItemDto>(Post, $"/api/sync/mobile/{id}/capture",
+            new MobileFieldCaptureInput(draft with { Title = "Wizja lokalna — łazienka i WC" }));
+        OfferDetailDto second = await a.GetAsync<OfferDetailDto>($"/api/offers/{draft.OfferId}");
+        Assert.Equal((first.Number, "Wizja lokalna — łazienka i WC"), (second.Number, second.Title));
 
         Assert.Equal(HttpStatusCode.NotFound, (await a.Client.GetAsync($"/api/sync/mobile/{Guid.NewGuid()}/snapshot")).StatusCode);
     }

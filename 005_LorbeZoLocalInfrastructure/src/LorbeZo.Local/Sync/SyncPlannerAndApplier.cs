@@ -342,10 +342,10 @@ public sealed class SyncPlannerAndApplier
         // Oferty z wizji lokalnej powstają po zatwierdzeniu transakcji.
         foreach (var draft in mobileDrafts)
         {
-            var newOfferId = await CreateOfferFromMobileDraftAsync(draft, manifest.Blobs, ct);
+            var (newOfferId, revision, before) = await CreateOfferFromMobileDraftAsync(draft, manifest.Blobs, ct);
             touchedOfferIds.Add(newOfferId);
             changes.Add(new SyncApplyChange { ApplyId = applyId, EntityType = "Offer", EntityId = newOfferId,
-                Kind = ImportChangeKind.Created, VersionAfter = 1 });
+                Kind = before is null ? ImportChangeKind.Created : ImportChangeKind.Updated, VersionAfter = revision, BeforeFileMarkdown = before });
             mobileDraftsApplied++;
         }
 
@@ -392,7 +392,7 @@ public sealed class SyncPlannerAndApplier
     /// Tworzy ofertę roboczą z „Wizji lokalnej" telefonu: pomiary trafiają jako pozycje do weryfikacji,
     /// zdjęcia jako materiały źródłowe przekazane do kolejki.
     /// </summary>
-    private async Task<string> CreateOfferFromMobileDraftAsync(
+    private async Task<(string OfferId, int Revision, string? BeforeMarkdown)> CreateOfferFromMobileDraftAsync(
         MobileFieldDraftDto draft,
         IReadOnlyDictionary<string, string> blobs,
         CancellationToken ct)
@@ -407,7 +407,8 @@ public sealed class SyncPlannerAndApplier
                       && IsSingleFolderName(draft.OfferId)
             ? draft.OfferId
             : Ids.Offer();
-        var number = await numberGenerator.NextAsync(now, ct);
+        var existing = await offerRepository.FindAsync(offerId, ct);
+        var number = existing?.Document.Metadata.Number ?? await numberGenerator.NextAsync(now, ct);
         var brand = await brandStore.GetCurrentAsync(ct);
 
         var items = draft.MeasuredItems.Select(m => new OfferItem
@@ -455,7 +456,7 @@ public sealed class SyncPlannerAndApplier
             Title = draft.Title,
             OfferType = draft.OfferType,
             Status = OfferStatus.Draft,
-            CreatedAt = now,
+            CreatedAt = existing?.Document.Metadata.CreatedAt ?? now,
             UpdatedAt = now,
             ValidUntil = DateOnly.FromDateTime(now).AddDays(30),
             ClientId = draft.ClientId,
@@ -476,10 +477,13 @@ public sealed class SyncPlannerAndApplier
             TemplateVersion = brand.Version,
         }, OfferTemplates.DefaultBlocks(draft.OfferType));
 
-        await offerRepository.CreateAsync(document, ct);
+        var before = existing is null ? null : await File.ReadAllTextAsync(Path.Combine(offerRepository.OfferFolder(offerId), "offer.md"), ct);
+        var saved = existing is null
+            ? await offerRepository.CreateAsync(document, ct)
+            : await offerRepository.SaveAsync(document, existing.Version, Ids.Operation(), ct);
         foreach (var (materialId, version) in materialsToEnqueue)
             await sourceJobQueue.EnqueueAsync(offerId, materialId, version, ct);
-        return offerId;
+        return (offerId, saved.Document.Metadata.Revision, before);
     }
 
     /// <summary>

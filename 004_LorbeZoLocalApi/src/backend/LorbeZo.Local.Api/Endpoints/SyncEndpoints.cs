@@ -278,7 +278,6 @@ internal static class SyncEndpoints
                 return Results.Problem(detail: message, statusCode: StatusCodes.Status403Forbidden);
             }
         })
-        .AllowWhenReadOnly()
         .WithName("receiveP2pSyncEnvelope");
 
         group.MapGet("/mobile/{pairingId:guid}/snapshot", async (
