@@ -107,8 +107,9 @@ public sealed class CatalogTests
     {
         await using TestApi api = await TestApi.StartAsync();
         await ImportAsync(api, PriceList);
-        var (analysis, summary) = await ImportAsync(api, PriceList.Replace("42,50", "44,90"));
+        var (analysis, summary) = await ImportAsync(api, PriceList.Replace("42,50", "44,90") + "ZA-300;Zaprawa klejowa;szt;,\n");
         Assert.Equal((0, 1, 1), (analysis.Counts.New, analysis.Counts.Update, analysis.Counts.Same));
+        Assert.False(analysis.Candidates.Single(c => c.Name == "Zaprawa klejowa").Selectable);
         Assert.Equal(1, summary.Updated);
         string Price(List<ProductListItemDto> all) => all.Single(p => p.Sku == "KL-100").SalePriceNet!;
         Assert.Equal("44.90", Price(await api.GetAsync<List<ProductListItemDto>>("/api/products")));
@@ -229,12 +230,13 @@ public sealed class CatalogTests
     public async Task A_malicious_svg_loses_its_script()
     {
         await using TestApi api = await TestApi.StartAsync();
-        const string svg = """<svg xmlns="http://www.w3.org/2000/svg" onload="alert(1)"><script>alert(2)</script><rect width="10" height="10"/></svg>""";
+        const string svg = """<svg xmlns="http://www.w3.org/2000/svg" onload="alert(1)"><script>alert(2)</script><rect width="10" height="10" fill="url(https://example.com/wzory.svg#kratka)"/></svg>""";
         BrandAssetDto asset = await UploadAsync<BrandAssetDto>(api, "/api/brand/assets", "logo.svg", Encoding.UTF8.GetBytes(svg), ("role", "logo"));
         Assert.NotNull(asset.SanitizeNote);
         string stored = await api.Client.GetStringAsync($"/api/brand/assets/{asset.Id}");
         Assert.DoesNotContain("script", stored);
         Assert.DoesNotContain("onload", stored);
+        Assert.DoesNotContain("example.com", stored);
         Assert.Contains("<rect", stored);
     }
 }

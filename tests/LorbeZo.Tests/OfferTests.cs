@@ -130,11 +130,16 @@ public sealed class OfferTests
     public async Task An_offer_is_archived_duplicated_and_its_status_changed()
     {
         await using TestApi api = await StartAsync();
+        OfferDetailDto source = await OpenAsync(api);
+        source = await api.SendAsync<OfferDetailDto>(HttpMethod.Post, $"{Demo}/lines/from-catalog", new { expected = source.Version, operationId = "op-c", productId = "mat-farba-biala-10l" });
         OfferListItemDto archived = await api.SendAsync<OfferListItemDto>(HttpMethod.Post, $"{Demo}/archive", new { archived = true });
         Assert.True(archived.Archived);
 
         OfferListItemDto copy = await api.SendAsync<OfferListItemDto>(HttpMethod.Post, $"{Demo}/duplicate");
         Assert.Equal(("OF/2026/006", "Malowanie wnętrz z materiałami (kopia)", false), (copy.Number, copy.Title, copy.Archived));
+        OfferDetailDto copied = await OpenAsync(api, $"/api/offers/{copy.Id}");
+        static int ValidDays(OfferDetailDto o) => o.ValidUntil!.Value.DayNumber - DateOnly.FromDateTime(o.CreatedAt).DayNumber;
+        Assert.Equal((source.Profitability.Cost, ValidDays(source)), (copied.Profitability.Cost, ValidDays(copied)));
 
         OfferDetailDto offer = await OpenAsync(api);
         OfferDetailDto sent = await api.SendAsync<OfferDetailDto>(HttpMethod.Post, $"{Demo}/status", new { expected = offer.Version, operationId = "op-s", status = "sent" });
@@ -195,6 +200,9 @@ public sealed class OfferTests
 
         OfferNumberingDto preview = await api.SendAsync<OfferNumberingDto>(HttpMethod.Post, "/api/settings/offer-numbering/preview", new { pattern = "{SYMBOL}/{RRRR}/{NNN}", reset = "yearly", symbol = "bud" });
         Assert.StartsWith($"BUD/{year}/", preview.Preview);
+        await api.SendAsync<OfferNumberingDto>(HttpMethod.Put, "/api/settings/offer-numbering", new { pattern = "{SYMBOL}/{RRRR}/{NNN}", reset = "yearly", symbol = "bud" });
+        OfferNumberingDto cleared = await api.SendAsync<OfferNumberingDto>(HttpMethod.Post, "/api/settings/offer-numbering/preview", new { pattern = "{SYMBOL}/{RRRR}/{NNN}", reset = "yearly", symbol = "" });
+        Assert.Equal((null, $"ST1/{year}/001"), (cleared.Symbol, cleared.Preview));
         OfferNumberingDto saved = await api.SendAsync<OfferNumberingDto>(HttpMethod.Put, "/api/settings/offer-numbering", new { pattern = "Z/{RRRR}/{NNN}", reset = "yearly", nextNumber = 40 });
         Assert.Equal($"Z/{year}/040", saved.Preview);
 

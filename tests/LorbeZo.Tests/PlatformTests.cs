@@ -179,7 +179,11 @@ public sealed class PlatformTests
         Assert.Equal(HttpStatusCode.BadRequest,
             (await api.SendAsync(HttpMethod.Put, "/api/settings/documents", new DocumentsLocationRequest(busy))).StatusCode);
 
-        string target = Path.Combine(api.Root, "nowe-dokumenty");
+        string target = Path.Combine(api.Root, "nowe-dokumenty"), broken = Path.Combine(api.DocumentsRoot, "Oferty", "skrot.pdf");
+        File.CreateSymbolicLink(broken, Path.Combine(api.Root, "usuniety.pdf"));
+        Assert.False((await api.SendAsync(HttpMethod.Put, "/api/settings/documents", new DocumentsLocationRequest(target))).IsSuccessStatusCode);
+        Assert.Empty(Directory.EnumerateFileSystemEntries(target));
+        File.Delete(broken);
         await api.SendAsync<RestartRequiredDto>(HttpMethod.Put, "/api/settings/documents", new DocumentsLocationRequest(target));
         Assert.True(File.Exists(Path.Combine(target, "Oferty", "plik.txt")));
         DocumentsLocationDto location = await api.GetAsync<DocumentsLocationDto>("/api/settings/documents");

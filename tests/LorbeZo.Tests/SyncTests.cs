@@ -180,6 +180,9 @@ public sealed class SyncTests
         MobileDownstreamSnapshotDto snapshot = await a.GetAsync<MobileDownstreamSnapshotDto>($"/api/sync/mobile/{id}/snapshot");
         Assert.All(new[] { snapshot.Catalog.Count, snapshot.Clients.Count, snapshot.Offers.Count }, n => Assert.True(n > 0));
         Assert.All(snapshot.Catalog, p => Assert.Null(p.PurchasePriceNet));
+        Guid noOffers = Guid.NewGuid();
+        await RegisterAsync(a, phone, noOffers, SyncScopePolicyDto.MobileCompanion() with { Offers = OffersScopeMode.None }, lan: false, PairingRelationship.PhonePdaOffice);
+        Assert.Empty((await a.GetAsync<MobileDownstreamSnapshotDto>($"/api/sync/mobile/{noOffers}/snapshot")).Offers);
 
         MobileFieldDraftDto draft = new()
         {

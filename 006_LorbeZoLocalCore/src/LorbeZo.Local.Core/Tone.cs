@@ -242,8 +242,7 @@ public static partial class Tone
             }
         }
 
-        var cleaned = string.Join(Environment.NewLine + Environment.NewLine, filtered);
-        return BracketedNote().Replace(cleaned, "");
+        return string.Join(Environment.NewLine + Environment.NewLine, filtered.Where(p => !BracketedNote().IsMatch(p)));
     }
 
     internal static bool BadSalutation(string[] lines, int index) =>

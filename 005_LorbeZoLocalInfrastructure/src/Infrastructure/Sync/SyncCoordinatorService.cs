@@ -585,6 +585,7 @@ public sealed class SyncCoordinatorService
             inboxEntry.AppliedAt = appliedRecord.AppliedAt;
             inboxEntry.ApplyId = appliedRecord.Id;
             inboxEntry.SummaryJson = JsonSerializer.Serialize(appliedSummary, Json);
+            await saveDb.SaveChangesAsync(ct).ConfigureAwait(false);
         }
 
         return ToInboxDto(inboxEntry);

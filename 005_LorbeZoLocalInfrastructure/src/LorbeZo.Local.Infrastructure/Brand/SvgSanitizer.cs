@@ -101,7 +101,7 @@ public static partial class SvgSanitizer
                     continue;
                 }
 
-                if (name == "style")
+                if (name == "style" || CssUrl().IsMatch(attribute.Value))
                 {
                     var cleaned = CleanCss(attribute.Value, out var cleanedText);
                     if (cleaned > 0)

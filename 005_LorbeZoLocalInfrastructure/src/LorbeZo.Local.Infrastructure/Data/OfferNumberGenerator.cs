@@ -51,7 +51,7 @@ public sealed class OfferNumberGenerator : IOfferNumberGenerator
             var settings = await db.OfferNumbering.SingleOrDefaultAsync(ct) ?? new OfferNumberingSettings();
             var pattern = input?.Pattern.Trim() ?? settings.Pattern;
             var reset = input?.Reset ?? settings.Reset;
-            var symbol = input is not null ? string.IsNullOrWhiteSpace(input.Symbol) ? settings.Symbol : input.Symbol.Trim().ToUpperInvariant() : settings.Symbol;
+            var symbol = input is not null ? string.IsNullOrWhiteSpace(input.Symbol) ? null : input.Symbol.Trim().ToUpperInvariant() : settings.Symbol;
             switch (reset)
             {
                 case OfferNumberReset.Yearly:

@@ -42,13 +42,26 @@ public sealed class DocumentsLocation(DataPaths paths, AppSettingsStore settings
         var copied = 0;
         if (!alreadyLibrary && Directory.Exists(source))
         {
-            foreach (var file in Directory.EnumerateFiles(source, "*", SearchOption.AllDirectories))
+            try
             {
-                var relative = Path.GetRelativePath(source, file);
-                var dest = Path.Combine(destination, relative);
-                Directory.CreateDirectory(Path.GetDirectoryName(dest)!);
-                File.Copy(file, dest);
-                copied++;
+                foreach (var file in Directory.EnumerateFiles(source, "*", SearchOption.AllDirectories))
+                {
+                    var relative = Path.GetRelativePath(source, file);
+                    var dest = Path.Combine(destination, relative);
+                    Directory.CreateDirectory(Path.GetDirectoryName(dest)!);
+                    File.Copy(file, dest);
+                    copied++;
+                }
+            }
+            catch
+            {
+                // The target was empty: a partial copy is removed, so a retry is not taken for a library.
+                foreach (var entry in new DirectoryInfo(destination).EnumerateFileSystemInfos())
+                {
+                    if (entry is DirectoryInfo folder) folder.Delete(recursive: true);
+                    else entry.Delete();
+                }
+                throw;
             }
         }
 

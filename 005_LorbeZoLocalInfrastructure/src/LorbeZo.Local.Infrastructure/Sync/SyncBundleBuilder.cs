@@ -224,6 +224,7 @@ public sealed class SyncBundleBuilder
         var offerSummaries = new List<MobileOfferSummaryDto>();
         foreach (var entry in entries)
         {
+            if (manifest.Offers.All(o => o.OfferId != entry.OfferId)) continue;
             string? lastPdfMd5 = null;
             if (scope.IncludeExportedPdfs)
             {

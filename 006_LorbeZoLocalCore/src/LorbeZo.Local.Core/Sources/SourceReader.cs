@@ -138,6 +138,7 @@ public static partial class SourceReader
     // they agree only when they are the same text, as any other answer.
     public static bool SameDeadline(string? a, string? b)
     {
+        if (a is null || b is null) return a == b;
         if (SameText(a, b)) return true;
         var quoted = DeadlinePhrase(a) ?? a;
         var other = DeadlinePhrase(b) ?? b;

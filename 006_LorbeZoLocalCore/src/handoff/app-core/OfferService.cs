@@ -128,11 +128,16 @@ public sealed class OfferService
         {
             Id = Ids.Offer(), Number = number, Revision = 1, Status = OfferStatus.Draft, Archived = false,
             CreatedAt = now, UpdatedAt = now, SentAt = null, LastOperationId = null, RestoredFromRevision = null,
+            ValidUntil = source.Document.Metadata.ValidUntil is { } until
+                ? DateOnly.FromDateTime(now).AddDays(until.DayNumber - DateOnly.FromDateTime(source.Document.Metadata.CreatedAt).DayNumber)
+                : null,
             // A copy has its own material register: it must not inherit the source's attachments.
             Title = source.Document.Metadata.Title is { } title ? title + " (kopia)" : null,
             References = [],
         };
         var stored = await _repository.CreateAsync(new OfferDocument(metadata, source.Document.Blocks), cancellationToken);
+        await _costs.SaveAsync(metadata.Id, stored.Version.Revision,
+            await _costs.GetAsync(offerId, source.Version.Revision, cancellationToken), cancellationToken);
         await _index.UpsertAsync(stored, cancellationToken);
         return stored;
     }

@@ -16,8 +16,8 @@ public static partial class SpecExtractor
         var normalized = TextNormalizer.Normalize(rawText);
         var cleaned = MarkdownNoiseRegex.Replace(normalized, " ");
         cleaned = QtyTokenRegex.Replace(cleaned, " ");
-        cleaned = NonLetterOrNumberRunRegex.Replace(cleaned, " ");
         cleaned = NegotiationTerminologyFilter.Filter(cleaned);
+        cleaned = NonLetterOrNumberRunRegex.Replace(cleaned, " ");
         cleaned = TextNormalizer.CollapseWhitespace(cleaned);
 
         if (!LetterRegex.IsMatch(cleaned))

@@ -56,7 +56,8 @@ public static partial class ImportValues
                 return new ParsedNumber(null, NumberProblem.Ambiguous);                          // tylko tysiące: 1.234 — nie zgaduję
             t = t.Replace(other.ToString(), "", StringComparison.Ordinal);
         }
-        var magnitude = decimal.Parse(t.Replace(dec, '.'), NumberStyles.AllowDecimalPoint, CultureInfo.InvariantCulture);
+        if (!decimal.TryParse(t.Replace(dec, '.'), NumberStyles.AllowDecimalPoint, CultureInfo.InvariantCulture, out var magnitude))
+            return new ParsedNumber(null, NumberProblem.Invalid);
         return new ParsedNumber(Math.Round(neg ? -magnitude : magnitude, PriceDecimals, MidpointRounding.AwayFromZero), NumberProblem.None);
     }
 
