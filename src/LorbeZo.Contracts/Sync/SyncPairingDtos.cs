@@ -14,7 +14,7 @@ public static class SasComputation
         var signing = NormalizePem(signingPublicKeyPem);
         var keyAgreement = NormalizePem(keyAgreementPublicKeyPem);
         var combined = signing + "|" + keyAgreement;
-        var bytes = System.Security.Cryptography.SHA256.HashData(Encoding.UTF8.GetBytes(combined));
+        var bytes = SHA256.HashData(Encoding.UTF8.GetBytes(combined));
         return Convert.ToHexStringLower(bytes)[..16];
     }
 
@@ -32,8 +32,8 @@ public static class SasComputation
             : strB + "||" + strA;
 
         var bytes = Encoding.UTF8.GetBytes(sortedConcatenated);
-        var hkdfBytes = System.Security.Cryptography.HKDF.DeriveKey(
-            System.Security.Cryptography.HashAlgorithmName.SHA256,
+        var hkdfBytes = HKDF.DeriveKey(
+            HashAlgorithmName.SHA256,
             bytes,
             4,
             "LorbeZo.Pairing.SAS.v1"u8.ToArray(),
