@@ -28,7 +28,7 @@ public partial class App : Application
     private WebApplication? _api;
     private bool _selfTest;
 
-    // Wait for a process to exit with a hard upper bound (F-H6), so a wedged instance
+    // Wait for a process to exit with a hard upper bound, so a wedged instance
     // can't block startup forever.
     private static async Task WaitForExitAsync(int pid)
     {
@@ -52,11 +52,11 @@ public partial class App : Application
         try
         {
             // Wait for the previous instance to exit, bounded so a missing parent can't
-            // strand this process (F-H6).
+            // strand this process.
             if (startup.WaitForPid is { } pid)
                 await WaitForExitAsync(pid);
 
-            // The session token is a secret (F-K2): it lets a caller on the loopback port
+            // The session token is a secret: it lets a caller on the loopback port
             // drive the API, so it must never be predictable.
             var token = Convert.ToBase64String(RandomNumberGenerator.GetBytes(32));
             var updates = new VelopackUpdates(BuildSetting("UpdateSource"), AppInfo.Version);
