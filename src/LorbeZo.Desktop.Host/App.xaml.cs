@@ -66,7 +66,7 @@ public partial class App : Application
             var appDataOverride = startup.AppDataRoot
                 ?? Environment.GetEnvironmentVariable("LORBEZO_APP_DATA");
             if (documentsOverride == null && appDataOverride == null)
-                LorbeZo.Contracts.ProductFolders.MigrateLegacyFolders();
+                ProductFolders.MigrateLegacyFolders();
             var paths = DataPaths.ForCurrentUser();
             var appDataRoot = appDataOverride ?? paths.AppDataRoot;
             var selfTestSourcePages = startup.SelfTestDirectory == null
@@ -74,7 +74,7 @@ public partial class App : Application
                 : SelfTest.PrepareSourcePages();
             var pageCapture = new WebView2PageCapture(
                 Dispatcher,
-                System.IO.Path.Combine(appDataRoot, "webview2-sources"),
+                Path.Combine(appDataRoot, "webview2-sources"),
                 new UrlGuard(null),
                 selfTestSourcePages == null ? null : SelfTest.SourceHost,
                 selfTestSourcePages);

@@ -256,7 +256,7 @@ public sealed class WebView2PageCapture : IWebPageCapture
             var root = page.RootElement;
             var length = root.GetProperty("length").GetInt32();
             // A 403, or a short page with a visible password field, is a login wall.
-            if ((result.HttpStatusCode is 403 || (root.GetProperty("password").GetBoolean() && length < 1500)))
+            if (result.HttpStatusCode is 403 || (root.GetProperty("password").GetBoolean() && length < 1500))
             {
                 throw WebCaptureException.For(WebCaptureFailure.LoginRequired);
             }
