@@ -29,8 +29,8 @@ internal static class PdfText
         var pages = new List<TextPage>();
 
         using var document = PdfDocument.Open(path, new ParsingOptions { UseLenientParsing = true, ClipPaths = false });
-        if (document.NumberOfPages > 50)
-            warnings.Add($"Dokument ma {document.NumberOfPages} stron — odczytano pierwsze 50.");
+        if (document.NumberOfPages > DocumentText.MaxPages)
+            warnings.Add($"Dokument ma {document.NumberOfPages} stron — odczytano pierwsze {DocumentText.MaxPages}.");
 
         PageOcr? ocr = null;
         byte[]? pdfBytes = null;
@@ -38,7 +38,7 @@ internal static class PdfText
 
         try
         {
-            for (var number = 1; number <= Math.Min(document.NumberOfPages, 50); number++)
+            for (var number = 1; number <= Math.Min(document.NumberOfPages, DocumentText.MaxPages); number++)
             {
                 var page = document.GetPage(number);
                 // Liczba słów na stronie jest ograniczona.
@@ -72,7 +72,7 @@ internal static class PdfText
                     continue;
                 }
 
-                if (scannedPages >= 20)
+                if (scannedPages >= DocumentText.MaxOcrPages)
                 {
                     warnings.Add(DocumentText.OcrLimitWarning(number));
                     pages.Add(new TextPage(number, page.Width, page.Height, [], PageSource.Unread));
