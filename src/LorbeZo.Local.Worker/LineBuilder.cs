@@ -26,14 +26,14 @@ internal static class LineBuilder
             .Select(line =>
             {
                 var ordered = line.OrderBy(w => w.Left).ToList();
-                var spaces = ordered.Average(w => (w.Right - w.Left) / Math.Max(1, w.Text.Length));
+                var charWidth = ordered.Average(w => (w.Right - w.Left) / Math.Max(1, w.Text.Length));
                 var text = new StringBuilder(ordered[0].Text);
 
                 for (var i = 1; i < ordered.Count; i++)
                 {
                     // Tak wykrywa się tabelarycznie ułożone kwoty.
                     var gap = ordered[i].Left - ordered[i - 1].Right;
-                    text.Append(gap > spaces * 3 ? " | " : " ").Append(ordered[i].Text);
+                    text.Append(gap > charWidth * 3 ? " | " : " ").Append(ordered[i].Text);
                 }
 
                 var left = ordered.Min(w => w.Left);
