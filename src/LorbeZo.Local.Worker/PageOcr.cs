@@ -90,8 +90,7 @@ internal sealed class PageOcr : IDisposable
                             box.Y2 * scaleY, Math.Clamp(word.Confidence / 100.0, 0, 1)));
                     }
 
-        var lines = LineBuilder.Build(words);
-        return (lines, Math.Round(Math.Clamp(page.MeanConfidence, 0f, 1f), 2));
+        return (LineBuilder.Build(words), Math.Round(Math.Clamp(page.MeanConfidence, 0f, 1f), 2));
     }
 
     public void Dispose() => _engine.Dispose();
