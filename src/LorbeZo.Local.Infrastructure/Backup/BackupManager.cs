@@ -105,7 +105,7 @@ public sealed class BackupManager(
     {
         var backup = Read(path) ?? throw new BackupException("To nie jest kopia zapasowa Ofertify albo plik jest uszkodzony.");
         var manifest = ReadManifest(path);
-        if (manifest.Format > 1)
+        if (manifest.Format > BackupService.Format)
         {
             throw new BackupException("Kopię utworzono nowszą wersją Ofertify. Zaktualizuj aplikację, aby ją przywrócić.");
         }

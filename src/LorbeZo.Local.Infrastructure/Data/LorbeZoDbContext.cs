@@ -89,9 +89,9 @@ public sealed class LorbeZoDbContext : DbContext
         // wartości (ScaledDecimal). Skala stabilna per pole (jednostka domenowa):
         // ceny i kwoty 1/10_000 (4 miejsca), ilość 1/1000 (3 miejsca).
         // Nie cieniujemy typu decimal (czytelność call-sites).
-        var price = ScaledDecimal.Converter(4);          // 4 miejsca
-        var nullablePrice = ScaledDecimal.NullableConverter(4);
-        var quantity = ScaledDecimal.Converter(3);       // ilość ma 3 miejsca
+        var price = ScaledDecimal.Converter(ScaledDecimal.PriceScale); // 4 miejsca
+        var nullablePrice = ScaledDecimal.NullableConverter(ScaledDecimal.PriceScale);
+        var quantity = ScaledDecimal.Converter(ScaledDecimal.QuantityScale); // ilość ma 3 miejsca
 
         model.Entity<Product>(e =>
         {

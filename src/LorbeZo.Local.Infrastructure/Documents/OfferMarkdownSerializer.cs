@@ -69,7 +69,7 @@ public static partial class OfferMarkdownSerializer
             throw new OfferFormatException("Niepoprawne metadane YAML: " + exception.Message);
         }
 
-        if (front.SchemaVersion > 2)
+        if (front.SchemaVersion > SchemaVersions.Current)
             throw new OfferFormatException(
                 $"Oferta zapisana w nowszej wersji formatu ({front.SchemaVersion}). Zaktualizuj aplikację.");
 
@@ -239,7 +239,7 @@ public static partial class OfferMarkdownSerializer
 
         public static FrontMatter From(OfferMetadata m) => new()
         {
-            SchemaVersion = 2,
+            SchemaVersion = SchemaVersions.Current,
             Id = m.Id,
             Revision = m.Revision,
             RestoredFromRevision = m.RestoredFromRevision,
@@ -276,7 +276,7 @@ public static partial class OfferMarkdownSerializer
         {
             return new OfferMetadata
             {
-                SchemaVersion = 2,
+                SchemaVersion = SchemaVersions.Current,
                 Id = Required(Id, "id"),
                 Revision = Revision,
                 RestoredFromRevision = RestoredFromRevision,
