@@ -105,8 +105,7 @@ public sealed class OfferNumberGenerator : IOfferNumberGenerator
                 await db.SaveChangesAsync(ct);
                 await transaction.CommitAsync(ct);
             }
-            var dto = new OfferNumberingDto(pattern, reset, nextNumber, number, symbol);
-            return dto;
+            return new OfferNumberingDto(pattern, reset, nextNumber, number, symbol);
         }
         finally
         {

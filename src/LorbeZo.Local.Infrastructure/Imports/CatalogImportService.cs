@@ -485,7 +485,7 @@ public sealed class CatalogImportService
         var unit = row.UnitCode ?? "szt";
         var service = unit is "usl" or "godz" or "dzien";
 
-        var product = new Product
+        return new Product
         {
             Id = Ids.Product(),
             Kind = service ? ProductKind.Service : ProductKind.Product,
@@ -511,7 +511,6 @@ public sealed class CatalogImportService
             UpdatedAt = now,
             Version = 1,
         };
-        return product;
     }
 
     private async Task<(CatalogImportEntry Entry, IReadOnlyList<SheetData> Sheets)> LoadDraftAsync(

@@ -181,8 +181,7 @@ public sealed class SyncCoordinatorService
         var encoded = Convert.ToBase64String(Encoding.UTF8.GetBytes(tokenJson)).TrimEnd('=').Replace('+', '-').Replace('/', '_');
         var inviteCode = $"OFT-LOCAL-{encoded}";
 
-        var result = new CreatePairingInviteResponse(inviteId, inviteCode, $"ofertify://pair?code={Uri.EscapeDataString(inviteCode)}&fp={Uri.EscapeDataString(myKeys.Fingerprint)}&rel={relationship}", expiresAt);
-        return result;
+        return new CreatePairingInviteResponse(inviteId, inviteCode, $"ofertify://pair?code={Uri.EscapeDataString(inviteCode)}&fp={Uri.EscapeDataString(myKeys.Fingerprint)}&rel={relationship}", expiresAt);
     }
 
     /// <summary>Przyjmuje kod zaproszenia i tworzy wpis parowania na urządzeniu odbierającym.</summary>
