@@ -46,11 +46,11 @@ public sealed class DuplicateService
             var decisions = await db.DuplicateDecisions.AsNoTracking()
                 .ToDictionaryAsync(d => d.PairKey, cancellationToken);
             List<DuplicatePair> pairs = DuplicateFinder.Find(products)
-                .Where(pair => !IsDecidedDifferent(pair))
+                .Where(pair => !IsDecided(pair))
                 .ToList();
             return new DuplicateScan(this.clock.GetUtcNow().UtcDateTime, products.Count, pairs);
 
-            bool IsDecidedDifferent(DuplicatePair pair)
+            bool IsDecided(DuplicatePair pair)
             {
                 if (!decisions.TryGetValue(pair.Key, out DuplicateDecisionEntry? decision))
                 {
@@ -268,20 +268,20 @@ public sealed class DuplicateService
 
                 // Aliases that pointed at the source move to the survivor; they are recorded in the
                 // merge entry so undo can move them back.
-                List<ProductIdAlias> removedIdAliases = await db.ProductIdAliases
+                List<ProductIdAlias> retargetedIdAliases = await db.ProductIdAliases
                     .Where(a => a.ProductId == source.Id)
                     .ToListAsync(cancellationToken);
 
-                foreach (ProductIdAlias alias in removedIdAliases)
+                foreach (ProductIdAlias alias in retargetedIdAliases)
                 {
                     alias.ProductId = target.Id;
                 }
 
-                List<ProductCodeAlias> removedCodeAliases = await db.ProductCodeAliases
+                List<ProductCodeAlias> retargetedCodeAliases = await db.ProductCodeAliases
                     .Where(a => a.ProductId == source.Id)
                     .ToListAsync(cancellationToken);
 
-                foreach (ProductCodeAlias alias in removedCodeAliases)
+                foreach (ProductCodeAlias alias in retargetedCodeAliases)
                 {
                     alias.ProductId = target.Id;
                 }
@@ -307,8 +307,8 @@ public sealed class DuplicateService
                     SourceJson = JsonSerializer.Serialize(sourceBefore, Json),
                     TargetVersionAfter = target.Version,
                     RetargetedAliasesJson = JsonSerializer.Serialize(
-                        removedIdAliases.Select(a => a.AliasId)
-                            .Concat(removedCodeAliases.Select(a => "code:" + a.Code)).ToList(),
+                        retargetedIdAliases.Select(a => a.AliasId)
+                            .Concat(retargetedCodeAliases.Select(a => "code:" + a.Code)).ToList(),
                         Json),
                     CreatedAt = target.UpdatedAt,
                 });

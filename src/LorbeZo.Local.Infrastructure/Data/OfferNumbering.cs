@@ -102,8 +102,8 @@ internal static partial class OfferNumberPattern
             pos = token.Index + token.Length;
         }
         regex += Regex.Escape(pattern[pos..]) + "$";
-        var pattern2 = new Regex(regex, RegexOptions.CultureInvariant, TimeSpan.FromSeconds(1));
-        return numbers.Select(n => pattern2.Match(n)).Where(m => m.Success)
+        var matcher = new Regex(regex, RegexOptions.CultureInvariant, TimeSpan.FromSeconds(1));
+        return numbers.Select(n => matcher.Match(n)).Where(m => m.Success)
             .Select(m => int.TryParse(m.Groups["counter"].Value, CultureInfo.InvariantCulture, out var x) ? x : 0)
             .DefaultIfEmpty(0).Max();
     }

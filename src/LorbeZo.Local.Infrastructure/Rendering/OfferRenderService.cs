@@ -110,10 +110,10 @@ public sealed class OfferRenderService(IBrandStore brand)
             : null;
 
         SellerCard? card = null;
-        if (design.SellerCard && person.Name is { } person_name)
+        if (design.SellerCard && person.Name is { } personName)
         {
             card = new SellerCard(
-                person_name,
+                personName,
                 person.Role,
                 company.Name,
                 person.Phone ?? company.Phone,

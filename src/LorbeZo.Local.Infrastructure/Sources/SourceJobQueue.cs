@@ -17,7 +17,7 @@ public sealed class SourceJobQueue(DataPaths paths, TimeProvider clock)
 
     private DataPaths paths = paths;
     private TimeProvider clock = clock;
-    private readonly SemaphoreSlim @lock = new(initialCount: 1, maxCount: 1);
+    private readonly SemaphoreSlim gate = new(initialCount: 1, maxCount: 1);
 
     /// <summary>
     /// Oczekiwane zadania jako semafor. Worker <b>czeka</b> zamiast odpytywać plik
@@ -154,11 +154,11 @@ public sealed class SourceJobQueue(DataPaths paths, TimeProvider clock)
                 }
             }
 
-            var keep = jobs.Where(j => j.State == SourceJobState.Done)
+            var pruned = jobs.Where(j => j.State == SourceJobState.Done)
                 .OrderByDescending(j => j.UpdatedAt)
                 .Skip(KeepDone)
                 .ToHashSet();
-            jobs.RemoveAll(j => keep.Contains(j));
+            jobs.RemoveAll(j => pruned.Contains(j));
             return resumed;
         }, cancellationToken);
 
@@ -175,21 +175,21 @@ public sealed class SourceJobQueue(DataPaths paths, TimeProvider clock)
 
     private async Task<IReadOnlyList<SourceJob>> SnapshotAsync(CancellationToken cancellationToken)
     {
-        await @lock.WaitAsync(cancellationToken);
+        await gate.WaitAsync(cancellationToken);
         try
         {
             return (await LoadAsync(cancellationToken)).ToList();
         }
         finally
         {
-            @lock.Release();
+            gate.Release();
         }
     }
 
     private async Task<T> ChangeAsync<T>(Func<List<SourceJob>, T> change,
         CancellationToken cancellationToken)
     {
-        await @lock.WaitAsync(cancellationToken);
+        await gate.WaitAsync(cancellationToken);
         try
         {
             var jobs = await LoadAsync(cancellationToken);
@@ -201,7 +201,7 @@ public sealed class SourceJobQueue(DataPaths paths, TimeProvider clock)
         }
         finally
         {
-            @lock.Release();
+            gate.Release();
         }
     }
 

@@ -29,7 +29,7 @@ public sealed class DeviceCryptoService
     private readonly ISecretProtector _protector;
     private readonly TimeProvider _clock;
     private readonly Lock _gate = new();
-    private (byte[] Signing, string SigningPem, byte[] Acceptance, string AcceptancePem)? _cached;
+    private (byte[] Signing, string SigningPem, byte[] KeyAgreement, string KeyAgreementPem)? _cached;
 
     public DeviceCryptoService(DataPaths paths, ISecretProtector protector, TimeProvider clock)
     {
@@ -40,8 +40,8 @@ public sealed class DeviceCryptoService
 
     public DevicePublicKeysDto GetPublicKeys()
     {
-        var (_, signingPem, _, acceptancePem) = EnsureKeys();
-        return new DevicePublicKeysDto(signingPem, acceptancePem, SasComputation.Fingerprint(signingPem, acceptancePem));
+        var (_, signingPem, _, keyAgreementPem) = EnsureKeys();
+        return new DevicePublicKeysDto(signingPem, keyAgreementPem, SasComputation.Fingerprint(signingPem, keyAgreementPem));
     }
 
     /// <summary>Szyfruje i podpisuje przeplyw danych parowania do wskazanego odbiorcy.</summary>
@@ -174,9 +174,9 @@ public sealed class DeviceCryptoService
             }
         }
 
-        var (_, _, acceptancePrivatePkcs8, _) = EnsureKeys();
+        var (_, _, keyAgreementPrivatePkcs8, _) = EnsureKeys();
         using var recipientKey = ECDiffieHellman.Create();
-        recipientKey.ImportPkcs8PrivateKey(acceptancePrivatePkcs8, out _);
+        recipientKey.ImportPkcs8PrivateKey(keyAgreementPrivatePkcs8, out _);
         using var ephemeralPublicKey = ECDiffieHellman.Create();
         ephemeralPublicKey.ImportFromPem(header.EphemeralPublicKeyPem);
         var sharedSecret = recipientKey.DeriveRawSecretAgreement(ephemeralPublicKey.PublicKey);
@@ -192,7 +192,7 @@ public sealed class DeviceCryptoService
         return DecompressJson<SyncPayloadManifest>(compressed);
     }
 
-    private (byte[] Signing, string SigningPem, byte[] Acceptance, string AcceptancePem) EnsureKeys()
+    private (byte[] Signing, string SigningPem, byte[] KeyAgreement, string KeyAgreementPem) EnsureKeys()
     {
         lock (_gate)
         {
@@ -209,11 +209,11 @@ public sealed class DeviceCryptoService
                     if (loaded is not null)
                     {
                         var signingPrivate = _protector.Unprotect(loaded.SigningPrivateKeyProtected);
-                        var acceptancePrivate = _protector.Unprotect(loaded.KeyAgreementPrivateKeyProtected);
-                        if (signingPrivate is not null && acceptancePrivate is not null)
+                        var keyAgreementPrivate = _protector.Unprotect(loaded.KeyAgreementPrivateKeyProtected);
+                        if (signingPrivate is not null && keyAgreementPrivate is not null)
                         {
                             var restored = (Convert.FromBase64String(signingPrivate), loaded.SigningPublicKeyPem,
-                                Convert.FromBase64String(acceptancePrivate), loaded.KeyAgreementPublicKeyPem);
+                                Convert.FromBase64String(keyAgreementPrivate), loaded.KeyAgreementPublicKeyPem);
                             _cached = restored;
                             return restored;
                         }
@@ -225,24 +225,24 @@ public sealed class DeviceCryptoService
             }
 
             using var signing = ECDsa.Create(ECCurve.NamedCurves.nistP256);
-            using var acceptance = ECDiffieHellman.Create(ECCurve.NamedCurves.nistP256);
+            using var keyAgreement = ECDiffieHellman.Create(ECCurve.NamedCurves.nistP256);
             var signingPrivatePkcs8 = signing.ExportPkcs8PrivateKey();
             var signingPem = signing.ExportSubjectPublicKeyInfoPem();
-            var acceptancePrivatePkcs8 = acceptance.ExportPkcs8PrivateKey();
-            var acceptancePem = acceptance.ExportSubjectPublicKeyInfoPem();
+            var keyAgreementPrivatePkcs8 = keyAgreement.ExportPkcs8PrivateKey();
+            var keyAgreementPem = keyAgreement.ExportSubjectPublicKeyInfoPem();
 
             var stored = new StoredDeviceKeyPair(
                 _protector.Protect(Convert.ToBase64String(signingPrivatePkcs8)),
                 signingPem,
-                _protector.Protect(Convert.ToBase64String(acceptancePrivatePkcs8)),
-                acceptancePem);
+                _protector.Protect(Convert.ToBase64String(keyAgreementPrivatePkcs8)),
+                keyAgreementPem);
 
             Directory.CreateDirectory(Path.GetDirectoryName(_keysFilePath)!);
             var tempPath = _keysFilePath + ".tmp";
             File.WriteAllText(tempPath, JsonSerializer.Serialize(stored, Json), new UTF8Encoding(false));
             File.Move(tempPath, _keysFilePath, true);
 
-            var pair = (signingPrivatePkcs8, signingPem, acceptancePrivatePkcs8, acceptancePem);
+            var pair = (signingPrivatePkcs8, signingPem, keyAgreementPrivatePkcs8, keyAgreementPem);
             _cached = pair;
             return pair;
         }

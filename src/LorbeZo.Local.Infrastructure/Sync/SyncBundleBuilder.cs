@@ -172,9 +172,9 @@ public sealed class SyncBundleBuilder
                         if (file.Contains(".tmp-", StringComparison.Ordinal)) continue;
                         var rel = Path.GetRelativePath(_paths.BrandRoot, file).Replace('\\', '/');
                         var content = await File.ReadAllBytesAsync(file, ct);
-                        var md5 = Convert.ToHexStringLower(System.Security.Cryptography.SHA256.HashData(content));
-                        blobs[md5] = Convert.ToBase64String(content);
-                        brandAssets.Add(new OfferFileRefDto(rel, md5, IsSourceReference: false, IsExportedPdf: false));
+                        var hash = Convert.ToHexStringLower(System.Security.Cryptography.SHA256.HashData(content));
+                        blobs[hash] = Convert.ToBase64String(content);
+                        brandAssets.Add(new OfferFileRefDto(rel, hash, IsSourceReference: false, IsExportedPdf: false));
                     }
                 }
                 brand = new BrandSyncDto(markaJson, brandAssets);
@@ -225,7 +225,7 @@ public sealed class SyncBundleBuilder
         foreach (var entry in entries)
         {
             if (manifest.Offers.All(o => o.OfferId != entry.OfferId)) continue;
-            string? lastPdfMd5 = null;
+            string? lastPdfHash = null;
             if (scope.IncludeExportedPdfs)
             {
                 var exportDir = Path.Combine(_offerRepository.OfferFolder(entry.OfferId), "exports");
@@ -237,8 +237,8 @@ public sealed class SyncBundleBuilder
                     if (newestPdf is not null)
                     {
                         var content = await File.ReadAllBytesAsync(newestPdf, ct);
-                        lastPdfMd5 = Convert.ToHexStringLower(System.Security.Cryptography.SHA256.HashData(content));
-                        pdfBlobs[lastPdfMd5] = Convert.ToBase64String(content);
+                        lastPdfHash = Convert.ToHexStringLower(System.Security.Cryptography.SHA256.HashData(content));
+                        pdfBlobs[lastPdfHash] = Convert.ToBase64String(content);
                     }
                 }
             }
@@ -246,7 +246,7 @@ public sealed class SyncBundleBuilder
                 entry.OfferId, entry.Number, entry.Title, entry.OfferType, entry.Status,
                 entry.ClientId, entry.CustomerName, entry.InvestmentName,
                 entry.NetTotal, entry.GrossTotal, entry.Currency, entry.ValidUntil,
-                entry.UpdatedAt, lastPdfMd5));
+                entry.UpdatedAt, lastPdfHash));
         }
 
         return new MobileDownstreamSnapshotDto(

@@ -308,9 +308,9 @@ public sealed class SyncPlannerAndApplier
                 var newDocument = OfferMarkdownSerializer.Parse(incoming.OfferMarkdown);
                 var appliedRevision = Math.Max(localDocument.Metadata.Revision + 1, newDocument.Metadata.Revision);
                 var continued = newDocument with { Metadata = newDocument.Metadata with { Revision = appliedRevision } };
-                var baseML = OfferMarkdownSerializer.Serialize(continued);
+                var continuedMarkdown = OfferMarkdownSerializer.Serialize(continued);
                 await WriteOfferBlobsAsync(folder, incoming.Files, manifest.Blobs, ct);
-                await AtomicFile.WriteAllTextAsync(file, baseML, ct);
+                await AtomicFile.WriteAllTextAsync(file, continuedMarkdown, ct);
                 await ApplyOfferCostsAsync(db, incoming, ct);
                 touchedOfferIds.Add(incoming.OfferId);
                 changes.Add(new SyncApplyChange { ApplyId = applyId, EntityType = "Offer", EntityId = incoming.OfferId,
@@ -629,8 +629,8 @@ public sealed class SyncPlannerAndApplier
         {
             var key = incoming.Sku.Trim();
             if (bySku.TryGetValue(key, out var bySkuMatch)) return bySkuMatch;
-            if (codeAliases.TryGetValue(key, out var mailedId) && byId.TryGetValue(mailedId, out var byMailed))
-                return byMailed;
+            if (codeAliases.TryGetValue(key, out var codeAliasedId) && byId.TryGetValue(codeAliasedId, out var byCodeAlias))
+                return byCodeAlias;
         }
         return null;
     }
