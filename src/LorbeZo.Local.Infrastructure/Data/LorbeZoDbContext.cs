@@ -24,13 +24,13 @@ public sealed class LorbeZoDbContext : DbContext
     /// <summary>Lekki indeks list ofert (denormalizacja do szybkich zapytań).</summary>
     public DbSet<OfferIndexEntry> OfferIndex => Set<OfferIndexEntry>();
 
-    /// <summary>Koszty pozycji ofert (osobny aggregate — VISION §5.6).</summary>
+    /// <summary>Koszty pozycji ofert (osobny aggregate).</summary>
     public DbSet<OfferCostEntry> OfferCosts => Set<OfferCostEntry>();
 
     /// <summary>Snapshot kosztów zatwierdzonej rewizji — źródło faktu marży.</summary>
     public DbSet<OfferCostSnapshot> OfferCostSnapshots => Set<OfferCostSnapshot>();
 
-    /// <summary>Oferty oczekujące na przywrócenie ceny katalogowej (§5.5).</summary>
+    /// <summary>Oferty oczekujące na przywrócenie ceny katalogowej.</summary>
     public DbSet<PendingOfferRestore> PendingOfferRestores => Set<PendingOfferRestore>();
 
     public DbSet<NumberSequence> NumberSequences => Set<NumberSequence>();
@@ -44,10 +44,10 @@ public sealed class LorbeZoDbContext : DbContext
     public DbSet<DuplicateDecisionEntry> DuplicateDecisions => Set<DuplicateDecisionEntry>();
     public DbSet<ProductMergeEntry> ProductMerges => Set<ProductMergeEntry>();
 
-    // L2 (v1.0) — sparowane urządzenia.
+    // Sparowane urządzenia.
     public DbSet<PairedPeerEntry> PairedPeers => Set<PairedPeerEntry>();
 
-    // L3 — wymiana paczek (skrzynka odbiorcza / wychodząca).
+    // Wymiana paczek (skrzynka odbiorcza / wychodząca).
     public DbSet<SyncInboxEntry> SyncInbox => Set<SyncInboxEntry>();
     public DbSet<SyncOutboxEntry> SyncOutbox => Set<SyncOutboxEntry>();
     public DbSet<SyncApplyEntry> SyncApplies => Set<SyncApplyEntry>();
@@ -187,7 +187,7 @@ public sealed class LorbeZoDbContext : DbContext
             e.HasIndex(o => o.ClientId);
         });
 
-        // Koszty pozycji ofert (aggregate, VISION §5.6).
+        // Koszty pozycji ofert (aggregate).
         model.Entity<OfferCostEntry>(e =>
         {
             e.ToTable("offer_costs");
@@ -248,7 +248,7 @@ public sealed class LorbeZoDbContext : DbContext
             e.HasIndex(m => m.TargetId);
         });
 
-        // --- L2 (v1.0): sparowane urządzenia ---------------------------------
+        // --- Sparowane urządzenia -------------------------------------------
         model.Entity<PairedPeerEntry>(e =>
         {
             e.ToTable("paired_peers");
@@ -259,7 +259,7 @@ public sealed class LorbeZoDbContext : DbContext
             e.HasIndex(p => p.PeerInstallationId);
         });
 
-        // --- L3: wymiana paczek ----------------------------------------------
+        // --- Wymiana paczek --------------------------------------------------
         model.Entity<SyncInboxEntry>(e =>
         {
             e.ToTable("sync_inbox");

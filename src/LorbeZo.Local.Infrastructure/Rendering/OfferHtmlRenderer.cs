@@ -9,10 +9,10 @@ using LorbeZo.Local.Core.Offers;
 namespace LorbeZo.Local.Infrastructure.Rendering;
 
 /// <summary>
-/// Level 1 rendering backend (PRODUCT_SPEC §7.1): the public offer model becomes print-ready
+/// Rendering backend: the public offer model becomes print-ready
 /// HTML/CSS with repeated table headers, page numbering in print footers, page breaks around
 /// pricing and all monetary formatting. Deterministic and needs no browser; the generated file
-/// opens and prints in any browser (Level 3, no-install path). Template blocks are rendered
+/// opens and prints in any browser (no-install path). Template blocks are rendered
 /// from Markdown.
 /// </summary>
 public static class OfferHtmlRenderer
@@ -205,7 +205,7 @@ public static class OfferHtmlRenderer
         }
         else
         {
-            // No photo: initials on the brand color stand in for one (spec 16.1).
+            // No photo: initials on the brand color stand in for one.
             var initials = string.Concat(card.Name.Split(' ', StringSplitOptions.RemoveEmptyEntries)
                 .Take(2).Select(p => char.ToUpper(p[0], Pl)));
             sb.Append("<span class=\"seller-initials\" aria-hidden=\"true\">").Append(E(initials)).Append("</span>");
@@ -345,7 +345,7 @@ public static class OfferHtmlRenderer
         var running = CssText(brand.CompanyName);
         var runningRight = CssText("Oferta " + offer.Number);
         // Running header (company, offer number on every page) and capped footer boxes on
-        // narrow columns, per PRODUCT_SPEC 7.1.
+        // narrow columns.
         var pageRules =
             $$"""
             @page { size: A4; margin: 20mm 16mm 20mm 16mm;

@@ -8,7 +8,7 @@ namespace LorbeZo.Local.Infrastructure.Sources;
 
 /// <summary>
 /// Trwała kolejka zadań odczytu źródeł, obsługiwanych po jednym. Zadania przerwane
-/// zamknięciem aplikacji są po ponownym uruchomieniu wznawiane, a nie gubione (T068/T084).
+/// zamknięciem aplikacji są po ponownym uruchomieniu wznawiane, a nie gubione.
 /// </summary>
 public sealed class SourceJobQueue(DataPaths paths, TimeProvider clock)
 {
@@ -132,7 +132,7 @@ public sealed class SourceJobQueue(DataPaths paths, TimeProvider clock)
 
     /// <summary>
     /// Zadania przerwane przez zamknięcie aplikacji (<c>Reading</c>, <c>Analyzing</c>)
-    /// wracają do kolejki (T084). Stare ukończone zadania są przycinane, żeby plik
+    /// wracają do kolejki. Stare ukończone zadania są przycinane, żeby plik
     /// nie rósł bez końca.
     /// </summary>
     public async Task<int> ResumeInterruptedAsync(CancellationToken cancellationToken)

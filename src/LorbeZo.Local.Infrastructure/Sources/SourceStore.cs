@@ -169,7 +169,7 @@ public sealed class SourceStore(FileOfferRepository offers)
 }
 
 /// <summary>
-/// Zapisany odczyt dokumentu: użyty ekstraktor, dostępność OCR, tekst i czas odczytu (T062).
+/// Zapisany odczyt dokumentu: użyty ekstraktor, dostępność OCR, tekst i czas odczytu.
 /// </summary>
 #pragma warning disable IDE0055
 public sealed record StoredReading(

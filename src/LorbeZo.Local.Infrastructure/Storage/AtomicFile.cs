@@ -4,15 +4,14 @@ using System.Text;
 namespace LorbeZo.Local.Infrastructure.Storage;
 
 /// <summary>
-/// Atomowe zapisywanie plików (ARCH_LOCAL_EN §7.2): temp w tym samym katalogu
-/// → flush → <c>replace</c> albo rename. Wyprowadza hash treści
-/// (ARCH_LOCAL_EN §4.1).
+/// Atomowe zapisywanie plików: temp w tym samym katalogu
+/// → flush → <c>replace</c> albo rename. Wyprowadza hash treści.
 /// </summary>
 public static class AtomicFile
 {
     /// <summary>
-    /// Pliki robocze o nazwach <c>&lt;plik&gt;.tmp-</c> żyją w katalogu docelowym
-    /// (ARCH_LOCAL_EN §7.2). Kod listujący foldery powinien je pomijać.
+    /// Pliki robocze o nazwach <c>&lt;plik&gt;.tmp-</c> żyją w katalogu docelowym.
+    /// Kod listujący foldery powinien je pomijać.
     /// </summary>
     public const string TempMarker = ".tmp-";
 
@@ -56,7 +55,7 @@ public static class AtomicFile
         }
         finally
         {
-            // Sprzątanie temp po rename/niepowodzeniu (ARCH_LOCAL_EN §7.2).
+            // Sprzątanie temp po rename/niepowodzeniu.
             if (File.Exists(temp))
             {
                 File.Delete(temp);
@@ -65,8 +64,8 @@ public static class AtomicFile
     }
 
     /// <summary>
-    /// Usuwa osierocone pliki robocze <c>&lt;plik&gt;.tmp-&lt;guid&gt;</c> (ARCH_LOCAL_EN
-    /// §7.2): skutek awarii procesu między zapisem temp a swapem — sprzątanie
+    /// Usuwa osierocone pliki robocze <c>&lt;plik&gt;.tmp-&lt;guid&gt;</c>:
+    /// skutek awarii procesu między zapisem temp a swapem — sprzątanie
     /// zależy od procesu, więc start usuwa je jawnie. Zwraca liczbę usuniętych.
     /// </summary>
     public static int CleanupStaleTempFiles(string directory)

@@ -7,10 +7,10 @@ using LorbeZo.Local.Infrastructure.Documents;
 namespace LorbeZo.Local.Infrastructure.Storage;
 
 /// <summary>
-/// Repozytorium plikowe ofert (ARCH_LOCAL_EN §7.1): folder
+/// Repozytorium plikowe ofert: folder
 /// <c>Oferty/&lt;id&gt;/offer.md</c>, zapis przez <see cref="AtomicFile"/> z kontrolą
 /// optymistyczną, blokadą per oferta, idempotencją po <c>lastOperationId</c> i
-/// kopią poprzedniej rewizji w <c>revisions/</c> (U-009 §A.2 #2, #1).
+/// kopią poprzedniej rewizji w <c>revisions/</c>.
 /// </summary>
 public sealed class FileOfferRepository : IOfferRepository
 {
@@ -40,7 +40,7 @@ public sealed class FileOfferRepository : IOfferRepository
 
     private string OfferFile(string offerId) => Path.Combine(OfferFolder(offerId), OfferFileName);
 
-    // Blokada per oferta (ARCH_LOCAL_EN §7.3). Semafory żyją tyle co proces.
+    // Blokada per oferta. Semafory żyją tyle co proces.
     private readonly ConcurrentDictionary<string, SemaphoreSlim> _locks =
         new(StringComparer.Ordinal);
 
@@ -78,15 +78,14 @@ public sealed class FileOfferRepository : IOfferRepository
     }
 
     /// <summary>
-    /// Zapisuje nową rewizję oferty (ARCH_LOCAL_EN §7.2): porównanie oczekiwanej
+    /// Zapisuje nową rewizję oferty: porównanie oczekiwanej
     /// wersji z bieżącym plikiem → przy niezgodności <see cref="OfferConflictException"/>
     /// (409); poprzednia rewizja trafia do <c>revisions/</c> przed nadpisaniem
     /// głównego pliku; zapis atomowy zwiększa <c>revision</c> o 1.
     ///
-    /// Idempotencja po <c>lastOperationId</c> (U-009 §A.2 #1): powtarzanie zapisu
+    /// Idempotencja po <c>lastOperationId</c>: powtarzanie zapisu
     /// o tym samym identyfikatorze operacji zwraca aktualny wynik bez nowej
-    /// rewizji — kopia historii powstaje wyłącznie przy faktycznej zmianie wersji
-    /// (U-009 §A.2 #2).
+    /// rewizji — kopia historii powstaje wyłącznie przy faktycznej zmianie wersji.
     /// </summary>
     public async Task<StoredOffer> SaveAsync(
         OfferDocument document, OfferVersion expected, string operationId, CancellationToken cancellationToken)
@@ -131,7 +130,7 @@ public sealed class FileOfferRepository : IOfferRepository
             RevisionFileName(currentDocument.Metadata.Revision));
         await AtomicFile.WriteAllTextAsync(revisionPath, currentText, cancellationToken);
 
-        // Zapis atomowy bieżącej wersji (ARCH_LOCAL_EN §7.2).
+        // Zapis atomowy bieżącej wersji.
         await AtomicFile.WriteAllTextAsync(path, nextText, cancellationToken);
         return new StoredOffer(next, new OfferVersion(next.Metadata.Revision, AtomicFile.Sha256(nextText)));
     }
@@ -173,7 +172,7 @@ public sealed class FileOfferRepository : IOfferRepository
     }
 
     /// <summary>
-    /// Skanuje <c>Oferty/</c> (ARCH_LOCAL_EN §19). Pliki o niepoprawnym formacie
+    /// Skanuje <c>Oferty/</c>. Pliki o niepoprawnym formacie
     /// lub z identyfikatorem niezgodnym z nazwą folderu dają <c>Error</c> per
     /// oferta, reszta ładuje się dalej. Foldery bez <c>offer.md</c> są pomijane.
     /// </summary>

@@ -10,7 +10,7 @@ namespace LorbeZo.Local.Infrastructure.Sync;
 
 /// <summary>
 /// Związ builder paczki ze świata właściciela (jego DB + pliki). Używany zarówno do 1:1
-/// push/pull (Faza 3), jak i jako fundament snapshotu dla telefonu (v1).
+/// push/pull, jak i jako fundament snapshotu dla telefonu.
 /// </summary>
 public sealed class SyncBundleBuilder
 {

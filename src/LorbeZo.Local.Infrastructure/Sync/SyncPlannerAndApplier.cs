@@ -18,7 +18,7 @@ namespace LorbeZo.Local.Infrastructure.Sync;
 
 /// <summary>
 /// Analizuje paczkę (diff bez zapisu) i wykonuje zatwierdzone pozycje jako <b>pojedynczą,
-/// atomową transakcję SQLite</b> (spec §6.18). Materiały z wizji lokalnej przekazuje do kolejki
+/// atomową transakcję SQLite</b>. Materiały z wizji lokalnej przekazuje do kolejki
 /// źródeł — nigdy nie wysyła ich do AI bezpośrednio.
 /// </summary>
 public sealed class SyncPlannerAndApplier
@@ -635,7 +635,7 @@ public sealed class SyncPlannerAndApplier
         return null;
     }
 
-    /// <summary>Dopasowanie lokalne: 1) id klienta, 2) NIP (znormalizowany, spec §6.15).</summary>
+    /// <summary>Dopasowanie lokalne: 1) id klienta, 2) NIP (znormalizowany).</summary>
     private static Client? MatchLocalClient(
         ClientSyncDto incoming,
         IReadOnlyDictionary<string, Client> byId,
