@@ -13,7 +13,7 @@ namespace LorbeZo.Local.Api.Endpoints;
 /// </summary>
 internal static class BrandEndpoints
 {
-    private const long FileBrandStoreLimit = 5L * 1024 * 1024;
+    private const long MaxAssetBytes = 5L * 1024 * 1024;
 
     public static void MapBrandEndpoints(this WebApplication app)
     {
@@ -66,7 +66,7 @@ internal static class BrandEndpoints
                 [FromForm] string? role, [FromForm] string? hint,
                 IBrandStore store, CancellationToken ct) =>
             {
-                if (file.Length > FileBrandStoreLimit)
+                if (file.Length > MaxAssetBytes)
                     throw Invalid("file", "Plik jest za duży (limit 5 MB).");
                 using var memory = new MemoryStream();
                 await file.CopyToAsync(memory, ct);

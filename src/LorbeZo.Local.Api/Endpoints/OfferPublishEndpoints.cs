@@ -81,28 +81,28 @@ internal static partial class OfferPublishEndpoints
         group.MapPost("/{offerId}/export/markdown", async (string offerId, OfferService service, OfferRenderService rendering, FileOfferRepository files, CancellationToken ct) =>
         {
             var offer = (await service.GetAsync(offerId, ct)).Document;
-            var (public_, _) = await rendering.PublicAsync(offer, ct);
+            var (publicOffer, _) = await rendering.PublicAsync(offer, ct);
             var path = ExportPath(files, offer, ".md");
-            await AtomicFile.WriteAllTextAsync(path, OfferTextExport.CleanMarkdown(public_), ct);
+            await AtomicFile.WriteAllTextAsync(path, OfferTextExport.CleanMarkdown(publicOffer), ct);
             return new ExportFileResponse(path, Path.GetFileName(path), new FileInfo(path).Length);
         }).WithName("exportOfferMarkdown").AllowWhenReadOnly();
         group.MapGet("/{offerId}/export/text", async (string offerId, OfferService service, OfferRenderService rendering, CancellationToken ct) =>
         {
             var offer = await service.GetAsync(offerId, ct);
-            var (public_, _) = await rendering.PublicAsync(offer.Document, ct);
-            return new OfferTextResponse(OfferTextExport.PlainText(public_));
+            var (publicOffer, _) = await rendering.PublicAsync(offer.Document, ct);
+            return new OfferTextResponse(OfferTextExport.PlainText(publicOffer));
         }).WithName("getOfferText");
         group.MapGet("/{offerId}/mail-draft", async (string offerId, OfferService service, OfferRenderService rendering, FileOfferRepository files, CancellationToken ct) =>
         {
             var offer = (await service.GetAsync(offerId, ct)).Document;
-            var (public_, _) = await rendering.PublicAsync(offer, ct);
+            var (publicOffer, _) = await rendering.PublicAsync(offer, ct);
             var candidate = ExportPath(files, offer, ".pdf", false);
             var found = File.Exists(candidate);
-            var what = public_.Title is null ? "ofertę " + public_.Number : $"ofertę {public_.Number} „{public_.Title}”";
-            var value = public_.ValidUntil is null ? "wartość brutto " + OfferHtmlRenderer.Money(public_.Totals.Gross, public_.Currency) : "wartość brutto " + OfferHtmlRenderer.Money(public_.Totals.Gross, public_.Currency) + ", ważna do " + public_.ValidUntil.Value.ToString("dd.MM.yyyy", CultureInfo.InvariantCulture);
-            var signature = string.Join('\n', new[] { public_.Seller.PersonName, public_.Seller.CompanyName, public_.Seller.Phone is null ? null : "tel. " + public_.Seller.Phone }.Where(v => !string.IsNullOrWhiteSpace(v)));
+            var what = publicOffer.Title is null ? "ofertę " + publicOffer.Number : $"ofertę {publicOffer.Number} „{publicOffer.Title}”";
+            var value = publicOffer.ValidUntil is null ? "wartość brutto " + OfferHtmlRenderer.Money(publicOffer.Totals.Gross, publicOffer.Currency) : "wartość brutto " + OfferHtmlRenderer.Money(publicOffer.Totals.Gross, publicOffer.Currency) + ", ważna do " + publicOffer.ValidUntil.Value.ToString("dd.MM.yyyy", CultureInfo.InvariantCulture);
+            var signature = string.Join('\n', new[] { publicOffer.Seller.PersonName, publicOffer.Seller.CompanyName, publicOffer.Seller.Phone is null ? null : "tel. " + publicOffer.Seller.Phone }.Where(v => !string.IsNullOrWhiteSpace(v)));
             var body = $"Dzień dobry,\n\nw załączeniu przesyłam {what} ({value}).\n\nPozdrawiam,\n{signature}".Replace('\u00A0', ' ');
-            return new MailDraftDto(public_.Customer.Email, public_.Title is null ? "Oferta " + public_.Number : "Oferta " + public_.Number + " — " + public_.Title, body, found ? candidate : null);
+            return new MailDraftDto(publicOffer.Customer.Email, publicOffer.Title is null ? "Oferta " + publicOffer.Number : "Oferta " + publicOffer.Number + " — " + publicOffer.Title, body, found ? candidate : null);
         }).WithName("getOfferMailDraft");
         group.MapPost("/{offerId}/status", async (string offerId, ChangeOfferStatusRequest request, OfferService service, IBrandStore brand, OfferDetailBuilder detail, CancellationToken ct) =>
         {

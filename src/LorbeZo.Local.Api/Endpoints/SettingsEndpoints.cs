@@ -111,11 +111,11 @@ internal static class SettingsEndpoints
         }).WithName("moveDocuments").Produces<RestartRequiredDto>();
 
         // App-level: folder picking and restart.
-        var app2 = app.MapGroup("/api/system").WithTags("Settings");
+        var system = app.MapGroup("/api/system").WithTags("Settings");
 
         // Opens the folder dialog of the desktop host; without one the path is
         // typed by hand.
-        app2.MapPost("/pick-folder", (PickFolderRequest request, IServiceProvider services) =>
+        system.MapPost("/pick-folder", (PickFolderRequest request, IServiceProvider services) =>
             {
                 var host = services.GetService<IAppHost>();
                 if (host is null)
@@ -127,7 +127,7 @@ internal static class SettingsEndpoints
         // Restarts the process so a staged restore or a moved documents folder
         // takes effect. Open while read-only, because undoing pending work means
         // asking for a restart.
-        app2.MapPost("/restart", (IServiceProvider services) =>
+        system.MapPost("/restart", (IServiceProvider services) =>
             {
                 var host = services.GetService<IAppHost>();
                 if (host is null)

@@ -269,10 +269,10 @@ internal static class SourceEndpoints
                 CancellationToken ct) =>
             {
                 var preview = await sources.PreviewAsync(offerId, request.ProposalIds, ct);
-                var pdf = await rendering.RenderAsync(preview.Document, ct, marks: preview.Marks);
+                var html = await rendering.RenderAsync(preview.Document, ct, marks: preview.Marks);
                 return new SourcePreviewDto(
                     new OfferVersionDto(preview.Version.Revision, preview.Version.ContentHash),
-                    pdf,
+                    html,
                     preview.Changes.Select(c => new SourcePreviewChangeDto(
                         c.Proposal.Id, c.Proposal.Item.Label, c.Proposal.Item.ApplyValue ?? c.Proposal.Item.Value,
                         c.Place, c.Where, c.InDocument)).ToList(),

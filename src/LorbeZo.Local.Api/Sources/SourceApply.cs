@@ -197,12 +197,12 @@ internal static class SourceApply
             var value = proposal.Item.ApplyValue ?? proposal.Item.Value;
             // Gdy artykuł wszedł do tej sekcji jako punkt pierwszy (P18 §4.2),
             // ta sama postać punktu oznacza wykonanie propozycji, nie nowy punkt.
-            var current_md = blocks[idx].Markdown;
+            var currentMarkdown = blocks[idx].Markdown;
             if (proposal.ReplaceLine is null
-                && FactGuard.PhraseOccursIn(value.TrimStart('-', ' '), current_md))
+                && FactGuard.PhraseOccursIn(value.TrimStart('-', ' '), currentMarkdown))
             {
                 placements.Add(new Placement(proposal.Id,
-                    current_md == current.Blocks[idx].Markdown
+                    currentMarkdown == current.Blocks[idx].Markdown
                         ? Effect.None : Effect.Block, BlockId: blocks[idx].Id));
                 continue;
             }
