@@ -117,7 +117,7 @@ internal static partial class AiOfferEndpoints
                 }
             }
             await SendAsync("done", new { success = done });
-        }).Produces<AiSectionProposalDto>(200, "text/event-stream")
+        }).Produces<AiSectionProposalDto>(StatusCodes.Status200OK, "text/event-stream")
           .WithName("generateSections");
 
         // Wynik nazywa wyłącznie pozycje z własnego katalogu; reszta odpada twardo, nie jest „poprawiana na miejscu”.

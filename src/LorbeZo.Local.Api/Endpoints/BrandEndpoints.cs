@@ -49,7 +49,7 @@ internal static class BrandEndpoints
             })
             .WithName("previewBrand")
             .AllowWhenReadOnly()
-            .Produces<string>(200, "text/html");
+            .Produces<string>(StatusCodes.Status200OK, "text/html");
 
         // Company-asset endpoints.
         group.MapGet("/assets/{assetId}", async (string assetId, IBrandStore store, CancellationToken ct) =>

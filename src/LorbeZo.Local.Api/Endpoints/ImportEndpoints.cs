@@ -93,7 +93,7 @@ internal static class ImportEndpoints
                 throw new EntityNotFoundException("Plik importu nie jest już dostępny.");
             }
             return Results.File(source, Path.GetExtension(source) == ".pdf" ? "application/pdf" : "application/octet-stream");
-        }).Produces(MaxPreview, contentType: "application/pdf").WithName("getImportFile");
+        }).Produces(StatusCodes.Status200OK, contentType: "application/pdf").WithName("getImportFile");
 
         group.MapPost("/{importId}/pdf/apply", async (
             string importId,

@@ -28,7 +28,7 @@ internal static partial class OfferPublishEndpoints
             var offer = await service.GetAsync(offerId, ct);
             var html = await rendering.RenderAsync(offer.Document, ct);
             return Results.Content(html, "text/html; charset=utf-8");
-        }).WithName("getOfferPreviewHtml").Produces<string>(200, "text/html");
+        }).WithName("getOfferPreviewHtml").Produces<string>(StatusCodes.Status200OK, "text/html");
         group.MapPost("/{offerId}/preview/pdf", async (string offerId, HttpResponse response, IServiceProvider services, OfferService service, OfferRenderService rendering, CancellationToken ct) =>
         {
             var exporter = services.GetService<IPdfExporter>();
@@ -63,7 +63,7 @@ internal static partial class OfferPublishEndpoints
 
             response.Headers["X-Page-Count"] = CountPages(pdf).ToString(CultureInfo.InvariantCulture);
             return Results.File(pdf, "application/pdf");
-        }).WithName("previewOfferPdf").AllowWhenReadOnly().Produces(200, contentType: "application/pdf");
+        }).WithName("previewOfferPdf").AllowWhenReadOnly().Produces(StatusCodes.Status200OK, contentType: "application/pdf");
         group.MapPost("/{offerId}/pdf", async (string offerId, IServiceProvider services, OfferService service, OfferRenderService rendering, FileOfferRepository files, CancellationToken ct) =>
         {
             var exporter = services.GetService<IPdfExporter>();

@@ -119,7 +119,7 @@ internal static class SettingsEndpoints
             {
                 var host = services.GetService<IAppHost>();
                 if (host is null)
-                    return Results.Problem(statusCode: 501, detail: "Wybór folderu działa w aplikacji desktopowej. Wpisz ścieżkę ręcznie.");
+                    return Results.Problem(statusCode: StatusCodes.Status501NotImplemented, detail: "Wybór folderu działa w aplikacji desktopowej. Wpisz ścieżkę ręcznie.");
                 return Results.Ok(new PickedFolderDto(host.PickFolder(request.Title, request.InitialPath)));
             })
             .WithName("pickFolder").Produces<PickedFolderDto>().AllowWhenReadOnly();
@@ -131,7 +131,7 @@ internal static class SettingsEndpoints
             {
                 var host = services.GetService<IAppHost>();
                 if (host is null)
-                    return Results.Problem(statusCode: 501, detail: "Uruchom aplikację ponownie ręcznie.");
+                    return Results.Problem(statusCode: StatusCodes.Status501NotImplemented, detail: "Uruchom aplikację ponownie ręcznie.");
                 host.Restart();
                 return Results.Accepted();
             })
@@ -153,7 +153,7 @@ internal static class SettingsEndpoints
         updates.MapPost("/apply", async (IUpdateService service, BackupManager backupManager, CancellationToken ct) =>
         {
             if (!service.Status().Downloaded)
-                return Results.Problem(statusCode: 409, detail: "Najpierw pobierz aktualizację.");
+                return Results.Problem(statusCode: StatusCodes.Status409Conflict, detail: "Najpierw pobierz aktualizację.");
             await backupManager.CreateAsync(BackupKind.BeforeChange, ct);
             service.ApplyAndRestart(null);
             return Results.Accepted();

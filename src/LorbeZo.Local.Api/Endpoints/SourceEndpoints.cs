@@ -166,7 +166,7 @@ internal static class SourceEndpoints
                 return Results.File(path, ContentType(path));
             })
             .WithName("getOfferReferenceFile")
-            .Produces(200, contentType: "application/octet-stream");
+            .Produces(StatusCodes.Status200OK, contentType: "application/octet-stream");
 
         group.MapGet("/{materialId}/versions/{version:int}/reading", async (
                 string offerId,
