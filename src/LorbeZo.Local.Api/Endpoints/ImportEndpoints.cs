@@ -29,7 +29,7 @@ internal static class ImportEndpoints
 
         group.MapPost("", async (IFormFile file, CatalogImportService service, CancellationToken ct) =>
         {
-            if (file.Length is > 20 * 1024 * 1024 or 0)
+            if (file.Length is > SpreadsheetReader.MaxFileBytes or 0)
             {
                 throw new DomainValidationException(new Dictionary<string, string[]>
                 {

@@ -123,7 +123,7 @@ public sealed class OfferDetailBuilder
                     .ToList(),
                 DecimalInput.Money(totals.Vat),
                 DecimalInput.Money(totals.Gross),
-                totals.VatGroups.Any(g => g.TaxCode == "?"),
+                totals.VatGroups.Any(g => g.TaxCode == TaxRates.ToConfirm),
                 meta.Items.Count(i => i.ReviewNote is not null)),
             new ProfitabilityDto(
                 Money(profitability.Total?.Cost),

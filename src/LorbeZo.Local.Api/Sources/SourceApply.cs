@@ -28,7 +28,7 @@ internal static class SourceApply
         var applied = new List<AppliedProposal>();
         var placements = new List<Placement>();
         string taxCode = selected.FirstOrDefault(p => p.Item.Apply == "taxCode")?.Item.ApplyValue is { } req
-                         && TaxRates.TryGet(req, out _) ? req : "?";
+                         && TaxRates.TryGet(req, out _) ? req : TaxRates.ToConfirm;
 
         // P09 §5.1 pkt 5: do pozycji dopisywany jest fragment artykułu — wzorzec
         // i jednostka artykułu, nie domyślne kpl/szt. Markdown sekcji „Zakres prac"

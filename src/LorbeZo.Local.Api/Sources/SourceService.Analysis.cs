@@ -134,7 +134,7 @@ internal sealed partial class SourceService
         var model = AiAvailable;
         if (await store.AnalysisAsync(offerId, material.Id, version.Number, cancellationToken) is { } cached
             && !job.Force && cached.LegacyItems is null && cached.Sha256 == version.Sha256
-            && cached.ReadingHash == readingHash && cached.PromptVersion == "m19-1"
+            && cached.ReadingHash == readingHash && cached.PromptVersion == AiOperations.SourcePromptVersion
             && (cached.ByModel || !model))
             return cached;
 
@@ -233,7 +233,7 @@ internal sealed partial class SourceService
         var analysis = new SourceAnalysis
         {
             MaterialId = material.Id, Version = version.Number, Sha256 = version.Sha256,
-            ReadingHash = readingHash, PromptVersion = "m19-1", ByModel = roles is not null,
+            ReadingHash = readingHash, PromptVersion = AiOperations.SourcePromptVersion, ByModel = roles is not null,
             CreatedAt = clock.GetUtcNow().UtcDateTime,
             Scope = read.Scope, TableMatches = tableMatches, ScopeMatches = scopeMatches, Requests = read.Requests,
             RequestParts = parts, Requirements = read.Requirements, Assessments = assessments, Warnings = warnings,

@@ -32,10 +32,10 @@ internal sealed partial class SourceService
     {
         // Only OCR pages are checked — native text is taken as it is.
         var ocr = text.Pages.Where(p => p.Source == PageSource.Ocr).ToList();
-        if (ocr.Any(p => p.Lines.Count > 0 && p.Confidence is > 0 and < 0.7))
+        if (ocr.Any(p => p.Lines.Count > 0 && p.Confidence is > 0 and < DocumentText.WeakPageConfidence))
             return true;
         var lines = ocr.SelectMany(p => p.Lines).ToList();
-        return lines.Count >= 3 && lines.Count(l => l.Confidence is < 0.85) >= DoubtfulShare * lines.Count;
+        return lines.Count >= 3 && lines.Count(l => l.Confidence is < DocumentText.ReliableConfidence) >= DoubtfulShare * lines.Count;
     }
 
     /// <summary>Sets the processing state of a job. A cancelled job keeps its state unless it is

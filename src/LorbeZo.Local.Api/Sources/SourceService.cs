@@ -58,19 +58,19 @@ internal sealed partial class SourceService(
     {
         var validation = new ValidationErrors();
         validation.AddIf(files.Count == 0, nameof(files), "Wybierz plik.");
-        validation.AddIf(files.Count > 10, nameof(files), "Dodaj najwyżej 10 plików naraz.");
+        validation.AddIf(files.Count > SourceMaterials.MaxFilesPerUpload, nameof(files), "Dodaj najwyżej 10 plików naraz.");
         foreach (var file in files)
         {
             var extension = Path.GetExtension(file.FileName).ToLowerInvariant();
             validation.AddIf(extension == ".doc", nameof(files), $"„{file.FileName}”: starszy format DOC — zapisz dokument jako DOCX lub PDF.");
             validation.AddIf(extension != ".doc" && !SourceMaterials.FileExtensions.Contains(extension), nameof(files), $"„{file.FileName}”: dodaj plik PDF, PNG, JPG, DOCX, TXT lub Markdown.");
-            validation.AddIf(file.Length is > 26_214_400 or 0, nameof(files), $"„{file.FileName}”: plik musi mieć od 1 B do 25 MB.");
+            validation.AddIf(file.Length is > SourceMaterials.MaxFileBytes or 0, nameof(files), $"„{file.FileName}”: plik musi mieć od 1 B do 25 MB.");
         }
         validation.ThrowIfAny();
 
         var stored = await offers.GetAsync(offerId, cancellationToken);
         if (stored.Version != expected) throw new OfferConflictException(stored.Version);
-        if (stored.Document.Metadata.References.Count + files.Count > 40)
+        if (stored.Document.Metadata.References.Count + files.Count > SourceMaterials.MaxPerOffer)
             throw Invalid(nameof(files), "Oferta może mieć najwyżej 40 materiałów — wyłącz lub zastąp starsze.");
         var added = new List<SourceMaterial>();
         var now = Now();
@@ -119,7 +119,7 @@ internal sealed partial class SourceService(
         if (stored.Document.Metadata.LastOperationId == operationId) return stored;
         if (stored.Version != expected) throw new OfferConflictException(stored.Version);
         var uri = UrlGuard.Parse(url) ?? throw Invalid(nameof(url), "Wpisz adres strony zaczynający się od https:// (adresy lokalne i sieci firmowej są niedostępne).");
-        if (stored.Document.Metadata.References.Count >= 40)
+        if (stored.Document.Metadata.References.Count >= SourceMaterials.MaxPerOffer)
             throw Invalid(nameof(url), "Oferta może mieć najwyżej 40 materiałów — wyłącz lub zastąp starsze.");
         var capture = await CaptureAsync(uri, cancellationToken);
         var id = SourceMaterials.NewId();
@@ -301,7 +301,7 @@ internal sealed partial class SourceService(
                     Lines = [.. edited.Select(line => byText.TryGetValue(line, out var kept) ? kept : new TextLine(line, null, null))],
                     Source = page.Source == PageSource.Unread && edited.Count > 0 ? PageSource.Text : page.Source,
                     // A corrected OCR page is raised to the doubtful-page threshold, so the page check passes.
-                    Confidence = page.Source == PageSource.Ocr && edited.Count > 0 ? Math.Max(page.Confidence ?? 0, 0.7) : page.Confidence
+                    Confidence = page.Source == PageSource.Ocr && edited.Count > 0 ? Math.Max(page.Confidence ?? 0, DocumentText.WeakPageConfidence) : page.Confidence
                 };
             }).ToList();
             await store.SaveCorrectedReadingAsync(offerId, materialId, version,
