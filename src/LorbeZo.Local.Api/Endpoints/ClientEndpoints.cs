@@ -26,8 +26,7 @@ internal static class ClientEndpoints
 
         group.MapGet("/{clientId}", async (string clientId, IClientRepository repository, IOfferIndex index, CancellationToken ct) =>
         {
-            var dto = await LoadAsync(clientId, repository, index, ct);
-            return dto;
+            return await LoadAsync(clientId, repository, index, ct);
         })
         .WithName("getClient");
 
@@ -46,16 +45,14 @@ internal static class ClientEndpoints
                 ["version"] = new[] { "Brak wersji rekordu — odśwież formularz." }
             });
             await repository.UpdateAsync(input.ToClient(clientId), version, ct);
-            var dto = await LoadAsync(clientId, repository, index, ct);
-            return dto;
+            return await LoadAsync(clientId, repository, index, ct);
         })
         .WithName("updateClient");
 
         group.MapPost("/{clientId}/archive", async (string clientId, ArchiveRequest request, IClientRepository repository, IOfferIndex index, CancellationToken ct) =>
         {
             await repository.SetArchivedAsync(clientId, request.Archived, ct);
-            var dto = await LoadAsync(clientId, repository, index, ct);
-            return dto;
+            return await LoadAsync(clientId, repository, index, ct);
         })
         .WithName("archiveClient");
 

@@ -65,8 +65,7 @@ internal static class SyncEndpoints
         {
             await coordinator.ScanDropFolderAsync(ct);
             await coordinator.PollWebRtcSignalsAsync(ct);
-            var status = await coordinator.GetStatusAsync(false, ct);
-            return status;
+            return await coordinator.GetStatusAsync(false, ct);
         })
         .WithName("scanSyncDropFolder");
 
@@ -79,8 +78,7 @@ internal static class SyncEndpoints
             }
             catch (Exception ex) when (ex is InvalidOperationException or LicenseServerException)
             {
-                var message = ex.Message;
-                return Results.Problem(detail: message, statusCode: StatusCodes.Status400BadRequest);
+                return Results.Problem(detail: ex.Message, statusCode: StatusCodes.Status400BadRequest);
             }
         })
         .WithName("createSyncInvite")
@@ -95,8 +93,7 @@ internal static class SyncEndpoints
             }
             catch (Exception ex) when (ex is InvalidOperationException or LicenseServerException)
             {
-                var message = ex.Message;
-                return Results.Problem(detail: message, statusCode: StatusCodes.Status400BadRequest);
+                return Results.Problem(detail: ex.Message, statusCode: StatusCodes.Status400BadRequest);
             }
         })
         .WithName("claimSyncInvite")
@@ -112,8 +109,7 @@ internal static class SyncEndpoints
             }
             catch (Exception ex) when (ex is InvalidOperationException or LicenseServerException)
             {
-                var message = ex.Message;
-                return Results.Problem(detail: message, statusCode: StatusCodes.Status400BadRequest);
+                return Results.Problem(detail: ex.Message, statusCode: StatusCodes.Status400BadRequest);
             }
         })
         .WithName("requestSameLicenseSyncPairing")
@@ -142,8 +138,7 @@ internal static class SyncEndpoints
             }
             catch (Exception ex) when (ex is InvalidOperationException or LicenseServerException)
             {
-                var message = ex.Message;
-                return Results.Problem(detail: message, statusCode: StatusCodes.Status400BadRequest);
+                return Results.Problem(detail: ex.Message, statusCode: StatusCodes.Status400BadRequest);
             }
         })
         .WithName("confirmSyncPairing")
@@ -158,8 +153,7 @@ internal static class SyncEndpoints
             }
             catch (Exception ex) when (ex is InvalidOperationException or LicenseServerException)
             {
-                var message = ex.Message;
-                return Results.Problem(detail: message, statusCode: StatusCodes.Status400BadRequest);
+                return Results.Problem(detail: ex.Message, statusCode: StatusCodes.Status400BadRequest);
             }
         })
         .WithName("updateSyncPairingScope")
@@ -181,8 +175,7 @@ internal static class SyncEndpoints
             }
             catch (InvalidOperationException ex)
             {
-                var message = ex.Message;
-                return Results.Problem(detail: message, statusCode: StatusCodes.Status400BadRequest);
+                return Results.Problem(detail: ex.Message, statusCode: StatusCodes.Status400BadRequest);
             }
         })
         .WithName("pushSyncPackage")
@@ -201,8 +194,7 @@ internal static class SyncEndpoints
             }
             catch (Exception ex) when (ex is InvalidOperationException or System.Security.Cryptography.CryptographicException)
             {
-                var message = ex.Message;
-                return Results.Problem(detail: message, statusCode: StatusCodes.Status400BadRequest);
+                return Results.Problem(detail: ex.Message, statusCode: StatusCodes.Status400BadRequest);
             }
         })
         .WithName("previewSyncInboxPackage")
@@ -218,8 +210,7 @@ internal static class SyncEndpoints
             }
             catch (Exception ex) when (ex is InvalidOperationException or System.Security.Cryptography.CryptographicException)
             {
-                var message = ex.Message;
-                return Results.Problem(detail: message, statusCode: StatusCodes.Status400BadRequest);
+                return Results.Problem(detail: ex.Message, statusCode: StatusCodes.Status400BadRequest);
             }
         })
         .WithName("applySyncInboxPackage")
@@ -234,8 +225,7 @@ internal static class SyncEndpoints
             }
             catch (InvalidOperationException ex)
             {
-                var message = ex.Message;
-                return Results.Problem(detail: message, statusCode: StatusCodes.Status404NotFound);
+                return Results.Problem(detail: ex.Message, statusCode: StatusCodes.Status404NotFound);
             }
         })
         .WithName("rejectSyncInboxPackage");
@@ -257,8 +247,7 @@ internal static class SyncEndpoints
             }
             catch (InvalidOperationException ex)
             {
-                var message = ex.Message;
-                return Results.Problem(detail: message, statusCode: StatusCodes.Status400BadRequest);
+                return Results.Problem(detail: ex.Message, statusCode: StatusCodes.Status400BadRequest);
             }
         })
         .WithName("undoSyncApply");
@@ -274,8 +263,7 @@ internal static class SyncEndpoints
             }
             catch (Exception ex) when (ex is System.Security.Cryptography.CryptographicException or InvalidOperationException or ArgumentException)
             {
-                var message = ex.Message;
-                return Results.Problem(detail: message, statusCode: StatusCodes.Status403Forbidden);
+                return Results.Problem(detail: ex.Message, statusCode: StatusCodes.Status403Forbidden);
             }
         })
         .WithName("receiveP2pSyncEnvelope");

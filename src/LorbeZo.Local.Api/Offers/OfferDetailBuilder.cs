@@ -90,7 +90,7 @@ public sealed class OfferDetailBuilder
             : await rendering.BrandForAsync(meta, cancellationToken);
         var seller = omitAppendix ? meta.Seller : OfferRenderService.EffectiveSeller(meta, brandSettings);
         var template = OfferTemplates.Of(meta);
-        var dto = new OfferDetailDto(
+        return new OfferDetailDto(
             meta.Id,
             meta.Number,
             meta.Title,
@@ -141,7 +141,6 @@ public sealed class OfferDetailBuilder
             new OfferTemplateInfoDto(template.Id, template.Name, brandSettings.Version, OfferStatusRules.IsIssued(meta.Status)),
             meta.SentAt,
             files.OfferFolder(meta.Id));
-        return dto;
     }
 
     /// <summary>Cena w katalogu nowsza niż na pozycji — z podpowiedzią do zastosowania.</summary>
