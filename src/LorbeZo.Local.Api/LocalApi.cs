@@ -121,7 +121,7 @@ public static class LocalApi
         // Initialization of the storage at startup — skipped while the OpenAPI document is generated.
         if (!IsGeneratingDocument) builder.Services.AddHostedService<StorageStartup>();
 
-        // Offers: the API projection of the Core document (KEY-045).
+        // Offers: the API projection of the Core document.
         builder.Services.AddSingleton<OfferDetailBuilder>();
         builder.Services.AddSingleton<OfferLineMapper>();
 

@@ -3,7 +3,7 @@ namespace LorbeZo.Local.Api.Contracts;
 /// <summary>
 /// Wire shape for one line's profitability — cost and the markup/margin
 /// percentages, as %.2f decimal strings (no money/percentage ever crosses the
-/// wire as a float, 00 §6 invariant 2).
+/// wire as a float).
 /// </summary>
 /// <param name="LineId">The line this entry profiles.</param>
 /// <param name="Cost">The line's cost cents, as a %.2f decimal string.</param>
@@ -19,7 +19,7 @@ public sealed record LineMarginDto(string LineId, string Cost, string MarkupPerc
 /// <summary>
 /// Wire shape for <see cref="OfferDocumentProfitability"/> — the Text model's
 /// derived profitability section of the offer payload: a per-line breakdown
-/// plus an offer-level summary (02 §3, 00 §6 invariant 1).
+/// plus an offer-level summary.
 /// </summary>
 /// <param name="Cost">The offer-wide cost summary, as a %.2f decimal string.</param>
 /// <param name="Profit">The offer-wide profit summary, as a %.2f decimal string.</param>

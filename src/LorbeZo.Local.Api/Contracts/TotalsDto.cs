@@ -4,10 +4,9 @@ namespace LorbeZo.Local.Api.Contracts;
 
 /// <summary>
 /// Wire shape for <see cref="OfferDocumentTotals"/> — the Text model's
-/// derived section of the offer payload (02 §3, 00 §6 invariant 1). One
+/// derived section of the offer payload. One
 /// <see cref="VatLineDto"/> per distinct VAT rate, with integer net/tax/gross
-/// cents summed across lines — no money ever crosses the wire as a float
-/// (00 §6 invariant 2).
+/// cents summed across lines — no money ever crosses the wire as a float.
 /// </summary>
 /// <param name="Net">Sum of all lines' net cents, as a %.2f decimal string.</param>
 /// <param name="Vat">One entry per distinct VAT rate, aggregated.</param>

@@ -11,11 +11,11 @@ namespace LorbeZo.Local.Api.Sources;
 
 /// <summary>
 /// Przeniesienie zatwierdzonych propozycji do roboczej sztuki — wyłącznie
-/// POST /apply (dodanie materiału, S4/Doc.) oraz autopilot pierwszego wyceniania
-/// (aktAi, Doc. 18 pkt 5.4). Każda decyzja i każda zmiana pozycji, sekcji,
+/// POST /apply (dodanie materiału) oraz autopilot pierwszego wyceniania.
+/// Każda decyzja i każda zmiana pozycji, sekcji,
 /// warunku handlowego, terminu lub uzgodnienia ma wpis zmiany AI w tym samym
 /// zapisie; ślad materiału to wpis source_application osobno (wywołujący zapisuje
-/// sztukę i — w ramach tej samej akcji — ślady, P18 §5.1). Nie selektor: każdy
+/// sztukę i — w ramach tej samej akcji — ślady). Nie selektor: każdy
 /// zatwierdzony potwierdza jeden konkretny cel; wpis w pozycji udokumentowany przez
 /// dodanie albo udokumentowaną zmianę istniejącej — nigdy milczące nadpisanie.
 /// </summary>
@@ -30,9 +30,9 @@ internal static class SourceApply
         string taxCode = selected.FirstOrDefault(p => p.Item.Apply == "taxCode")?.Item.ApplyValue is { } req
                          && TaxRates.TryGet(req, out _) ? req : TaxRates.ToConfirm;
 
-        // P09 §5.1 pkt 5: do pozycji dopisywany jest fragment artykułu — wzorzec
+        // Do pozycji dopisywany jest fragment artykułu — wzorzec
         // i jednostka artykułu, nie domyślne kpl/szt. Markdown sekcji „Zakres prac"
-        // dostaje artykuł jako punkt pierwszy (P18 §3.2, §4.2).
+        // dostaje artykuł jako punkt pierwszy.
         var newItems = new List<OfferItem>();
         var newCosts = new List<OfferCostLine>();
         var onOffer = meta.Items.Select(i => i.ProductId)
@@ -44,7 +44,7 @@ internal static class SourceApply
             if (line.ProductId is { } pid && !onOffer.Add(pid))
             {
                 // Artykuł jest już w ofercie (oba ścieżki: łamane i domyślne) —
-                // wzorzec nie może zdublować pozycji; wpis w pozycji w P18 §5.6.
+                // wzorzec nie może zdublować pozycji.
                 placements.Add(new Placement(p.Id, Effect.None));
                 continue;
             }
@@ -56,13 +56,13 @@ internal static class SourceApply
                 // pogrubiony wzorzec, nie artykuł sam z siebie. Sprzedaż w opakowaniach
                 // odpada: artykuł zapada się do ryczałtu, a wzorzec wymaga ilości.
                 // Ekran zakresu zamyka wzorzec: ilość z opisu przenoszona, zgodność
-                // z artykułem sprzedażowym sama sprawdzana (P17 §3.4, P09 §5.1 pkt 5).
+                // z artykułem sprzedażowym sama sprawdzana.
                 if (item.QuantityBasis is null && line.Quantity is { } q
                     && line.Unit == article.Unit)
                     item = item with { Quantity = q };
                 else if (item.QuantityBasis is not null && !line.Scope && line.Quantity is not null)
                     // Wzorzec w pełnych opakowaniach: rozmiary nie dają się złożyć przez
-                    // snapshot (P09 §5.1 pkt 5, P18 §7.6) — ilość ustawia handlowiec.
+                    // snapshot — ilość ustawia handlowiec.
                     item = item with
                     {
                         ReviewNote = "Sprzedaż w pełnych opakowaniach — wpisz potrzebną ilość"
@@ -95,7 +95,7 @@ internal static class SourceApply
             });
         }
 
-        // Decyzje rozsiane w sztuce (P18 §3.1, §5.5, §15.6): warunki handlowe
+        // Decyzje rozsiane w sztuce: warunki handlowe
         // w paymentTerms, brief w polach, uzgodnienia jako punkty Uzgodnień.
         var brief = meta.Brief ?? new OfferBrief();
         var terms = meta.PaymentTerms;
@@ -117,7 +117,7 @@ internal static class SourceApply
                     effect = Effect.Internal;
                     break;
                 // Budżet i wymagania klienta edytowane przez handlowca mają pierwszeństwo
-                // przed propozycją (P18 §5 pkt 4: scalenie nie rusza pól z wpisem
+                // przed propozycją (scalenie nie rusza pól z wpisem
                 // user_change); pole jest edytowalne w razie pomyłki.
                 case "needs" when string.IsNullOrWhiteSpace(brief.Needs):
                     brief = brief with { Needs = value };
@@ -130,7 +130,7 @@ internal static class SourceApply
                     effect = Effect.Internal;
                     break;
                 case "agreements":
-                    // Uzgodnienia od klienta (Doc. 15 §4.7 — propozycja, nie fakt
+                    // Uzgodnienia od klienta (propozycja, nie fakt
                     // o cenie): punkt listy, chyba że już tam jest.
                     if (brief.Agreements is null
                         || !FactGuard.PhraseOccursIn(value, brief.Agreements))
@@ -162,7 +162,7 @@ internal static class SourceApply
                 p.Item.Apply));
         }
 
-        // Markdown sekcji (P18 §5 pkt 4): propozycja edycji wygrywa i jest zapisywana
+        // Markdown sekcji: propozycja edycji wygrywa i jest zapisywana
         // w historii jako zmiana NALEŻĄCA do jej źródła (source_application w tym samym
         // zapisie) — nie użytkownika, nie więcej niż scalenie. Zakres z artykułów
         // trafia wyłącznie do pustej sekcji „Zakres prac".
@@ -195,7 +195,7 @@ internal static class SourceApply
             }
 
             var value = proposal.Item.ApplyValue ?? proposal.Item.Value;
-            // Gdy artykuł wszedł do tej sekcji jako punkt pierwszy (P18 §4.2),
+            // Gdy artykuł wszedł do tej sekcji jako punkt pierwszy,
             // ta sama postać punktu oznacza wykonanie propozycji, nie nowy punkt.
             var currentMarkdown = blocks[idx].Markdown;
             if (proposal.ReplaceLine is null
@@ -241,20 +241,20 @@ internal static class SourceApply
 
     /// <summary>
     /// Skutek propozycji w sztuce — odsyłacz dla interfejsu, jedno znaczenie dla
-    /// odmian problemu i wyników braków (P18 §10.4): nie „zastosowano", dopóki
+    /// odmian problemu i wyników braków: nie „zastosowano", dopóki
     /// cała propozycja nie znalazła miejsca.
     /// </summary>
     public enum Effect
     {
-        /// <summary>Dopisana pozycja cennikowa w zakresie prac (P18 §3.2).</summary>
+        /// <summary>Dopisana pozycja cennikowa w zakresie prac.</summary>
         Line,
-        /// <summary>Propozycja edycji zapisana w treści sekcji (P18 §5.4 kryt. 3).</summary>
+        /// <summary>Propozycja edycji zapisana w treści sekcji.</summary>
         Block,
         /// <summary>Warunki handlowe ustawione.</summary>
         Payment,
-        /// <summary>Zmiana należna do propozycji, nie użytkownika — historia wg Doc. 18 §5.5.</summary>
+        /// <summary>Zmiana należna do propozycji, nie użytkownika.</summary>
         Internal,
-        /// <summary>Propozycja nie trafiła — powód w odsyłaczu (P18 §10.4).</summary>
+        /// <summary>Propozycja nie trafiła — powód w odsyłaczu.</summary>
         None,
     }
 
@@ -263,7 +263,7 @@ internal static class SourceApply
                                 IReadOnlyList<Placement> Placements);
 
     /// <summary>
-    /// Ślad materiału (P18 §5.1): osobny wpis source_application w tym samym zapisie.
+    /// Ślad materiału: osobny wpis source_application w tym samym zapisie.
     /// Pozycje sztuki mają identyfikatory nadawane wyłącznie wewnątrz sztuki, znane
     /// dopiero po zapisie — powiązanie materiału z miejscem odbywa się po zapisie
     /// sztuki (zapis idempotentny), jako ostatnia operacja transakcji apply.

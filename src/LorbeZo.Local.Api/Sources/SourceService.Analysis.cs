@@ -34,7 +34,7 @@ internal sealed partial class SourceService
                 return;
             }
 
-            // Step 1 — reading: a corrected reading always wins; otherwise a validated cached
+            // Reading: a corrected reading always wins; otherwise a validated cached
             // reading is reused. Only OCR readings can be doubtful.
             if (!await SetStateAsync(job, SourceJobState.Reading, ReadingLabel(material.Format), null, cancellationToken)) return;
             var reading = await EnsureReadingAsync(job, material, version, cancellationToken);
@@ -45,7 +45,7 @@ internal sealed partial class SourceService
                 return; // the job waits for confirmation
             }
 
-            // Step 2 — analysis; reuse a validated analysis unless forced.
+            // Analysis; reuse a validated analysis unless forced.
             stage = SourceJobState.Analyzing;
             if (!await SetStateAsync(job, SourceJobState.Analyzing, "Analiza", null, cancellationToken)) return;
             await EnsureAnalysisAsync(job, stored.Document, material, version, reading, cancellationToken);
