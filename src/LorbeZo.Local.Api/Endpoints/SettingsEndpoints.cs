@@ -44,7 +44,7 @@ internal static class SettingsEndpoints
         backups.MapPut("/settings", (BackupSettingsRequest request, BackupManager manager, AppSettingsStore settings) =>
         {
             if (request.Folder is { Length: > 0 } folder && !Path.IsPathFullyQualified(folder))
-                return (IResult)Results.ValidationProblem(new Dictionary<string, string[]>
+                return Results.ValidationProblem(new Dictionary<string, string[]>
                 {
                     ["folder"] = ["Podaj pełną ścieżkę folderu na kopie."]
                 });
