@@ -1,7 +1,7 @@
 using System.Globalization;
 using System.Text;
 using System.Text.RegularExpressions;
-using LorbeZo.Services;
+using LorbeZo.Local.Core.Services;
 
 namespace LorbeZo.Local.Core.Ai;
 

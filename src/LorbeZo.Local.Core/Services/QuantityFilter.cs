@@ -1,7 +1,7 @@
 using System.Text.RegularExpressions;
 using LorbeZo.Contracts;
 
-namespace LorbeZo.Services;
+namespace LorbeZo.Local.Core.Services;
 
 public partial class QuantityFilter
 {

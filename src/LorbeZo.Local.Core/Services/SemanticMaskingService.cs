@@ -4,7 +4,7 @@ using LorbeZo.Contracts;
 using System.Text.Json.Nodes;
 using System.Text.Json;
 
-namespace LorbeZo.Services;
+namespace LorbeZo.Local.Core.Services;
 
 public partial class SemanticMaskingService
 {

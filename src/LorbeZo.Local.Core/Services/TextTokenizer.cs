@@ -1,6 +1,6 @@
 using System.Text.RegularExpressions;
 
-namespace LorbeZo.Services;
+namespace LorbeZo.Local.Core.Services;
 
 public partial class TextTokenizer
 {
