@@ -130,7 +130,7 @@ public sealed partial class DraftingService
             return new DraftResult(DraftState.NeedsReview, null, "Digital-worker orchestrator was not configured.", null, null);
         }
 
-        var engraArgs = new List<string>
+        var scriptArguments = new List<string>
         {
             "--mail", request.FirmContext!,
             "--task", request.Prompt,
@@ -139,12 +139,12 @@ public sealed partial class DraftingService
             "--non-interactive"
         };
 
-        var runner = worker.Runner ?? RunEngraAsync;
+        var runner = worker.Runner ?? RunOrchestratorAsync;
 
         ScriptResult result;
         try
         {
-            result = await runner(scriptPath, engraArgs, ct);
+            result = await runner(scriptPath, scriptArguments, ct);
         }
         catch (OperationCanceledException)
         {

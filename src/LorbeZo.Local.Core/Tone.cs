@@ -163,18 +163,18 @@ public static partial class Tone
 
         var paragraphs = new List<string>();
 
-        foreach (var raw1 in raw)
+        foreach (var paragraph in raw)
         {
-            if (raw1 == "---")
+            if (paragraph == "---")
             {
                 if (paragraphs.Count > 0)
                 {
-                    paragraphs.Add(raw1);
+                    paragraphs.Add(paragraph);
                 }
                 continue;
             }
 
-            var normalized = Norm(raw1, projectTitle);
+            var normalized = Norm(paragraph, projectTitle);
             if (normalized == "") continue;
             if (Deny(normalized)) continue;
             paragraphs.Add(normalized);
@@ -211,9 +211,9 @@ public static partial class Tone
             var splitProject = SplitProject(filtered[0]);
             if (splitProject.Length > 0)
             {
-                var idx2 = filtered[0].LastIndexOf(" — ", StringComparison.Ordinal);
-                var main = filtered[0][..idx2].Trim();
-                var description = filtered[0][(idx2 + 3)..].Trim();
+                var idx = filtered[0].LastIndexOf(" — ", StringComparison.Ordinal);
+                var main = filtered[0][..idx].Trim();
+                var description = filtered[0][(idx + 3)..].Trim();
                 filtered.RemoveAt(0);
                 filtered.Insert(0, main);
                 if (description != "")

@@ -175,7 +175,7 @@ public sealed class AiOperations
         var buysMaterials = doc.RootElement.GetProperty("client_buys_materials").GetBoolean();
         var ordersWork = doc.RootElement.GetProperty("client_orders_work").GetBoolean();
         var proposals = new List<ProductProposal>();
-        var decided = new List<string>();
+        var rejected = new List<string>();
         foreach (var candidate in candidates)
         {
             if (doc.RootElement.GetProperty("decisions").TryGetProperty(candidate.Id, out var yes) && yes.GetBoolean())
@@ -184,12 +184,12 @@ public sealed class AiOperations
                 if (deliveryOk)
                     proposals.Add(new ProductProposal(candidate.Id, candidate.WhenToPropose ?? ""));
                 else
-                    decided.Add(candidate.Id);
+                    rejected.Add(candidate.Id);
             }
         }
         var questions = doc.RootElement.GetProperty("questions").EnumerateArray()
             .Select(e => e.GetString() ?? "").Where(q => q.Length > 0).ToList();
-        return new ProductProposals(proposals, questions, decided, buysMaterials, ordersWork, result);
+        return new ProductProposals(proposals, questions, rejected, buysMaterials, ordersWork, result);
     }
 
     /// <summary>
@@ -330,7 +330,7 @@ public sealed class AiOperations
 
         using var doc = JsonDocument.Parse(result.Content);
         var root = doc.RootElement;
-        var unchecked0 = 0;
+        var dropped = 0;
 
         // A string is kept only when its quote occurs in the source — the deterministic
         // firewall against an injected document putting the model's own words in.
@@ -351,7 +351,7 @@ public sealed class AiOperations
         foreach (var key in new[] { "customer", "investment_address", "deadline", "payment_terms", "valid_until" })
         {
             var element = root.GetProperty(key);
-            var value = element.ValueKind == JsonValueKind.Object ? Grounded(element, documentText, ref unchecked0) : null;
+            var value = element.ValueKind == JsonValueKind.Object ? Grounded(element, documentText, ref dropped) : null;
             if (value is not null) scalars[key] = value;
         }
 
@@ -368,14 +368,14 @@ public sealed class AiOperations
             if (FactGuard.QuoteOccursIn(item.Quote, documentText) && numbers.All(quoted.Contains))
                 items.Add(item);
             else
-                unchecked0++;
+                dropped++;
         }
 
         return new ReferenceAnalysis(
             root.GetProperty("section_titles").EnumerateArray().Select(e => e.GetString() ?? "").Where(s => s.Length > 0).ToList(),
             scalars, items,
             root.GetProperty("warnings").EnumerateArray().Select(e => e.GetString() ?? "").Where(s => s.Length > 0).ToList(),
-            unchecked0, result);
+            dropped, result);
     }
 
     /// <summary>

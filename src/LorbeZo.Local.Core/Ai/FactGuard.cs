@@ -109,11 +109,11 @@ public static partial class FactGuard
     private static string Money(string text, string allowed, List<Violation> violations)
     {
         var foldedAllowed = Fold(allowed);
-        foreach (Match match in QuantityFilter.SafeSkuRegex().Matches(text))
+        foreach (Match match in MoneyFilter.MoneyRegex().Matches(text))
             if (!foldedAllowed.Contains(Fold(match.Value), StringComparison.Ordinal))
                 violations.Add(new Violation(ViolationKind.InventedPrice, match.Value,
                     $"Kwota „{match.Value}” w tekście: ceny podaje tabela wyceny."));
-        return QuantityFilter.SafeSkuRegex().Replace(text, " ");
+        return MoneyFilter.MoneyRegex().Replace(text, " ");
     }
 
     private static void Commitments(string text, string foldedSources, List<Violation> violations)

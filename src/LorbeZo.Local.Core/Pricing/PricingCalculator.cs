@@ -31,9 +31,9 @@ public static class PricingCalculator
         if (item.DiscountRate < 0 || item.DiscountRate > 1) throw new PricingException($"Pozycja {item.LineId}: rabat musi mieścić się w przedziale 0–100%.");
         if (!TaxRates.TryGet(item.TaxCode, out _)) throw new PricingException($"Pozycja {item.LineId}: nieznane oznaczenie VAT „{item.TaxCode}”.");
 
-        decimal gross = item.Quantity * item.UnitPriceNet;
-        decimal netBeforeDiscount = RoundMoney(gross);
-        decimal net = RoundMoney(gross * (1m - item.DiscountRate));
+        decimal undiscounted = item.Quantity * item.UnitPriceNet;
+        decimal netBeforeDiscount = RoundMoney(undiscounted);
+        decimal net = RoundMoney(undiscounted * (1m - item.DiscountRate));
         return new LineTotal(item.LineId, netBeforeDiscount, netBeforeDiscount - net, net, item.TaxCode);
     }
 

@@ -62,11 +62,11 @@ public static partial class SourceProposalBuilder
             var id = ProposalId(input.Material.Id, key, occurrence);
             var decided = state.Decisions.TryGetValue(id, out var decision);
             var resolved = decided ? WithDecision(item, decision!) : item;
-            var change2 = kind == ProposalKind.Content && block is not null && (item.Status != ChecklistStatus.Ok || decided)
+            var targetBlock = kind == ProposalKind.Content && block is not null && (item.Status != ChecklistStatus.Ok || decided)
                 ? offer.Blocks.FirstOrDefault(b => b.Id == block)
                 : null;
-            var (before, after) = change2 is not null
-                ? (change2.Markdown, ContentChange.Apply(change2.Markdown, change, resolved.ApplyValue ?? resolved.Value))
+            var (before, after) = targetBlock is not null
+                ? (targetBlock.Markdown, ContentChange.Apply(targetBlock.Markdown, change, resolved.ApplyValue ?? resolved.Value))
                 : (null, null);
 
             var appliedId = appliedElsewhere.GetValueOrDefault(key);
@@ -269,21 +269,21 @@ public static partial class SourceProposalBuilder
                         break;
                     case RequestPartKind.Deadline:
                         var deadline = part.Quote;
-                        yield return (ProposalKind.Field, meta.Brief?.Deadline is { Length: > 0 } forAi
-                                ? SourceReader.SameDeadline(forAi, deadline)
+                        yield return (ProposalKind.Field, meta.Brief?.Deadline is { Length: > 0 } briefDeadline
+                                ? SourceReader.SameDeadline(briefDeadline, deadline)
                                     ? new ChecklistItem("request-deadline", GroupRequests, "Termin", deadline,
                                         ChecklistStatus.Ok, source, "Zgodne z opisem potrzeb",
                                         ChecklistFix.None, Apply: "deadline", ApplyValue: deadline)
-                                    : ReferenceChecklistBuilder.ConflictItem("request-deadline", "Termin", deadline, source, "deadline", forAi, GroupRequests)
+                                    : ReferenceChecklistBuilder.ConflictItem("request-deadline", "Termin", deadline, source, "deadline", briefDeadline, GroupRequests)
                                 : new ChecklistItem("request-deadline", GroupRequests, "Termin", deadline,
                                     ChecklistStatus.Found, source, "Z prośby klienta — trafi do terminu w opisie potrzeb.",
                                     ChecklistFix.None, Apply: "deadline", ApplyValue: deadline), null, null);
                         // The same term must reach the offer text, or the document keeps a date nobody asked for.
                         if (termsBlock is not null)
                         {
-                            var (existing, hasTerm) = DeadlineLine(termsBlock.Markdown);
+                            var (existing, existingTerm) = DeadlineLine(termsBlock.Markdown);
                             var sentence = "Termin realizacji: " + deadline + ".";
-                            if (hasTerm is not null && SourceReader.SameDeadline(hasTerm, deadline))
+                            if (existingTerm is not null && SourceReader.SameDeadline(existingTerm, deadline))
                             {
                                 yield return (ProposalKind.Content, new ChecklistItem("request-content", GroupContent,
                                         $"Sekcja „{Title(termsBlock)}”", sentence, ChecklistStatus.Ok, source,
@@ -291,7 +291,7 @@ public static partial class SourceProposalBuilder
                             }
                             else
                             {
-                                yield return (ProposalKind.Content, hasTerm is null
+                                yield return (ProposalKind.Content, existingTerm is null
                                         ? new ChecklistItem("request-content", GroupContent,
                                             $"Sekcja „{Title(termsBlock)}”", sentence, ChecklistStatus.Found, source,
                                             $"Dopisze termin do sekcji „{Title(termsBlock)}”.", ChecklistFix.None, Apply: "content", ApplyValue: sentence)
@@ -485,12 +485,12 @@ public static partial class SourceProposalBuilder
                 }
                 else
                 {
-                    var earlier2 = proposals.FirstOrDefault(o => o.MaterialId != proposal.MaterialId
+                    var similar = proposals.FirstOrDefault(o => o.MaterialId != proposal.MaterialId
                         && o.Kind == ProposalKind.Line && o.Item.Line is { } l && o.ContentKey != proposal.ContentKey
                         && SameName(l.Name, line.Name) && !o.ConflictsWith.Contains(proposal.Id) && proposals.IndexOf(o) < proposals.IndexOf(proposal));
-                    if (earlier2 is not null)
+                    if (similar is not null)
                     {
-                        note = $"Podobna pozycja jest w materiale „{names[earlier2.MaterialId]}”: „{earlier2.Item.Line!.Name}”.";
+                        note = $"Podobna pozycja jest w materiale „{names[similar.MaterialId]}”: „{similar.Item.Line!.Name}”.";
                     }
                 }
             }
