@@ -18,5 +18,5 @@ namespace LorbeZo.Local.Core.Documents
         Func<string, CatalogMatch?> TableMatch,
         Func<string, IReadOnlyList<CatalogMatch>> ScopeMatches,
         DateTime Now,
-        int MaxLines = 160);
+        int MaxLines = ReferenceScope.MaxLines);
 }

@@ -234,7 +234,7 @@ public static partial class ReferenceChecklistBuilder
             if (item.Line is null && item.Source?.Confidence is { } c && item.Status is ChecklistStatus.Found or ChecklistStatus.Ok)
             {
                 var confidence = c;
-                items[i] = confidence < 0.85
+                items[i] = confidence < DocumentText.ReliableConfidence
                     ? item with
                     {
                         Status = ChecklistStatus.Need,
@@ -246,7 +246,7 @@ public static partial class ReferenceChecklistBuilder
 
         var scanPages = text.Pages.Where(p => p.Source != PageSource.Text)
             .Select(p => new ScanPage(p.Number, p.Source == PageSource.Ocr,
-                p.Confidence, Weak: p.Source == PageSource.Ocr && p.Confidence < 0.7))
+                p.Confidence, Weak: p.Source == PageSource.Ocr && p.Confidence < DocumentText.WeakPageConfidence))
             .ToList();
         foreach (var page in scanPages.Where(p => p.Weak))
         {
@@ -309,7 +309,7 @@ public static partial class ReferenceChecklistBuilder
         {
             fix = fix == ChecklistFix.None ? ChecklistFix.Quantity : fix;
             status = ChecklistStatus.Need;
-            note.Insert(0, confidence < 0.85
+            note.Insert(0, confidence < DocumentText.ReliableConfidence
                 ? $"Niepewny odczyt ze skanu (pewność {Percent(confidence)}) — porównaj nazwę, ilość i jednostkę z dokumentem"
                 : $"Wiersz ze skanu (pewność {Percent(confidence)}) — sprawdź ilość i jednostkę z dokumentem");
         }
@@ -336,7 +336,7 @@ public static partial class ReferenceChecklistBuilder
         var fix = ChecklistFix.None;
         if (scope.Source.Confidence is { } confidence)
         {
-            if (confidence < 0.85)
+            if (confidence < DocumentText.ReliableConfidence)
             {
                 status = ChecklistStatus.Need;
                 note.Insert(0, $"Niepewny odczyt ze skanu (pewność {Percent(confidence)}) — porównaj treść z dokumentem");

@@ -48,7 +48,7 @@ public static partial class ReferenceScope
         {
             foreach (var line in page.Lines)
             {
-                if (line.Confidence is < 0.4) continue;
+                if (line.Confidence is < DocumentText.NoiseConfidence) continue;
                 var (clean, bullet) = Clean(line.Text);
                 if (!clean.Any(char.IsLetterOrDigit))
                 {

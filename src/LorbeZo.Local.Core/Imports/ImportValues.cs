@@ -93,7 +93,7 @@ public static partial class ImportValues
             "0,05" or "0.05" => "5",
             _ => t,
         };
-        return t != "?" && TaxRates.TryGet(t, out _) ? t : null;
+        return t != TaxRates.ToConfirm && TaxRates.TryGet(t, out _) ? t : null;
     }
 
     [GeneratedRegex(@"\s*(zł|zl|pln)\.?\s*$", RegexOptions.IgnoreCase)]

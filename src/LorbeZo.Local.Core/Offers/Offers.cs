@@ -15,7 +15,7 @@ public static class OfferTemplates
     {
         OfferType.Materials => [
             new("intro", null, ""),
-            new("pricing", "pricing-table", "## Lista materiałów"),
+            new("pricing", OfferBlock.PricingTableType, "## Lista materiałów"),
             new("delivery", null, "## Dostawa i rozładunek"),
             new("terms", null, "## Płatność i warunki"),
             new("contact", null, "## Kontakt")
@@ -25,14 +25,14 @@ public static class OfferTemplates
             new("overview", null, "## Proponowane rozwiązanie"),
             new("scope", null, "## Zakres prac i wyłączenia"),
             new("schedule", null, "## Harmonogram"),
-            new("pricing", "pricing-table", "## Wycena robocizny"),
+            new("pricing", OfferBlock.PricingTableType, "## Wycena robocizny"),
             new("acceptance", null, "## Odbiór prac")
         ],
         _ => [
             new("intro", null, ""),
             new("overview", null, "## Proponowane rozwiązanie"),
             new("scope", null, "## Zakres prac"),
-            new("pricing", "pricing-table", "## Wycena: materiały i robocizna"),
+            new("pricing", OfferBlock.PricingTableType, "## Wycena: materiały i robocizna"),
             new("terms", null, "## Warunki realizacji"),
             new("contact", null, "## Kontakt i akceptacja")
         ]

@@ -23,7 +23,7 @@ public sealed record SourceCoverage(
         List<int> unread = text?.Pages.Where(p => p.Source == PageSource.Unread ||
             p.Source == PageSource.Ocr && p.Confidence == 0.0).Select(p => p.Number).ToList() ?? new();
         List<int> weak = text?.Pages.Where(p => p.Source == PageSource.Ocr &&
-            p.Confidence is > 0 and < 0.7).Select(p => p.Number).ToList() ?? new();
+            p.Confidence is > 0 and < DocumentText.WeakPageConfidence).Select(p => p.Number).ToList() ?? new();
 
         return new SourceCoverage(
             Pages: pages, UnreadPages: unread, WeakPages: weak,

@@ -163,7 +163,7 @@ public static partial class SourceProposalBuilder
                 text, analysis.Scope,
                 name => analysis.TableMatches.GetValueOrDefault(name),
                 name => analysis.ScopeMatches.GetValueOrDefault(name) ?? new List<CatalogMatch>(),
-                now, 800));
+                now, SourceReader.MaxLines));
             items = checklist.Items;
             warnings = analysis.Warnings.Concat(checklist.Warnings).ToArray();
             injections = checklist.Injections;
