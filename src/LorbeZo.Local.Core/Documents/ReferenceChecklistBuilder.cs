@@ -231,9 +231,8 @@ public static partial class ReferenceChecklistBuilder
         for (var i = 0; i < items.Count; i++)
         {
             var item = items[i];
-            if (item.Line is null && item.Source?.Confidence is { } c && item.Status is ChecklistStatus.Found or ChecklistStatus.Ok)
+            if (item.Line is null && item.Source?.Confidence is { } confidence && item.Status is ChecklistStatus.Found or ChecklistStatus.Ok)
             {
-                var confidence = c;
                 items[i] = confidence < DocumentText.ReliableConfidence
                     ? item with
                     {

@@ -356,9 +356,9 @@ public static partial class SourceProposalBuilder
                 covered = true;
                 status = ai.Assessment switch
                 {
-                    global::LorbeZo.Local.Core.Ai.RequirementAssessment.Covered => RequirementStatus.Covered,
-                    global::LorbeZo.Local.Core.Ai.RequirementAssessment.Missing => RequirementStatus.Missing,
-                    global::LorbeZo.Local.Core.Ai.RequirementAssessment.NotApplicable => RequirementStatus.NotApplicable,
+                    RequirementAssessment.Covered => RequirementStatus.Covered,
+                    RequirementAssessment.Missing => RequirementStatus.Missing,
+                    RequirementAssessment.NotApplicable => RequirementStatus.NotApplicable,
                     _ => RequirementStatus.ToCheck
                 };
             }
