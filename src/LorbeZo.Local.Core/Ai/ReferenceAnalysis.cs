@@ -3,7 +3,7 @@ using System.Text.Json;
 namespace LorbeZo.Local.Core.Ai;
 
 /// <summary>
-/// F2 analyze-step result: reference-doc section titles, labeled document
+/// Analyze-step result: reference-doc section titles, labeled document
 /// fields, and extracted items. Every value carries the verbatim source
 /// quote the model must emit.
 /// <see cref="Raw"/> holds the raw model output.

@@ -1,6 +1,6 @@
 namespace LorbeZo.Local.Core.Brand;
 
-/// <summary>Dane firmy widoczne w stopce dokumentu (Faza 10).</summary>
+/// <summary>Dane firmy widoczne w stopce dokumentu.</summary>
 public sealed record CompanyProfile
 {
     public string Name { get; init; } = "";
@@ -13,7 +13,7 @@ public sealed record CompanyProfile
 }
 
 /// <summary>
-/// Handlowiec — ID proponowany w dossier oferty ze slugu ops_user (Faza 8),
+/// Handlowiec — ID proponowany w dossier oferty ze slugu ops_user,
 /// edytowalny. Dane na ofercie to snapshot — zmiana profilu nie rusza wystawionych.
 /// </summary>
 public sealed record SellerProfile
@@ -35,11 +35,11 @@ public sealed record DocumentDesign
     /// <summary>Kolor marki: tytuły, tabela, akcenty. Walidowany do #RRGGBB przy PUT.</summary>
     public string BrandColor { get; init; } = DefaultColor;
 
-    /// <summary>null = profil (Inter, PDF.js-safe); ustawione = font wgrany (Faza 5.5) — na razie profil.</summary>
+    /// <summary>null = profil (Inter, PDF.js-safe); ustawione = font wgrany — na razie profil.</summary>
     public DocumentFonts? Fonts { get; init; }
 
     /// <summary>
-    /// Layout nagłówka (Faza 10, ADR-027): Logo — LogoAssetId 160×52pt i meta po prawej;
+    /// Layout nagłówka (ADR-027): Logo — LogoAssetId 160×52pt i meta po prawej;
     /// Centered — wyśrodkowany: tytuł, folder, logo 140px pod spodem, header 30pt.
     /// ADR-N037: Banner — znak lewo + pasek firmy; Hero — znak nad linią (height 88pt).
     /// </summary>

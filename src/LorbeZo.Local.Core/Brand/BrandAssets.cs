@@ -1,10 +1,10 @@
 namespace LorbeZo.Local.Core.Brand;
 
 /// <summary>
-/// Biblioteka firmowa (Faza 10, ADR-027). Asset = bytes SHA-256-deduplikowane,
+/// Biblioteka firmowa (ADR-027). Asset = bytes SHA-256-deduplikowane,
 /// rola nadawana dopiero przy użyciu — usunięcie roli/asetu blokuje się, gdy
 /// asset może być zużyty w jakimś PDF-ie (asset-used w DocumentGenerator).
-/// Mat.2: client_rep — profilowe po kliencie, zwykła galeria ją pomija
+/// client_rep — profilowe po kliencie, zwykła galeria ją pomija
 /// (rep-leak guard wzorcem commercialFacts).
 /// </summary>
 public sealed record BrandAsset

@@ -28,7 +28,7 @@ public static class SourceMaterials
 
     public static string NewId() => Ids.New(IdPrefix);
 
-    /// <summary>Istniejąca dokumentacja wchodzi jako materiał źródłowy jedno-plikowy — bez przenoszenia plików (decyzja 4 planu).</summary>
+    /// <summary>Istniejąca dokumentacja wchodzi jako materiał źródłowy jedno-plikowy — bez przenoszenia plików.</summary>
     public static SourceMaterial FromLegacy(ReferenceDocument reference, DateTime addedAt) => new()
     {
         Id = "src_legacy" + reference.Sha256[..Math.Min(16, reference.Sha256.Length)].ToLowerInvariant(),
@@ -56,7 +56,7 @@ public static class SourceMaterials
             _ => SourceFormat.Text,
         };
 
-    /// <summary>Względna ścieżka materiału wewnątrz sesji — bez rooted/drive/„..", max 260 (EN-X5-006).</summary>
+    /// <summary>Względna ścieżka materiału wewnątrz sesji — bez rooted/drive/„..", max 260.</summary>
     public static bool IsSafeRelativePath(string path) => path.Length is > 0 and <= 260
         && !Path.IsPathRooted(path) && !path.Contains(':', StringComparison.Ordinal)
         && path.Replace('\\', '/').Split('/').All(part => part.Length > 0 && part != "." && part != "..");
