@@ -68,7 +68,7 @@ public sealed record DocumentText(IReadOnlyList<TextPage> Pages, IReadOnlyList<s
         string.Join('\n', Pages.Select(p =>
             $"[s. {p.Number}]\n{string.Join('\n', p.Lines.Where(l => l.Confidence is not { } c || c >= NoiseConfidence).Select(l => l.Text))}"));
 
-    /// <summary>Fallback dla zwykłego tekstu (Core nie umie w pypdf — podaje to host, który go ma).</summary>
+    /// <summary>Fallback dla zwykłego tekstu (Core nie umie w PdfPig — podaje to host, który go ma).</summary>
     public static DocumentText FromPlainText(string text) =>
         new([new TextPage(1, 0, 0, text.ReplaceLineEndings("\n").Split('\n')
             .Where(l => l.Trim().Length > 0).Select(l => new TextLine(l.Trim(), null)).ToList())], []);

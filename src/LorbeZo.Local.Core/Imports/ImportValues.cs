@@ -9,7 +9,7 @@ namespace LorbeZo.Local.Core.Imports;
 
 /// <summary>
 /// Wynik normalizacji liczby. <paramref name="Value"/> jest
-/// zaokrąglony do <see cref="ImportValues.PriceDecimals"/> miejsc; °null° przy <paramref name="Problem"/>.
+/// zaokrąglony do <see cref="ImportValues.PriceDecimals"/> miejsc; <c>null</c> przy <paramref name="Problem"/>.
 /// </summary>
 public readonly record struct ParsedNumber(decimal? Value, NumberProblem Problem);
 
@@ -28,7 +28,7 @@ public static partial class ImportValues
     /// (wg <paramref name="separator"/>), dopuszcza separator tysięcy w grupach po trzy cyfry
     /// (np. "1.234,56" → 1234,56), a zapis z samym separatorem tysięcy (np. "1.234") oznacza jako niejednoznaczny.
     /// Wynik zawsze zaokrąglony do <see cref="PriceDecimals"/>.
-    /// Pusta komórka/sam łącznik = brak liczby (°null°, °None°), arkusz nic nie zapisał — nie błąd.
+    /// Pusta komórka/sam łącznik = brak liczby (<c>null</c>, <c>None</c>), arkusz nic nie zapisał — nie błąd.
     /// </summary>
     public static ParsedNumber ParseNumber(SheetCell cell, DecimalSeparator separator)
     {
@@ -77,7 +77,7 @@ public static partial class ImportValues
     /// <summary>
     /// Stawka VAT z pliku: procent (ze znakiem % lub bez), zapis ułamkowy (0,23)
     /// i etykiety (zw = zwolnione, o.o = odwrotne obciążenie, np = nie podlega).
-    /// °null° oznacza stawkę nieznaną w <see cref="TaxRates"/>.
+    /// <c>null</c> oznacza stawkę nieznaną w <see cref="TaxRates"/>.
     /// </summary>
     public static string? ParseTaxCode(string text)
     {
