@@ -161,7 +161,7 @@ public sealed class PdfCatalogImportService(
                 notes.Add(price.Value is null ? $"Niepewny odczyt ceny „{row.Price}”" : "Cena ofertowa");
             }
 
-            var confident = row.Line.Confidence is not { } confidence || confidence >= 0.85;
+            var confident = row.Line.Confidence is not { } confidence || confidence >= DocumentText.ReliableConfidence;
             if (row.Line.Confidence is { } value)
             {
                 notes.Insert(0, confident
