@@ -29,13 +29,13 @@ internal static class OfferEditEndpoints
             };
             var offer = await service.CreateDraftAsync(input, ct);
             var location = $"/api/offers/{offer.Id}";
-            var body = await detail.BuildAsync(offer, ct, omitAppendix: false);
+            var body = await detail.BuildAsync(offer, ct, historical: false);
             return Results.Created(location, body);
         }).WithName("createOffer").Produces<OfferDetailDto>(StatusCodes.Status201Created);
 
         offers.MapGet("/{offerId}", static async (string offerId, OfferService service, OfferDetailBuilder detail,
             CancellationToken ct) => await detail.BuildAsync(
-                await service.GetAsync(offerId, ct), ct, omitAppendix: false)).WithName("getOffer");
+                await service.GetAsync(offerId, ct), ct, historical: false)).WithName("getOffer");
 
         app.MapOfferHistoryEndpoints();
 
@@ -44,7 +44,7 @@ internal static class OfferEditEndpoints
         {
             var offer = await service.UpdateAsync(offerId, Version(request.Expected), OperationId(request.OperationId),
                 d => d with { Metadata = d.Metadata with { Title = Clean(request.Title)! } }, ct);
-            return await detail.BuildAsync(offer, ct, omitAppendix: false);
+            return await detail.BuildAsync(offer, ct, historical: false);
         }).WithName("updateOfferTitle");
 
 #pragma warning disable MA0051 // Long endpoint methods keep related inputs visible; splitting sequential steps would obscure them.
@@ -54,7 +54,7 @@ internal static class OfferEditEndpoints
             var current = await service.GetAsync(offerId, ct);
             var operationId = OperationId(request.OperationId);
             if (current.Document.Metadata.LastOperationId == operationId)
-                return await detail.BuildAsync(current, ct, omitAppendix: false);
+                return await detail.BuildAsync(current, ct, historical: false);
 
             if (current.Version != Version(request.Expected))
                 throw new OfferConflictException(current.Version);
@@ -93,7 +93,7 @@ internal static class OfferEditEndpoints
                         },
                     },
                 }, ct);
-            return await detail.BuildAsync(offer, ct, omitAppendix: false);
+            return await detail.BuildAsync(offer, ct, historical: false);
         }).WithName("updateOfferRecipient");
 #pragma warning restore MA0051
 
@@ -155,7 +155,7 @@ internal static class OfferEditEndpoints
                         },
                 },
             }, ct);
-            return await detail.BuildAsync(offer, ct, omitAppendix: false);
+            return await detail.BuildAsync(offer, ct, historical: false);
         }).WithName("updateOfferDetails");
 
         offers.MapPut("/{offerId}/lines", async (string offerId, UpdateOfferLinesRequest request,
@@ -165,7 +165,7 @@ internal static class OfferEditEndpoints
             var (items, cost) = await mapper.MapAsync(request.Lines, current.Document, ct);
             var offer = await service.SaveItemsAsync(offerId, Version(request.Expected),
                 OperationId(request.OperationId), items, cost, ct);
-            return await detail.BuildAsync(offer, ct, omitAppendix: false);
+            return await detail.BuildAsync(offer, ct, historical: false);
         }).WithName("updateOfferLines");
 
 #pragma warning disable MA0051 // Cohesive single endpoint action; extraction would obscure sequential request mapping.
@@ -186,7 +186,7 @@ internal static class OfferEditEndpoints
 
             var offer = await service.SaveItemsAsync(offerId, Version(request.Expected),
                 OperationId(request.OperationId), [.. current.Document.Metadata.Items, item], costs, ct);
-            return await detail.BuildAsync(offer, ct, omitAppendix: false);
+            return await detail.BuildAsync(offer, ct, historical: false);
         }).WithName("addOfferLineFromCatalog");
 #pragma warning restore MA0051
 
@@ -215,7 +215,7 @@ internal static class OfferEditEndpoints
                         };
                         return d with { Blocks = [.. d.Blocks.Select(b => b.Id == blockId ? updated : b)] };
                     }, ct);
-                    return await detail.BuildAsync(offer, ct, omitAppendix: false);
+                    return await detail.BuildAsync(offer, ct, historical: false);
                 })
             .WithName("updateOfferBlock");
 
@@ -238,7 +238,7 @@ internal static class OfferEditEndpoints
                         blocks.Insert(at >= 0 ? at + 1 : blocks.Count, block);
                         return d with { Blocks = [.. blocks] };
                     }, ct);
-                    return await detail.BuildAsync(offer, ct, omitAppendix: false);
+                    return await detail.BuildAsync(offer, ct, historical: false);
                 })
             .WithName("addOfferBlock");
 
@@ -256,7 +256,7 @@ internal static class OfferEditEndpoints
                             throw Invalid("blockId", "Blok wyceny jest częścią każdej oferty — możesz go ukryć w PDF, ale nie usunąć.");
                         return d with { Blocks = [.. d.Blocks.Where(b => b.Id != blockId)] };
                     }, ct);
-                    return await detail.BuildAsync(offer, ct, omitAppendix: false);
+                    return await detail.BuildAsync(offer, ct, historical: false);
                 })
             .WithName("removeOfferBlock");
 
@@ -275,7 +275,7 @@ internal static class OfferEditEndpoints
                             throw Invalid("blockIds", "Kolejność musi zawierać każdą sekcję dokładnie raz.");
                         return d with { Blocks = [.. request.BlockIds.Select(id => byId[id])] };
                     }, ct);
-                    return await detail.BuildAsync(offer, ct, omitAppendix: false);
+                    return await detail.BuildAsync(offer, ct, historical: false);
                 })
             .WithName("reorderOfferBlocks");
     }

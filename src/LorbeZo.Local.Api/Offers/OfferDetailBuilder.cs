@@ -36,7 +36,7 @@ public sealed class OfferDetailBuilder
         this.files = files;
     }
 
-    public async Task<OfferDetailDto> BuildAsync(StoredOffer stored, CancellationToken cancellationToken, bool omitAppendix = false)
+    public async Task<OfferDetailDto> BuildAsync(StoredOffer stored, CancellationToken cancellationToken, bool historical = false)
     {
         var doc = stored.Document;
         var meta = doc.Metadata;
@@ -73,7 +73,7 @@ public sealed class OfferDetailBuilder
                 DecimalInput.Money(t.Net),
                 DecimalInput.Price(costLine?.UnitCost),
                 costLine?.Source,
-                omitAppendix ? null : await PriceChangeAsync(item, cancellationToken),
+                historical ? null : await PriceChangeAsync(item, cancellationToken),
                 item.ReviewNote));
         }
 
@@ -85,10 +85,10 @@ public sealed class OfferDetailBuilder
 
         var revisions = await offers.GetRevisionsAsync(meta.Id, cancellationToken);
         var customer = meta.Customer;
-        var brandSettings = omitAppendix
+        var brandSettings = historical
             ? (await rendering.HistoricalBrandAsync(meta, cancellationToken)).Brand
             : await rendering.BrandForAsync(meta, cancellationToken);
-        var seller = omitAppendix ? meta.Seller : OfferRenderService.EffectiveSeller(meta, brandSettings);
+        var seller = historical ? meta.Seller : OfferRenderService.EffectiveSeller(meta, brandSettings);
         var template = OfferTemplates.Of(meta);
         return new OfferDetailDto(
             meta.Id,
