@@ -3,43 +3,43 @@ using LorbeZo.Contracts;
 namespace LorbeZo.Local.Infrastructure;
 
 /// <summary>
-/// Единственная точка, которая знает, где лежат файлы продукта. Чистая логика,
-/// отделённая от доступа к файловой системе.
+/// Jedyne miejsce, które wie, gdzie leżą pliki produktu. Czysta logika,
+/// oddzielona od dostępu do systemu plików.
 /// </summary>
-/// <param name="DocumentsRoot">Пользовательская папка «Документы».</param>
-/// <param name="AppDataRoot">Папка служебных данных приложения.</param>
-/// <param name="ComponentsOverride">Целевой путь компонентов, заданный настройкой; null — по умолчанию.</param>
+/// <param name="DocumentsRoot">Folder użytkownika „Dokumenty”.</param>
+/// <param name="AppDataRoot">Folder danych roboczych aplikacji.</param>
+/// <param name="ComponentsOverride">Docelowa ścieżka komponentów z ustawień; null — domyślna.</param>
 public sealed record DataPaths(
     string DocumentsRoot,
     string AppDataRoot,
     string? ComponentsOverride = null)
 {
-    /// <summary>Оферты: Документы\Oferty.</summary>
+    /// <summary>Oferty: Dokumenty\Oferty.</summary>
     public string OffersRoot => Path.Combine(DocumentsRoot, "Oferty");
 
-    /// <summary>Общие материалы: Документы\Marka.</summary>
+    /// <summary>Wspólne materiały: Dokumenty\Marka.</summary>
     public string BrandRoot => Path.Combine(DocumentsRoot, "Marka");
 
-    /// <summary>SQLite-индекс: служебный файл в AppData.</summary>
+    /// <summary>Indeks SQLite: plik roboczy w AppData.</summary>
     public string DatabaseFile => Path.Combine(AppDataRoot, "lorbezo.db");
 
-    /// <summary>Папка компонентов: целевой путь из настроек, иначе AppData\components.</summary>
+    /// <summary>Folder komponentów: ścieżka docelowa z ustawień, inaczej AppData\components.</summary>
     public string ComponentsRoot =>
         ComponentsOverride ?? Path.Combine(AppDataRoot, "components");
 
-    /// <summary>Папка журналов.</summary>
+    /// <summary>Folder dzienników.</summary>
     public string LogsRoot => Path.Combine(AppDataRoot, "logs");
 
-    /// <summary>Папка резервных копий.</summary>
+    /// <summary>Folder kopii zapasowych.</summary>
     public string BackupsRoot => Path.Combine(AppDataRoot, "backups");
 
-    /// <summary>Промежуточные файлы входящих очередей каталога.</summary>
+    /// <summary>Pliki pośrednie importów do katalogu.</summary>
     public string ImportsRoot => Path.Combine(AppDataRoot, "imports");
 
-    /// <summary>Локальный журнал синхронизации.</summary>
+    /// <summary>Lokalny dziennik synchronizacji.</summary>
     public string SyncRoot => Path.Combine(AppDataRoot, "sync");
 
-    /// <summary>Строка подключения SQLite к файлу индекса.</summary>
+    /// <summary>Łańcuch połączenia SQLite z plikiem indeksu.</summary>
     public string ConnectionString => $"Data Source={DatabaseFile};Foreign Keys=True";
 
     public static DataPaths ForCurrentUser() => new(

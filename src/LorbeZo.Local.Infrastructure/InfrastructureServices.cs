@@ -20,8 +20,8 @@ using LorbeZo.Local.Infrastructure.Storage;
 namespace LorbeZo.Local.Infrastructure;
 
 /// <summary>
-/// Сборка всех сервисов слоя инфраструктуры. Композиция живёт в DI,
-/// здесь нет статического контейнера.
+/// Rejestracja wszystkich usług warstwy infrastruktury. Kompozycja żyje w DI,
+/// tu nie ma statycznego kontenera.
 /// </summary>
 public static class InfrastructureServices
 {
@@ -30,11 +30,11 @@ public static class InfrastructureServices
         services.AddSingleton(paths);
         services.AddSingleton(System.TimeProvider.System);
 
-        // Индекс: служебный кэш в AppData, свой файл БД.
+        // Indeks: roboczy cache w AppData, własny plik bazy.
         services.AddDbContextFactory<LorbeZoDbContext>(
             o => o.UseSqlite(paths.ConnectionString), ServiceLifetime.Singleton);
 
-        // Основное хранилище — файлы оферт.
+        // Główny magazyn — pliki ofert.
         services.AddSingleton<FileOfferRepository>();
         services.AddSingleton<IOfferRepository>(sp => sp.GetRequiredService<FileOfferRepository>());
         services.AddSingleton<IOfferIndex, OfferIndex>();
