@@ -35,13 +35,13 @@ public sealed record DocumentDesign
     /// <summary>Kolor marki: tytuły, tabela, akcenty. Walidowany do #RRGGBB przy PUT.</summary>
     public string BrandColor { get; init; } = DefaultColor;
 
-    /// <summary>null = profil (Inter, PDF.js-safe); ustawione = font wgrany — na razie profil.</summary>
+    /// <summary>null = zestaw Plex (IBM Plex); ustawione = wybrany zestaw fontów.</summary>
     public DocumentFonts? Fonts { get; init; }
 
     /// <summary>
-    /// Layout nagłówka (ADR-027): Logo — LogoAssetId 160×52pt i meta po prawej;
-    /// Centered — wyśrodkowany: tytuł, folder, logo 140px pod spodem, header 30pt.
-    /// ADR-N037: Banner — znak lewo + pasek firmy; Hero — znak nad linią (height 88pt).
+    /// Layout nagłówka (ADR-027): Logo — logo i firma po lewej, meta po prawej;
+    /// Center — wszystko wyśrodkowane, jedno pod drugim;
+    /// Band — ten sam układ na pasku w kolorze marki.
     /// </summary>
     public HeaderLayout Header { get; init; } = HeaderLayout.Logo;
 

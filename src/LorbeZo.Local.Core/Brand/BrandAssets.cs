@@ -2,10 +2,8 @@ namespace LorbeZo.Local.Core.Brand;
 
 /// <summary>
 /// Biblioteka firmowa (ADR-027). Asset = bytes SHA-256-deduplikowane,
-/// rola nadawana dopiero przy użyciu — usunięcie roli/asetu blokuje się, gdy
-/// asset może być zużyty w jakimś PDF-ie (asset-used w DocumentGenerator).
-/// client_rep — profilowe po kliencie, zwykła galeria ją pomija
-/// (rep-leak guard wzorcem commercialFacts).
+/// z rolą mówiącą, do czego służy. Asset się nie usuwa, tylko archiwizuje:
+/// plik zostaje, więc to, co wyeksportowano wcześniej, nadal się renderuje.
 /// </summary>
 public sealed record BrandAsset
 {
@@ -20,10 +18,9 @@ public sealed record BrandAsset
     public DateTime CreatedAt { get; init; }
     /// <summary>Archived = fizycznie nietykalny, ale nie wypełnia dropdownów roli (admin — pod spodem "Pokaż zarchiwizowane").</summary>
     public bool Archived { get; init; }
-    /// <summary>Sanityzacja przy imporcie (ADR-N026): null = brak uwag,
-    /// w przeciwnym razie krótki komunikat (np. usunięto warstwę chronioną
-    /// hasłem / nie poradzono sobie — asset import i tak poszedł, tylko
-    /// mogło podejrzane wypaść poprawnie).</summary>
+    /// <summary>Sanityzacja SVG przy imporcie (ADR-N026): null = brak uwag,
+    /// w przeciwnym razie krótki komunikat, co usunięto z pliku
+    /// (grafika i tak została dodana, już oczyszczona).</summary>
     public string? SanitizeNote { get; init; }
 }
 

@@ -2,7 +2,7 @@ using LorbeZo.Local.Core.Catalog;
 
 namespace LorbeZo.Local.Core.Imports;
 
-/// <summary>How one source column lands in the rate. For a parameter column
+/// <summary>How one source column lands in the imported row. For a parameter column
 /// the mapping names and units the parameter it becomes.</summary>
 public sealed record ColumnMapping(
     int Column,

@@ -2,7 +2,7 @@ using LorbeZo.Contracts;
 
 namespace LorbeZo.Local.Core.Offers;
 
-/// <summary>Skrót oferty do listy — bez pozycji (<see cref="OfferVersions.GetBoq"/> dla pełnego drzewa).</summary>
+/// <summary>Skrót oferty do listy — bez pozycji (<see cref="IOfferRepository.FindAsync"/> dla pełnego dokumentu).</summary>
 public sealed record OfferSummary(
     string Id,
     string Number,
@@ -24,7 +24,7 @@ public sealed record OfferSummary(
 
 public sealed record OfferQuery
 {
-    /// <summary>Tekst: FTS5 obejmuje numer/tytuł/nazwy oraz całą zawartość BoQ (kolumny hit_descr/hit_specjal).</summary>
+    /// <summary>Tekst: każde słowo musi wystąpić w numerze, tytule, nazwie klienta albo nazwie lub adresie inwestycji.</summary>
     public string? Text { get; init; }
 
     public OfferStatus? Status { get; init; }

@@ -4,13 +4,13 @@ namespace LorbeZo.Local.Core.Pricing;
 public interface IOfferCostRepository
 {
     /// <summary>
-    /// Reads one section of an offer.
+    /// Reads the line costs of one offer revision.
     /// </summary>
     Task<IReadOnlyList<OfferCostLine>> GetAsync(
         string offerId, int revision, CancellationToken cancellationToken);
 
     /// <summary>
-    /// Replaces one section of an offer as a whole. Saving no contents is normal.
+    /// Replaces the line costs of one offer revision as a whole. Saving none is normal.
     /// </summary>
     Task SaveAsync(
         string offerId, int revision, IReadOnlyList<OfferCostLine> lines, CancellationToken cancellationToken);
