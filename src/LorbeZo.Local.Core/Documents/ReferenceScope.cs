@@ -43,7 +43,7 @@ public static partial class ReferenceScope
     public static IReadOnlyList<ReferenceLine> Lines(DocumentText text, int maxLines)
     {
         var result = new List<ReferenceLine>();
-        var edge = false;
+        var pendingBullet = false;
         foreach (var page in text.Pages)
         {
             foreach (var line in page.Lines)
@@ -52,11 +52,11 @@ public static partial class ReferenceScope
                 var (clean, bullet) = Clean(line.Text);
                 if (!clean.Any(char.IsLetterOrDigit))
                 {
-                    edge |= bullet;
+                    pendingBullet |= bullet;
                     continue;
                 }
-                result.Add(new ReferenceLine(page.Number, line, clean, bullet || edge));
-                edge = false;
+                result.Add(new ReferenceLine(page.Number, line, clean, bullet || pendingBullet));
+                pendingBullet = false;
                 if (result.Count == maxLines) return result;
             }
         }

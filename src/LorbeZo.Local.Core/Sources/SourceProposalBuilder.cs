@@ -119,7 +119,7 @@ public static partial class SourceProposalBuilder
         return (result, done);
     }
 
-    private static readonly HashSet<string> OfferItems = new(StringComparer.Ordinal) { "recipient", "valid-until", "guarantee" };
+    private static readonly HashSet<string> WholeOfferItems = new(StringComparer.Ordinal) { "recipient", "valid-until", "guarantee" };
 
     /// <summary>Fields that can hold one value only, so two materials disagreeing is a conflict; other fields just accumulate.</summary>
     public static readonly IReadOnlySet<string> SingleValueFields = new HashSet<string>(StringComparer.Ordinal)
@@ -127,7 +127,7 @@ public static partial class SourceProposalBuilder
 
     // Material items, dropping the ones the whole-offer layer already produced.
     private static bool IsMaterialItem(ChecklistItem item)
-        => !OfferItems.Contains(item.Id) && (item.Source is not null || item.Apply is not null);
+        => !WholeOfferItems.Contains(item.Id) && (item.Source is not null || item.Apply is not null);
 
     private static ProposalKind KindOf(ChecklistItem item) => item.Apply switch
     {
@@ -340,7 +340,7 @@ public static partial class SourceProposalBuilder
                 ? match is null : linkedBlock is not null && OfferTextIndex.BlockHash(linkedBlock) == ai.BlockHash);
 
             string? reason = null;
-            var covered = false;
+            var proposedByModel = false;
             RequirementStatus status;
             // A deadline that differs from the one in the needs description is a conflict,
             // unless it dates the offer submission rather than the job.
@@ -353,7 +353,7 @@ public static partial class SourceProposalBuilder
             }
             else if (ai is not null && aiTrusted)
             {
-                covered = true;
+                proposedByModel = true;
                 status = ai.Assessment switch
                 {
                     RequirementAssessment.Covered => RequirementStatus.Covered,
@@ -394,7 +394,7 @@ public static partial class SourceProposalBuilder
                 ? Title(block)
                 : null;
             yield return new SourceRequirementView(id, input.Material.Id, input.Version.Number,
-                requirement.Kind, requirement.Text, requirement.Source, status, covered,
+                requirement.Kind, requirement.Text, requirement.Source, status, proposedByModel,
                 current, stored, stale, blockId, blockTitle, reason);
         }
     }

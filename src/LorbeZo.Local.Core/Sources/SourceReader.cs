@@ -41,7 +41,7 @@ public static partial class SourceReader
         var given = lines.Select((_, i) =>
         {
             var role = i < roles.Count ? roles[i] : LineRole.Other;
-            return IsTenderFormat(owners[i]) ? LineRole.Other : role;
+            return IsChecklistRole(owners[i]) ? LineRole.Other : role;
         }).ToList();
         var reading = ReferenceScope.Read(lines, given, byModel);
 
@@ -50,7 +50,7 @@ public static partial class SourceReader
         for (var i = 0; i < lines.Count; i++)
         {
             var role = i < roles.Count ? roles[i] : LineRole.Other;
-            if (!IsTenderFormat(role)) continue;
+            if (!IsChecklistRole(role)) continue;
 
             // The block: the line, then its own continuation while the roles keep saying so. A
             // continuation never opens a new one.
@@ -199,7 +199,7 @@ public static partial class SourceReader
 
     // Whether a line's role makes it a checklist entry: a request, a requirement, a document or
     // a criterion.
-    internal static bool IsTenderFormat(LineRole role)
+    internal static bool IsChecklistRole(LineRole role)
         => role is LineRole.Request or LineRole.Requirement or LineRole.Document or LineRole.Criterion;
 }
 
