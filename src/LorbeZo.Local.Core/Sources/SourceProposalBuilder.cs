@@ -240,7 +240,7 @@ public static partial class SourceProposalBuilder
                                 + "Dodamy jako ryczałt (1 kpl.) do wyceny, oznaczony do sprawdzenia.", ChecklistFix.None, Apply: "line", Line: raw), null, null);
                         // Up to three catalogue matches, unless the offer already has the product.
                         var variants = analysis.ScopeMatches.GetValueOrDefault(part.Name) ?? new List<CatalogMatch>();
-                        foreach (var product in variants.Take(3))
+                        foreach (var product in variants.Take(ReferenceChecklistBuilder.ProposalsPerItem))
                         {
                             if (!meta.Items.Any(i => i.ProductId == product.ProductId))
                             {
