@@ -112,7 +112,7 @@ public static partial class AiTextCleaner
             problems.Add(TextProblem.PromptEcho);
         // litera spoza alfabetu łacińskiego (np. chińska, arabska, cyrylica) oznacza,
         // że model przeszedł na inny język.
-        if (System.Linq.Enumerable.Any(result, ch => char.IsLetter(ch) && !IsLatin(ch)))
+        if (result.Any(ch => char.IsLetter(ch) && !IsLatin(ch)))
             problems.Add(TextProblem.ForeignScript);
 
         return new CleanText(result, problems, removed);
