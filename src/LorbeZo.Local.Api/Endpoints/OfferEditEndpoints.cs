@@ -282,14 +282,14 @@ internal static class OfferEditEndpoints
 
     private static async Task<NewOfferInput> NewOfferInputAsync(CreateOfferRequest request, IClientRepository clients, CancellationToken ct)
     {
-        Client? newClient = null;
+        Client? client = null;
         Investment? investment = null;
         if (request.NewClient is { } nc)
         {
             new ValidationErrors()
                 .AddIf(string.IsNullOrWhiteSpace(nc.Name), "newClient.name", "Podaj nazwę klienta.")
                 .ThrowIfAny();
-            newClient = await clients.AddAsync(new Client
+            client = await clients.AddAsync(new Client
             {
                 Kind = nc.Kind,
                 Name = nc.Name.Trim(),
@@ -301,13 +301,13 @@ internal static class OfferEditEndpoints
                     ? []
                     : [new Investment { Name = Clean(nc.InvestmentName) ?? "Inwestycja", Address = Clean(nc.InvestmentAddress) }],
             }, ct);
-            investment = newClient.Investments.FirstOrDefault();
+            investment = client.Investments.FirstOrDefault();
         }
         else if (request.ClientId is { } id)
         {
             var existing = await clients.FindAsync(id, ct)
                 ?? throw Invalid("clientId", "Wybierz klienta z listy.");
-            newClient = existing;
+            client = existing;
             if (request.NewInvestment is { } ni)
                 investment = await clients.AddInvestmentAsync(existing.Id, new Investment
                 {
@@ -323,16 +323,16 @@ internal static class OfferEditEndpoints
         {
             OfferType = request.OfferType,
             Title = Clean(request.Title),
-            ClientId = newClient.Id,
+            ClientId = client.Id,
             InvestmentId = investment?.Id,
             Customer = new PartySnapshot
             {
-                Name = newClient.Name,
-                ContactPerson = Clean(request.ContactPerson) ?? newClient.ContactPerson,
-                TaxId = newClient.TaxId,
-                Address = newClient.Address,
-                Email = newClient.Email,
-                Phone = newClient.Phone,
+                Name = client.Name,
+                ContactPerson = Clean(request.ContactPerson) ?? client.ContactPerson,
+                TaxId = client.TaxId,
+                Address = client.Address,
+                Email = client.Email,
+                Phone = client.Phone,
             },
             Investment = investment is null ? null : new InvestmentSnapshot { Name = investment.Name, Address = investment.Address },
         };

@@ -118,16 +118,16 @@ internal static class OfferHistoryComparison
             IFormattable f => f.ToString(null, System.Globalization.CultureInfo.InvariantCulture),
             _ => value.ToString()
         };
-        void Add(string group, string key, string label, object? a, object? b, bool text = false)
+        void Add(string group, string key, string label, object? older, object? newer, bool text = false)
         {
-            var before = Display(a);
-            var after = Display(b);
+            var before = Display(older);
+            var after = Display(newer);
             if (before == after) return;
             changes.Add(new(group, key, label, before, after, text ? WordDiff.Compute(before ?? "", after ?? "") : null));
         }
-        void AddFields(string group, string key, object? a, object? b, (string Property, string Label)[] fields)
+        void AddFields(string group, string key, object? older, object? newer, (string Property, string Label)[] fields)
         {
-            foreach (var (property, label) in fields) Add(group, $"{key}.{property}", label, Value(a, property), Value(b, property), false);
+            foreach (var (property, label) in fields) Add(group, $"{key}.{property}", label, Value(older, property), Value(newer, property), false);
         }
     }
 }

@@ -32,8 +32,8 @@ internal sealed partial class SourceService
             var job = jobs.GetValueOrDefault(material.Id);
             if (job is not null && (job.IsActive || job.State == SourceJobState.NeedsConfirmation)) processing++;
             if (analysis is null) continue;
-            var progress = await store.EffectiveReadingAsync(offerId, material.Id, material.Current.Number, cancellationToken);
-            inputs.Add(new SourceMaterialInput(material, material.Current, progress?.Text, analysis));
+            var reading = await store.EffectiveReadingAsync(offerId, material.Id, material.Current.Number, cancellationToken);
+            inputs.Add(new SourceMaterialInput(material, material.Current, reading?.Text, analysis));
         }
         var view = SourceProposalBuilder.Build(stored.Document, inputs, state, clock.GetUtcNow().UtcDateTime);
         return new SourceProposalsState(stored, view, state, stored.Document.Metadata.References, processing);
