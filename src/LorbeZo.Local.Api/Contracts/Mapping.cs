@@ -3,6 +3,7 @@ using LorbeZo.Local.Core.Catalog;
 using LorbeZo.Local.Core.Clients;
 using LorbeZo.Local.Core.Offers;
 using LorbeZo.Local.Core.Units;
+using LorbeZo.Local.Infrastructure.Data;
 
 namespace LorbeZo.Local.Api.Contracts;
 
@@ -70,13 +71,13 @@ internal static class Mapping
     {
         var errors = new ValidationErrors();
         // Ceny katalogu zapisujemy z 4 miejscami po przecinku, a zawartość opakowania z 3 (ScaledDecimal), jak koszt pozycji oferty.
-        var salePrice = DecimalInput.Parse(input.SalePriceNet, "salePriceNet", errors) is { } sale ? Math.Round(sale, 4, MidpointRounding.AwayFromZero) : (decimal?)null;
-        var purchasePrice = DecimalInput.Parse(input.PurchasePriceNet, "purchasePriceNet", errors) is { } purchase ? Math.Round(purchase, 4, MidpointRounding.AwayFromZero) : (decimal?)null;
+        var salePrice = DecimalInput.Parse(input.SalePriceNet, "salePriceNet", errors) is { } sale ? Math.Round(sale, ScaledDecimal.PriceScale, MidpointRounding.AwayFromZero) : (decimal?)null;
+        var purchasePrice = DecimalInput.Parse(input.PurchasePriceNet, "purchasePriceNet", errors) is { } purchase ? Math.Round(purchase, ScaledDecimal.PriceScale, MidpointRounding.AwayFromZero) : (decimal?)null;
         ProductPackaging? packaging = null;
         if (input.Packaging is { } packagingInput)
         {
             var content = Math.Round(DecimalInput.Parse(packagingInput.ContentPerPackage, "packaging.contentPerPackage", errors, required: true)
-                          ?? 0m, 3, MidpointRounding.AwayFromZero);
+                          ?? 0m, ScaledDecimal.QuantityScale, MidpointRounding.AwayFromZero);
             packaging = new ProductPackaging
             {
                 PackageUnit = packagingInput.PackageUnit,

@@ -3,6 +3,7 @@ using LorbeZo.Local.Core;
 using LorbeZo.Local.Core.Catalog;
 using LorbeZo.Local.Core.Offers;
 using LorbeZo.Local.Core.Pricing;
+using LorbeZo.Local.Infrastructure.Data;
 
 namespace LorbeZo.Local.Api.Offers;
 
@@ -101,7 +102,7 @@ public sealed class OfferLineMapper(ICatalogRepository catalog)
                 errors.Add(key, exception.Message);
             }
             if (unitCost is { } cost)
-                costs.Add(new OfferCostLine(lineId, Math.Round(cost, 4, MidpointRounding.AwayFromZero),
+                costs.Add(new OfferCostLine(lineId, Math.Round(cost, ScaledDecimal.PriceScale, MidpointRounding.AwayFromZero),
                     string.IsNullOrWhiteSpace(line.CostSource) ? null : line.CostSource.Trim()));
         }
 
