@@ -33,8 +33,7 @@ internal static class AiEndpoints
 
         g.MapPost("/components/{componentId}/download", (string componentId, AiSetupService setup) =>
             {
-                ComponentStatus s = setup.StartDownload(componentId);
-                return Results.Accepted(value: ToDto(s));
+                return Results.Accepted(value: ToDto(setup.StartDownload(componentId)));
             })
             .WithName("downloadAiComponent")
             .Produces<AiComponentDto>(StatusCodes.Status202Accepted);
@@ -46,8 +45,7 @@ internal static class AiEndpoints
         g.MapPost("/components/{componentId}/verify", async (string componentId, AiSetupService setup,
                 CancellationToken ct) =>
             {
-                ComponentStatus s = await setup.VerifyAsync(componentId, ct);
-                return ToDto(s);
+                return ToDto(await setup.VerifyAsync(componentId, ct));
             })
             .WithName("verifyAiComponent");
 

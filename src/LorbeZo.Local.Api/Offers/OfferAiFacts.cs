@@ -67,8 +67,8 @@ internal static class OfferAiFacts
         var full = From(document);
         var m = document.Metadata;
         var intention = Sentences(m.Title, m.Brief?.Needs);
-        var allPositions = System.Linq.Enumerable.ToList(System.Linq.Enumerable.Select(full.Lines,
-            static l => l with { Quantity = "", Unit = "" }));
+        var allPositions = full.Lines.Select(
+            static l => l with { Quantity = "", Unit = "" }).ToList();
         return blockId switch
         {
             "intro" => full with
