@@ -10,14 +10,13 @@ using LorbeZo.Local.Core.Sources;
 namespace LorbeZo.Local.Api.Sources;
 
 /// <summary>
-/// Przeniesienie zatwierdzonych propozycji do roboczej sztuki — wyłącznie
-/// POST /apply (dodanie materiału) oraz autopilot pierwszego wyceniania.
-/// Każda decyzja i każda zmiana pozycji, sekcji,
-/// warunku handlowego, terminu lub uzgodnienia ma wpis zmiany AI w tym samym
-/// zapisie; ślad materiału to wpis source_application osobno (wywołujący zapisuje
-/// sztukę i — w ramach tej samej akcji — ślady). Nie selektor: każdy
-/// zatwierdzony potwierdza jeden konkretny cel; wpis w pozycji udokumentowany przez
-/// dodanie albo udokumentowaną zmianę istniejącej — nigdy milczące nadpisanie.
+/// Przeniesienie zatwierdzonych propozycji do dokumentu oferty — przy zastosowaniu
+/// (POST /apply) i w podglądzie. Każda przeniesiona propozycja — pozycja, sekcja,
+/// warunek handlowy, termin lub uzgodnienie — ma wpis w wyniku i miejsce, w które
+/// trafiła; ślad materiału to osobny wpis <see cref="SourceApplication"/> (wywołujący
+/// zapisuje ofertę i — w ramach tej samej akcji — ślady). Każda zatwierdzona
+/// propozycja trafia w jeden konkretny cel; pozycje są tylko dopisywane —
+/// istniejąca nigdy nie jest nadpisywana po cichu.
 /// </summary>
 internal static class SourceApply
 {
@@ -30,9 +29,9 @@ internal static class SourceApply
         string taxCode = selected.FirstOrDefault(p => p.Item.Apply == "taxCode")?.Item.ApplyValue is { } req
                          && TaxRates.TryGet(req, out _) ? req : TaxRates.ToConfirm;
 
-        // Do pozycji dopisywany jest fragment artykułu — wzorzec
-        // i jednostka artykułu, nie domyślne kpl/szt. Markdown sekcji „Zakres prac"
-        // dostaje artykuł jako punkt pierwszy.
+        // Pozycja z produktem z katalogu dostaje dane
+        // i jednostkę produktu, nie domyślne kpl/szt. Markdown sekcji „Zakres prac"
+        // dostaje pozycje zakresu jako punkty.
         var newItems = new List<OfferItem>();
         var newCosts = new List<OfferCostLine>();
         var onOffer = meta.Items.Select(i => i.ProductId)
@@ -43,8 +42,8 @@ internal static class SourceApply
             applied.Add(Record(p));
             if (line.ProductId is { } pid && !onOffer.Add(pid))
             {
-                // Artykuł jest już w ofercie (oba ścieżki: łamane i domyślne) —
-                // wzorzec nie może zdublować pozycji.
+                // Produkt jest już w ofercie (dotyczy obu ścieżek: z katalogu i domyślnej) —
+                // propozycja nie może zdublować pozycji.
                 placements.Add(new Placement(p.Id, Effect.None));
                 continue;
             }
@@ -52,17 +51,15 @@ internal static class SourceApply
                 && !article.Archived)
             {
                 var (item, cost) = OfferLineMapper.FromProduct(article, today);
-                // Zakres łamany (ryczałt z pozycji): ilość = ile pasuje i na ile go stać —
-                // pogrubiony wzorzec, nie artykuł sam z siebie. Sprzedaż w opakowaniach
-                // odpada: artykuł zapada się do ryczałtu, a wzorzec wymaga ilości.
-                // Ekran zakresu zamyka wzorzec: ilość z opisu przenoszona, zgodność
-                // z artykułem sprzedażowym sama sprawdzana.
+                // Bez sprzedaży w opakowaniach ilość z materiału przechodzi na pozycję,
+                // gdy jej jednostka zgadza się z jednostką produktu; inaczej zostaje
+                // ilość nadana przy dodaniu z katalogu.
                 if (item.QuantityBasis is null && line.Quantity is { } q
                     && line.Unit == article.Unit)
                     item = item with { Quantity = q };
                 else if (item.QuantityBasis is not null && !line.Scope && line.Quantity is not null)
-                    // Wzorzec w pełnych opakowaniach: rozmiary nie dają się złożyć przez
-                    // snapshot — ilość ustawia handlowiec.
+                    // Sprzedaż w pełnych opakowaniach: ilości z materiału nie da się
+                    // przenieść na opakowania — ilość ustawia handlowiec.
                     item = item with
                     {
                         ReviewNote = "Sprzedaż w pełnych opakowaniach — wpisz potrzebną ilość"
@@ -95,8 +92,8 @@ internal static class SourceApply
             });
         }
 
-        // Decyzje rozsiane w sztuce: warunki handlowe
-        // w paymentTerms, brief w polach, uzgodnienia jako punkty Uzgodnień.
+        // Propozycje pól trafiają w różne miejsca oferty: warunki handlowe
+        // do paymentTerms, opis potrzeb do pól briefu, ustalenia jako punkty listy ustaleń.
         var brief = meta.Brief ?? new OfferBrief();
         var terms = meta.PaymentTerms;
         bool briefChanged = false;
@@ -116,9 +113,9 @@ internal static class SourceApply
                     briefChanged = true;
                     effect = Effect.Internal;
                     break;
-                // Budżet i wymagania klienta edytowane przez handlowca mają pierwszeństwo
-                // przed propozycją (scalenie nie rusza pól z wpisem
-                // user_change); pole jest edytowalne w razie pomyłki.
+                // Budżet i potrzeby klienta wpisane przez handlowca mają pierwszeństwo
+                // przed propozycją (propozycja wypełnia tylko puste
+                // pole); pole jest edytowalne w razie pomyłki.
                 case "needs" when string.IsNullOrWhiteSpace(brief.Needs):
                     brief = brief with { Needs = value };
                     briefChanged = true;
@@ -163,9 +160,9 @@ internal static class SourceApply
         }
 
         // Markdown sekcji: propozycja edycji wygrywa i jest zapisywana
-        // w historii jako zmiana NALEŻĄCA do jej źródła (source_application w tym samym
-        // zapisie) — nie użytkownika, nie więcej niż scalenie. Zakres z artykułów
-        // trafia wyłącznie do pustej sekcji „Zakres prac".
+        // w historii jako zmiana należąca do jej źródła (SourceApplication w tym samym
+        // zapisie), nie do użytkownika. Pozycje zakresu
+        // trafiają wyłącznie do pustej sekcji „Zakres prac".
         var blocks = current.Blocks.ToList();
         var scopeLines = selected
             .Where(p => p.Kind == ProposalKind.Line && p.Item.Line is { Scope: true })
@@ -189,14 +186,14 @@ internal static class SourceApply
             int idx = blocks.FindIndex(b => b.Id == proposal.TargetBlockId);
             if (idx < 0)
             {
-                // Sekcji docelowej nie ma w sztuce.
+                // Sekcji docelowej nie ma w ofercie.
                 placements.Add(new Placement(proposal.Id, Effect.None));
                 continue;
             }
 
             var value = proposal.Item.ApplyValue ?? proposal.Item.Value;
-            // Gdy artykuł wszedł do tej sekcji jako punkt pierwszy,
-            // ta sama postać punktu oznacza wykonanie propozycji, nie nowy punkt.
+            // Gdy ta sama treść jest już w sekcji (np. wpisana wyżej jako punkt zakresu),
+            // propozycja jest wykonana i nie dopisuje nowego punktu.
             var currentMarkdown = blocks[idx].Markdown;
             if (proposal.ReplaceLine is null
                 && FactGuard.PhraseOccursIn(value.TrimStart('-', ' '), currentMarkdown))
@@ -234,27 +231,26 @@ internal static class SourceApply
         markdown.Replace("\r\n", "\n", StringComparison.Ordinal).Split('\n')
             .Where(l => !l.TrimStart().StartsWith('#')).All(string.IsNullOrWhiteSpace);
 
-    /// <summary>Nagłówek sekcji należący do szablonu sztuki — reguła zakresu zostaje w niej.</summary>
+    /// <summary>Nagłówek sekcji z szablonu oferty — zostaje nad wpisanym zakresem.</summary>
     private static string HeadingOf(string markdown) =>
         markdown.Replace("\r\n", "\n", StringComparison.Ordinal).Split('\n')
             .FirstOrDefault(l => l.TrimStart().StartsWith('#')) ?? "## Zakres prac";
 
     /// <summary>
-    /// Skutek propozycji w sztuce — odsyłacz dla interfejsu, jedno znaczenie dla
-    /// odmian problemu i wyników braków: nie „zastosowano", dopóki
-    /// cała propozycja nie znalazła miejsca.
+    /// Skutek propozycji w ofercie — z niego podgląd pokazuje, gdzie
+    /// propozycja trafiła.
     /// </summary>
     public enum Effect
     {
-        /// <summary>Dopisana pozycja cennikowa w zakresie prac.</summary>
+        /// <summary>Dopisana pozycja wyceny.</summary>
         Line,
         /// <summary>Propozycja edycji zapisana w treści sekcji.</summary>
         Block,
         /// <summary>Warunki handlowe ustawione.</summary>
         Payment,
-        /// <summary>Zmiana należna do propozycji, nie użytkownika.</summary>
+        /// <summary>Zmiana danych wewnętrznych oferty (opis potrzeb, stawka VAT nowych pozycji).</summary>
         Internal,
-        /// <summary>Propozycja nie trafiła — powód w odsyłaczu.</summary>
+        /// <summary>Propozycja niczego nie zmieniła (np. oferta już to zawiera).</summary>
         None,
     }
 
@@ -263,10 +259,8 @@ internal static class SourceApply
                                 IReadOnlyList<Placement> Placements);
 
     /// <summary>
-    /// Ślad materiału: osobny wpis source_application w tym samym zapisie.
-    /// Pozycje sztuki mają identyfikatory nadawane wyłącznie wewnątrz sztuki, znane
-    /// dopiero po zapisie — powiązanie materiału z miejscem odbywa się po zapisie
-    /// sztuki (zapis idempotentny), jako ostatnia operacja transakcji apply.
+    /// Miejsce, w które trafiła propozycja: dopisana pozycja (LineId), sekcja
+    /// (BlockId) albo pole oferty (Field).
     /// </summary>
     public sealed record Placement(string ProposalId, Effect Effect,
         string? LineId = null, string? BlockId = null, string? Field = null);
