@@ -98,7 +98,7 @@ internal static partial class AiOfferEndpoints
                 var stopwatch = System.Diagnostics.Stopwatch.StartNew();
                 try
                 {
-                    // Wstęp może powstać nawet bez danych o tytule i nagłówku, dlatego dla niego dopuszczamy pustą odpowiedź.
+                    // Wstęp może zaczynać się od zwrotu do klienta, dlatego tylko dla niego powitanie zostaje.
                     var title = Title(block);
                     var draft = await operations.GenerateSectionAsync(OfferAiFacts.ForSection(offer, block.Id),
                         title, OfferAiFacts.Purpose(block.Id, title), ct, keepGreeting: block.Id == "intro", @short: OfferAiFacts.IsShort(block.Id));

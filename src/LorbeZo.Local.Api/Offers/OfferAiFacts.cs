@@ -127,7 +127,7 @@ internal static class OfferAiFacts
     public static bool IsShort(string blockId) => blockId is "intro" or "acceptance" or "contact";
 
     /// <summary>
-    /// Etykieta "Przeznaczenie" w prompcie — intencja sekcji, nie wypełnienie.
+    /// Etykieta "Cel sekcji" w prompcie — intencja sekcji, nie wypełnienie.
     /// </summary>
     public static string Purpose(string blockId, string title) => blockId switch
     {
