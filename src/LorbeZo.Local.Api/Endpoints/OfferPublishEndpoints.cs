@@ -126,9 +126,9 @@ internal static partial class OfferPublishEndpoints
 
             var target = Path.GetFullPath(request.Path).TrimEnd(Path.DirectorySeparatorChar);
             var documents = Path.GetFullPath(paths.DocumentsRoot).TrimEnd(Path.DirectorySeparatorChar);
-            var safetyBackupsInsideDocuments = Path.GetFullPath(backups.Folder).TrimEnd(Path.DirectorySeparatorChar);
+            var backupFolder = Path.GetFullPath(backups.Folder).TrimEnd(Path.DirectorySeparatorChar);
             var ownedByApplication = string.Equals(target, documents, StringComparison.OrdinalIgnoreCase) && Directory.Exists(target)
-                || File.Exists(target) && (target.StartsWith(documents + Path.DirectorySeparatorChar, StringComparison.OrdinalIgnoreCase) || target.StartsWith(safetyBackupsInsideDocuments + Path.DirectorySeparatorChar, StringComparison.OrdinalIgnoreCase));
+                || File.Exists(target) && (target.StartsWith(documents + Path.DirectorySeparatorChar, StringComparison.OrdinalIgnoreCase) || target.StartsWith(backupFolder + Path.DirectorySeparatorChar, StringComparison.OrdinalIgnoreCase));
             if (!ownedByApplication)
             {
                 throw new DomainValidationException(new Dictionary<string, string[]> { ["path"] = ["Ten plik nie istnieje w folderze ofert."] });
