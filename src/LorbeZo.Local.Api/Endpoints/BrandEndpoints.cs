@@ -2,6 +2,7 @@ using LorbeZo.Local.Core;
 using LorbeZo.Local.Core.Brand;
 using LorbeZo.Local.Api.Contracts;
 using LorbeZo.Local.Api.Licensing;
+using LorbeZo.Local.Infrastructure.Brand;
 using LorbeZo.Local.Infrastructure.Demo;
 using LorbeZo.Local.Infrastructure.Rendering;
 using Microsoft.AspNetCore.Mvc;
@@ -13,8 +14,6 @@ namespace LorbeZo.Local.Api.Endpoints;
 /// </summary>
 internal static class BrandEndpoints
 {
-    private const long MaxAssetBytes = 5L * 1024 * 1024;
-
     public static void MapBrandEndpoints(this WebApplication app)
     {
         var group = app.MapGroup("/api/brand").WithTags("Brand");
@@ -66,7 +65,7 @@ internal static class BrandEndpoints
                 [FromForm] string? role, [FromForm] string? hint,
                 IBrandStore store, CancellationToken ct) =>
             {
-                if (file.Length > MaxAssetBytes)
+                if (file.Length > FileBrandStore.MaxAssetBytes)
                     throw Invalid("file", "Plik jest za duży (limit 5 MB).");
                 using var memory = new MemoryStream();
                 await file.CopyToAsync(memory, ct);
