@@ -30,7 +30,7 @@ public sealed class LorbeZoDbContext : DbContext
     /// <summary>Snapshot kosztów zatwierdzonej rewizji — źródło faktu marży.</summary>
     public DbSet<OfferCostSnapshot> OfferCostSnapshots => Set<OfferCostSnapshot>();
 
-    /// <summary>Oferty oczekujące na przywrócenie ceny katalogowej.</summary>
+    /// <summary>Oferty oczekujące na przywrócenie wcześniejszej rewizji.</summary>
     public DbSet<PendingOfferRestore> PendingOfferRestores => Set<PendingOfferRestore>();
 
     public DbSet<NumberSequence> NumberSequences => Set<NumberSequence>();
@@ -62,7 +62,7 @@ public sealed class LorbeZoDbContext : DbContext
             e.HasKey(s => new { s.OfferId, s.Revision });
         });
 
-        // Oferty oczekujące na przywrócenie ceny: klucz = offerId.
+        // Oferty oczekujące na przywrócenie rewizji: klucz = offerId.
         model.Entity<PendingOfferRestore>(e =>
         {
             e.ToTable("pending_offer_restores");

@@ -315,8 +315,8 @@ public static partial class OfferMarkdownSerializer
         }
 
         /// <summary>
-        /// Odczyt v1 (pojedynczy {@code reference} = oferta do wymiany) mapowany na {@code references[]}.
-        /// Zapis tworzy już wyłącznie {@code references}.
+        /// Odczyt v1 (pojedynczy <c>reference</c> = oferta do wymiany) mapowany na <c>references[]</c>.
+        /// Zapis tworzy już wyłącznie <c>references</c>.
         /// </summary>
         private IReadOnlyList<SourceMaterial> SourceMaterialsOf()
         {

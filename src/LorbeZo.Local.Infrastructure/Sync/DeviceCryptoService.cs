@@ -44,7 +44,7 @@ public sealed class DeviceCryptoService
         return new DevicePublicKeysDto(signingPem, keyAgreementPem, SasComputation.Fingerprint(signingPem, keyAgreementPem));
     }
 
-    /// <summary>Szyfruje i podpisuje przeplyw danych parowania do wskazanego odbiorcy.</summary>
+    /// <summary>Szyfruje i podpisuje paczke danych parowania dla wskazanego odbiorcy.</summary>
     public SyncEnvelopeFile EncryptEnvelope(
         SyncPayloadManifest payload,
         Guid pairingId,
@@ -118,7 +118,7 @@ public sealed class DeviceCryptoService
     }
 
     /// <summary>
-    /// Weryfikuje podpis nadawcy i odszyfrowuje przeplyw danych parowania.
+    /// Weryfikuje podpis nadawcy i odszyfrowuje paczke danych parowania.
     /// Rzuca <see cref="CryptographicException"/> przy niewaznym podpisie lub szyfrogramie.
     /// </summary>
     public SyncPayloadManifest DecryptAndVerifyEnvelope(

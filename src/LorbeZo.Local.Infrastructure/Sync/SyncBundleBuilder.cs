@@ -9,7 +9,7 @@ using LorbeZo.Local.Infrastructure.Data;
 namespace LorbeZo.Local.Infrastructure.Sync;
 
 /// <summary>
-/// Związ builder paczki ze świata właściciela (jego DB + pliki). Używany zarówno do 1:1
+/// Buduje paczkę z danych właściciela (jego DB + pliki). Używany zarówno do 1:1
 /// push/pull, jak i jako fundament snapshotu dla telefonu.
 /// </summary>
 public sealed class SyncBundleBuilder

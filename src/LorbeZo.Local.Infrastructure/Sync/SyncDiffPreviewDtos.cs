@@ -1,7 +1,7 @@
 namespace LorbeZo.Local.Infrastructure.Sync;
 
 /// <summary>
-/// Przedrostek (preview) terminala przed poświadczeniem: listuje różnice per moduł + flaga brandu.
+/// Podgląd (preview) paczki przed zatwierdzeniem: listuje różnice per moduł + flaga brandu.
 /// Bez audytu, bez zapisu, bez decyzji.
 /// </summary>
 public sealed record SyncDiffPreviewDto(
