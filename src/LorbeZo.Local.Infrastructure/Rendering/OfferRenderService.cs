@@ -7,7 +7,7 @@ public sealed class OfferRenderService(IBrandStore brand)
 {
     // Dokument wystawiony wczesniej historycznie renderuje w marce z chwili wystawienia (numer szablonu),
     // dane sprzedawcy bierze z niego — a nie biezace ustawienia i kontakty po drodze.
-    public async Task<(BrandSettings Brand, bool Historical)> HistoricalBrandAsync(
+    public async Task<(BrandSettings Brand, bool Fallback)> HistoricalBrandAsync(
         OfferMetadata metadata, CancellationToken ct)
     {
         var historical = metadata.TemplateVersion > 0

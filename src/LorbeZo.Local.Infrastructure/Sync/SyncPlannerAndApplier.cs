@@ -508,23 +508,23 @@ public sealed class SyncPlannerAndApplier
             switch (change.EntityType)
             {
                 case "Product":
-                    var createdProduct = await db.Products.Include(p => p.Parameters).FirstOrDefaultAsync(p => p.Id == change.EntityId, ct);
-                    if (createdProduct is null) continue;
-                    if (change.Kind == ImportChangeKind.Created) { db.Products.Remove(createdProduct); await CatalogRepository.DeleteSearchRowAsync(db, createdProduct.Id, ct); continue; }
+                    var product = await db.Products.Include(p => p.Parameters).FirstOrDefaultAsync(p => p.Id == change.EntityId, ct);
+                    if (product is null) continue;
+                    if (change.Kind == ImportChangeKind.Created) { db.Products.Remove(product); await CatalogRepository.DeleteSearchRowAsync(db, product.Id, ct); continue; }
                     if (change.BeforeJson is null) continue;
                     var productSnapshot = JsonSerializer.Deserialize<ProductSyncDto>(change.BeforeJson, Json);
                     if (productSnapshot is null) continue;
-                    RestoreProductFromDto(createdProduct, productSnapshot, now);
-                    await CatalogRepository.UpsertSearchRowAsync(db, createdProduct, ct);
+                    RestoreProductFromDto(product, productSnapshot, now);
+                    await CatalogRepository.UpsertSearchRowAsync(db, product, ct);
                     break;
                 case "Client":
-                    var createdClient = await db.Clients.Include(c => c.Investments).FirstOrDefaultAsync(c => c.Id == change.EntityId, ct);
-                    if (createdClient is null) continue;
-                    if (change.Kind == ImportChangeKind.Created) { db.Clients.Remove(createdClient); continue; }
+                    var client = await db.Clients.Include(c => c.Investments).FirstOrDefaultAsync(c => c.Id == change.EntityId, ct);
+                    if (client is null) continue;
+                    if (change.Kind == ImportChangeKind.Created) { db.Clients.Remove(client); continue; }
                     if (change.BeforeJson is null) continue;
                     var clientSnapshot = JsonSerializer.Deserialize<ClientSyncDto>(change.BeforeJson, Json);
                     if (clientSnapshot is null) continue;
-                    RestoreClientFromDto(createdClient, clientSnapshot, now);
+                    RestoreClientFromDto(client, clientSnapshot, now);
                     break;
                 case "Offer":
                     var folder = offerRepository.OfferFolder(change.EntityId);
