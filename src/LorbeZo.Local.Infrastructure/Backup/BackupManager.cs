@@ -146,7 +146,7 @@ public sealed class BackupManager(
         SqliteConnection.ClearAllPools();
 
         using var archive = ZipFile.OpenRead(path);
-        var dbEntry = archive.GetEntry("database/lorbezo.db") ?? throw new BackupException("Kopia nie zawiera bazy danych.");
+        var dbEntry = archive.GetEntry(BackupService.DatabaseEntry) ?? throw new BackupException("Kopia nie zawiera bazy danych.");
 
         // The current data is moved aside rather than deleted: a documents folder may
         // rightly be in use (in the cloud, a scanner) and a backup must never cost data.
@@ -159,9 +159,9 @@ public sealed class BackupManager(
 
         Directory.CreateDirectory(paths.DocumentsRoot);
         var root = System.IO.Path.GetFullPath(paths.DocumentsRoot) + System.IO.Path.DirectorySeparatorChar;
-        foreach (var entry in archive.Entries.Where(e => e.FullName.StartsWith("documents/", StringComparison.Ordinal) && !e.FullName.EndsWith('/')))
+        foreach (var entry in archive.Entries.Where(e => e.FullName.StartsWith(BackupService.DocumentsPrefix, StringComparison.Ordinal) && !e.FullName.EndsWith('/')))
         {
-            var target = System.IO.Path.GetFullPath(System.IO.Path.Combine(paths.DocumentsRoot, entry.FullName["documents/".Length..]));
+            var target = System.IO.Path.GetFullPath(System.IO.Path.Combine(paths.DocumentsRoot, entry.FullName[BackupService.DocumentsPrefix.Length..]));
             if (!target.StartsWith(root, StringComparison.OrdinalIgnoreCase))
             {
                 continue; // a backup may not write outside the documents folder
@@ -211,8 +211,8 @@ public sealed class BackupManager(
         try
         {
             using var archive = ZipFile.OpenRead(path);
-            var entry = archive.GetEntry("manifest.json");
-            if (entry is null || archive.GetEntry("database/lorbezo.db") is null)
+            var entry = archive.GetEntry(BackupService.ManifestEntry);
+            if (entry is null || archive.GetEntry(BackupService.DatabaseEntry) is null)
             {
                 return null;
             }

@@ -2,6 +2,7 @@ using Microsoft.Data.Sqlite;
 using Microsoft.EntityFrameworkCore;
 using LorbeZo.Local.Core;
 using LorbeZo.Local.Infrastructure.Data;
+using LorbeZo.Local.Infrastructure.Storage;
 using System.IO.Compression;
 using System.Text.Json;
 
@@ -38,7 +39,7 @@ public sealed class BackupService(DataPaths paths, IDbContextFactory<LorbeZoDbCo
                     foreach (string file in Directory.EnumerateFiles(paths.DocumentsRoot, "*", SearchOption.AllDirectories))
                     {
                         cancellationToken.ThrowIfCancellationRequested();
-                        if (file.Contains(".tmp-", StringComparison.Ordinal)) continue;
+                        if (file.Contains(AtomicFile.TempMarker, StringComparison.Ordinal)) continue;
                         string relative = Path.GetRelativePath(paths.DocumentsRoot, file).Replace('\\', '/');
                         zip.CreateEntryFromFile(file, DocumentsPrefix + relative, CompressionLevel.Optimal);
                     }

@@ -101,7 +101,7 @@ public sealed partial class FileBrandStore(DataPaths paths, TimeProvider clock) 
             // + przeniesienie, zeby przerwana operacja nie zostawila polowy pliku.
             if (!File.Exists(path))
             {
-                var temp = path + ".tmp-" + Guid.NewGuid().ToString("N");
+                var temp = path + AtomicFile.TempMarker + Guid.NewGuid().ToString("N");
                 await File.WriteAllBytesAsync(temp, sanitized, cancellationToken);
                 File.Move(temp, path);
             }

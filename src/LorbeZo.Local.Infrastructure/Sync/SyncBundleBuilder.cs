@@ -169,7 +169,7 @@ public sealed class SyncBundleBuilder
                     {
                         // marka.json jest głównym artefaktem, nie assetem.
                         if (string.Equals(Path.GetFileName(file), "marka.json", StringComparison.OrdinalIgnoreCase)) continue;
-                        if (file.Contains(".tmp-", StringComparison.Ordinal)) continue;
+                        if (file.Contains(Storage.AtomicFile.TempMarker, StringComparison.Ordinal)) continue;
                         var rel = Path.GetRelativePath(_paths.BrandRoot, file).Replace('\\', '/');
                         var content = await File.ReadAllBytesAsync(file, ct);
                         var hash = Convert.ToHexStringLower(System.Security.Cryptography.SHA256.HashData(content));
@@ -332,7 +332,7 @@ public sealed class SyncBundleBuilder
         {
             foreach (var file in Directory.EnumerateFiles(assetsDir, "*", SearchOption.AllDirectories))
             {
-                if (file.Contains(".tmp-", StringComparison.Ordinal)) continue;
+                if (file.Contains(Storage.AtomicFile.TempMarker, StringComparison.Ordinal)) continue;
                 var rel = Path.GetRelativePath(offerFolder, file).Replace('\\', '/');
                 var isReference = rel.StartsWith("assets/references/", StringComparison.OrdinalIgnoreCase);
                 if (isReference && !scope.IncludeOfferSourceReferences) continue;

@@ -694,7 +694,7 @@ public sealed class SyncCoordinatorService
         {
             foreach (var file in Directory.EnumerateFiles(folder, "*.ofertify-pack", SearchOption.TopDirectoryOnly))
             {
-                if (file.Contains(".tmp-", StringComparison.Ordinal))
+                if (file.Contains(AtomicFile.TempMarker, StringComparison.Ordinal))
                     continue;
 
                 try
