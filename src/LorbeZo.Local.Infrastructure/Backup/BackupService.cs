@@ -29,7 +29,7 @@ public sealed class BackupService(DataPaths paths, IDbContextFactory<LorbeZoDbCo
             string? migration;
             await using (LorbeZoDbContext db = await factory.CreateDbContextAsync(cancellationToken))
                 migration = (await db.Database.GetAppliedMigrationsAsync(cancellationToken)).LastOrDefault();
-            int offers = Directory.Exists(paths.OffersRoot) ? Directory.EnumerateFiles(paths.OffersRoot, "offer.md", SearchOption.AllDirectories).Count() : 0;
+            int offers = Directory.Exists(paths.OffersRoot) ? Directory.EnumerateFiles(paths.OffersRoot, FileOfferRepository.OfferFileName, SearchOption.AllDirectories).Count() : 0;
             var manifest = new BackupManifest(Format, AppInfo.Version, clock.GetUtcNow().UtcDateTime, migration, offers);
             string tempZip = Path.Combine(work, "backup.zip");
             using (ZipArchive zip = ZipFile.Open(tempZip, ZipArchiveMode.Create))

@@ -166,44 +166,44 @@ public sealed class DuplicateService
                 Product sourceBefore = Snapshot(source);
 
                 // Apply the per-field winners; start from the target (union fills the gaps).
-                if (WinnerIsSource("name"))
+                if (WinnerIsSource(MergeFields.Name))
                 {
                     target.Name = source.Name;
                 }
-                if (WinnerIsSource("sku"))
+                if (WinnerIsSource(MergeFields.Sku))
                 {
                     target.Sku = source.Sku;
                 }
-                if (WinnerIsSource("ean"))
+                if (WinnerIsSource(MergeFields.Ean))
                 {
                     target.Ean = source.Ean;
                 }
-                if (WinnerIsSource("manufacturer"))
+                if (WinnerIsSource(MergeFields.Manufacturer))
                 {
                     target.Manufacturer = source.Manufacturer;
                 }
-                if (WinnerIsSource("category"))
+                if (WinnerIsSource(MergeFields.Category))
                 {
                     target.Category = source.Category;
                 }
-                if (WinnerIsSource("packaging"))
+                if (WinnerIsSource(MergeFields.Packaging))
                 {
                     target.Packaging = source.Packaging is { } packaging ? Copy(packaging) : null;
                 }
-                if (WinnerIsSource("description"))
+                if (WinnerIsSource(MergeFields.Description))
                 {
                     target.ClientDescription = source.ClientDescription;
                 }
-                if (WinnerIsSource("taxCode"))
+                if (WinnerIsSource(MergeFields.TaxCode))
                 {
                     target.TaxCode = source.TaxCode;
                 }
-                if (WinnerIsSource("purchasePrice"))
+                if (WinnerIsSource(MergeFields.PurchasePrice))
                 {
                     target.PurchasePriceNet = source.PurchasePriceNet;
                 }
 
-                if (WinnerIsSource("salePrice"))
+                if (WinnerIsSource(MergeFields.SalePrice))
                 {
                     target.PriceType = source.PriceType;
                     target.SalePriceNet = source.SalePriceNet;
@@ -211,7 +211,7 @@ public sealed class DuplicateService
                     target.PriceSource = source.PriceSource;
                 }
 
-                if (WinnerIsSource("parameters"))
+                if (WinnerIsSource(MergeFields.Parameters))
                 {
                     db.ProductParameters.RemoveRange(target.Parameters);
                     target.Parameters = source.Parameters.OrderBy(p => p.Order)

@@ -113,7 +113,7 @@ public sealed class SyncBundleBuilder
                     continue;
 
                 var folder = _offerRepository.OfferFolder(entry.OfferId);
-                var markdownPath = Path.Combine(folder, "offer.md");
+                var markdownPath = Path.Combine(folder, Storage.FileOfferRepository.OfferFileName);
                 if (!File.Exists(markdownPath)) continue;
                 var markdown = await File.ReadAllTextAsync(markdownPath, ct);
                 var contentHash = Storage.AtomicFile.Sha256(markdown);
@@ -228,7 +228,7 @@ public sealed class SyncBundleBuilder
             string? lastPdfHash = null;
             if (scope.IncludeExportedPdfs)
             {
-                var exportDir = Path.Combine(_offerRepository.OfferFolder(entry.OfferId), "exports");
+                var exportDir = Path.Combine(_offerRepository.OfferFolder(entry.OfferId), Storage.FileOfferRepository.ExportsFolder);
                 if (Directory.Exists(exportDir))
                 {
                     var newestPdf = Directory.EnumerateFiles(exportDir, "*.pdf")
@@ -313,7 +313,7 @@ public sealed class SyncBundleBuilder
     /// </summary>
     private static async Task<IReadOnlyList<string>> ReadAncestorHashesAsync(string offerFolder, CancellationToken ct)
     {
-        var revisionsDir = Path.Combine(offerFolder, "revisions");
+        var revisionsDir = Path.Combine(offerFolder, Storage.FileOfferRepository.RevisionsFolder);
         if (!Directory.Exists(revisionsDir)) return [];
         var hashes = new List<string>();
         foreach (var file in Directory.EnumerateFiles(revisionsDir, "*.md").OrderBy(f => f))
@@ -327,7 +327,7 @@ public sealed class SyncBundleBuilder
     private static void CollectOfferFiles(string offerFolder, SyncScopePolicyDto scope,
         List<OfferFileRefDto> files, Dictionary<string, string> blobs)
     {
-        var assetsDir = Path.Combine(offerFolder, "assets");
+        var assetsDir = Path.Combine(offerFolder, Storage.FileOfferRepository.AssetsFolder);
         if (Directory.Exists(assetsDir))
         {
             foreach (var file in Directory.EnumerateFiles(assetsDir, "*", SearchOption.AllDirectories))
@@ -344,7 +344,7 @@ public sealed class SyncBundleBuilder
         }
         if (scope.IncludeExportedPdfs)
         {
-            var exportsDir = Path.Combine(offerFolder, "exports");
+            var exportsDir = Path.Combine(offerFolder, Storage.FileOfferRepository.ExportsFolder);
             if (Directory.Exists(exportsDir))
             {
                 foreach (var file in Directory.EnumerateFiles(exportsDir, "*.pdf", SearchOption.TopDirectoryOnly))

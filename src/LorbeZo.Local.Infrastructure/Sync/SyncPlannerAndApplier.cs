@@ -276,11 +276,11 @@ public sealed class SyncPlannerAndApplier
                 if (selOffers is not null && !selOffers.Contains(incoming.OfferId)) continue;
                 if (!IsSingleFolderName(incoming.OfferId)) continue;
                 var folder = offerRepository.OfferFolder(incoming.OfferId);
-                var file = Path.Combine(folder, "offer.md");
+                var file = Path.Combine(folder, FileOfferRepository.OfferFileName);
                 if (!File.Exists(file))
                 {
-                    Directory.CreateDirectory(Path.Combine(folder, "assets"));
-                    Directory.CreateDirectory(Path.Combine(folder, "exports"));
+                    Directory.CreateDirectory(Path.Combine(folder, FileOfferRepository.AssetsFolder));
+                    Directory.CreateDirectory(Path.Combine(folder, FileOfferRepository.ExportsFolder));
                     await WriteOfferBlobsAsync(folder, incoming.Files, manifest.Blobs, ct);
                     await AtomicFile.WriteAllTextAsync(file, incoming.OfferMarkdown, ct);
                     if (!reserved.Contains(incoming.Number))
@@ -301,7 +301,7 @@ public sealed class SyncPlannerAndApplier
                     continue; // ta sama wersja — bez zmian
                 var localDocument = OfferMarkdownSerializer.Parse(localMarkdown);
                 // Lokalna wersja różni się od przychodzącej: odłóż ją do revisions/ ZANIM plik zostanie nadpisany.
-                var revisionsFolder = Path.Combine(folder, "revisions");
+                var revisionsFolder = Path.Combine(folder, FileOfferRepository.RevisionsFolder);
                 Directory.CreateDirectory(revisionsFolder);
                 await AtomicFile.WriteAllTextAsync(
                     Path.Combine(revisionsFolder, $"{localDocument.Metadata.Revision:0000}.md"), localMarkdown, ct);
@@ -477,7 +477,7 @@ public sealed class SyncPlannerAndApplier
             TemplateVersion = brand.Version,
         }, OfferTemplates.DefaultBlocks(draft.OfferType));
 
-        var before = existing is null ? null : await File.ReadAllTextAsync(Path.Combine(offerRepository.OfferFolder(offerId), "offer.md"), ct);
+        var before = existing is null ? null : await File.ReadAllTextAsync(Path.Combine(offerRepository.OfferFolder(offerId), FileOfferRepository.OfferFileName), ct);
         var saved = existing is null
             ? await offerRepository.CreateAsync(document, ct)
             : await offerRepository.SaveAsync(document, existing.Version, Ids.Operation(), ct);
@@ -528,7 +528,7 @@ public sealed class SyncPlannerAndApplier
                     break;
                 case "Offer":
                     var folder = offerRepository.OfferFolder(change.EntityId);
-                    var file = Path.Combine(folder, "offer.md");
+                    var file = Path.Combine(folder, FileOfferRepository.OfferFileName);
                     if (change.Kind == ImportChangeKind.Created)
                     {
                         // Cofnięcie utworzenia: folder oferty razem z załącznikami oraz wpis w indeksie.
