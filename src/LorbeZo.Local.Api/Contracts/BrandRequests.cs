@@ -70,7 +70,7 @@ internal static class BrandMapping
         },
         Design = new DocumentDesign
         {
-            BrandColor = design.BrandColor ?? "#1E3A5F",
+            BrandColor = design.BrandColor ?? DocumentDesign.DefaultColor,
             Fonts = design.Fonts,
             Header = design.Header,
             LogoAssetId = string.IsNullOrWhiteSpace(design.LogoAssetId) ? null : design.LogoAssetId,

@@ -5,7 +5,7 @@ namespace LorbeZo.Local.Infrastructure.Rendering;
 // Display facts for a document: the tagline, footer company line and page numbers are explicit settings.
 public sealed record BrandProfile(
     string CompanyName,
-    string BrandColor = "#1E3A5F",
+    string BrandColor = DocumentDesign.DefaultColor,
     string? LogoDataUri = null,
     string? FooterNote = null)
 {

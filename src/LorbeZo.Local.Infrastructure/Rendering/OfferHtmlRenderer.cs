@@ -418,5 +418,5 @@ public static class OfferHtmlRenderer
     }
 
     private static string HexColorOrDefault(string value)
-        => value.Length != 7 || value[0] != '#' || !value.Skip(1).All(Uri.IsHexDigit) ? "#1E3A5F" : value;
+        => value.Length != 7 || value[0] != '#' || !value.Skip(1).All(Uri.IsHexDigit) ? DocumentDesign.DefaultColor : value;
 }
