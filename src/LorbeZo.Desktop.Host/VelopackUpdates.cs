@@ -85,14 +85,17 @@ public sealed class VelopackUpdates : IUpdateService
 
     public async Task<UpdateStatus> DownloadAsync(CancellationToken cancellationToken)
     {
-        if (_manager is null || _available is null) return Status();
+        UpdateInfo? available;
+        lock (_gate) available = _available;
+        if (_manager is null || available is null) return Status();
 
         try
         {
-            await _manager.DownloadUpdatesAsync(_available, cancelToken: cancellationToken);
+            await _manager.DownloadUpdatesAsync(available, cancelToken: cancellationToken);
             lock (_gate)
             {
-                _downloaded = true;
+                // A check that ran meanwhile may have replaced the release: the flag is for this one only.
+                if (_available == available) _downloaded = true;
                 _error = null;
             }
         }
