@@ -34,7 +34,7 @@ internal static class OfferAiFacts
             b.Needs,
             b.Deadline is null ? null : $"Termin: {b.Deadline}.",
             b.Constraints is null ? null : $"Ograniczenia: {b.Constraints}.",
-            agreements is null ? null : $"Ustalenia z klientem: {string.Join("; ", agreements)}.");
+            agreements?.Any() != true ? null : $"Ustalenia z klientem: {string.Join("; ", agreements)}.");
     }
 
     public static string? Conditions(OfferMetadata meta) => Sentences(

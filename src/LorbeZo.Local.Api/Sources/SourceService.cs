@@ -86,6 +86,7 @@ internal sealed partial class SourceService(
             if (taken.FirstOrDefault(k => k.Item1 == sha) is { Item1: not null } duplicate)
             {
                 Directory.Delete(Path.Combine(store.ReferencesFolder(offerId), id), true);
+                foreach (var earlier in added) Directory.Delete(Path.Combine(store.ReferencesFolder(offerId), earlier.Id), true);
                 throw Invalid(nameof(files), $"„{file.FileName}” jest już w materiałach oferty jako „{duplicate.Name}”.");
             }
             taken.Add((sha, fileName));
