@@ -9,6 +9,7 @@ public sealed class AiSetupService(AiManifestSource source, ComponentManager com
 {
     private readonly ConcurrentDictionary<string, (CancellationTokenSource Cancel, Task Task)> _downloads = new(StringComparer.Ordinal);
     private readonly ConcurrentDictionary<string, (string Error, string Code)> _errors = new(StringComparer.Ordinal);
+    private readonly Lock _downloadGate = new();
     private ComponentManifest? _manifest;
 
     public ComponentManifest Manifest()
@@ -38,15 +39,17 @@ public sealed class AiSetupService(AiManifestSource source, ComponentManager com
     {
         ComponentEntry entry = Find(id);
         _errors.TryRemove(id, out _);
-        _downloads.AddOrUpdate(id,
-            _ => Start(entry),
-            (_, running) => running.Task.IsCompleted ? Start(entry) : running);
+        lock (_downloadGate)
+            _downloads.AddOrUpdate(id,
+                _ => Start(entry),
+                (_, running) => running.Task.IsCompleted ? Start(entry) : running);
         return components.Status(entry);
     }
 
     public ComponentStatus Pause(string id)
     {
-        if (_downloads.TryRemove(id, out var running)) running.Cancel.Cancel();
+        lock (_downloadGate)
+            if (_downloads.TryRemove(id, out var running)) running.Cancel.Cancel();
         return components.Status(Find(id));
     }
 
@@ -90,7 +93,8 @@ public sealed class AiSetupService(AiManifestSource source, ComponentManager com
             using var json = System.Text.Json.JsonDocument.Parse(completion.Content);
             return new AiTestResult(true, "Lokalne AI działa.", Math.Round(stopwatch.Elapsed.TotalSeconds, 1), json.RootElement.GetProperty("text").GetString());
         }
-        catch (Exception exception) when (exception is ModelEngineException or ModelBusyException or HttpRequestException or InvalidOperationException or TimeoutException)
+        catch (Exception exception) when (exception is ModelEngineException or ModelBusyException or HttpRequestException or InvalidOperationException or TimeoutException
+            or System.Text.Json.JsonException or KeyNotFoundException)
         {
             return new AiTestResult(false, exception.Message, Math.Round(stopwatch.Elapsed.TotalSeconds, 1), null);
         }

@@ -114,7 +114,7 @@ public static partial class SvgSanitizer
 
                 if (attribute.Value.Contains("javascript:", StringComparison.OrdinalIgnoreCase))
                 {
-                    removedElements++;
+                    removedAttributes++;
                     attribute.Remove();
                 }
             }

@@ -332,7 +332,7 @@ public static class OfferHtmlRenderer
     /// <summary>Quoted CSS string value (generated content uses the document's names).</summary>
     private static string CssText(string text)
         => "\"" + text.Replace("\\", "\\\\", StringComparison.Ordinal).Replace("\"", "\\\"", StringComparison.Ordinal)
-            .Replace("\n", " ", StringComparison.Ordinal) + "\"";
+            .ReplaceLineEndings(" ") + "\"";
 
     // ---- CSS ----
 

@@ -29,7 +29,7 @@ public static class OfferTextExport
             if (block.IsPricingTable)
             {
                 // Blok wyceny bez wlasnej tresci dostaje naglowek „Wycena”.
-                sb.AppendLine().AppendLine(block.Markdown.Length > 0 ? block.Markdown.Trim() : "## Wycena").AppendLine();
+                sb.AppendLine().AppendLine(block.Markdown.Trim().Length > 0 ? block.Markdown.Trim() : "## Wycena").AppendLine();
                 AppendPricingTable(sb, offer);
             }
             else if (block.Markdown.Trim().Length > 0) sb.AppendLine().AppendLine(block.Markdown.Trim());
@@ -53,7 +53,7 @@ public static class OfferTextExport
         {
             if (block.IsPricingTable)
             {
-                sb.AppendLine().AppendLine(block.Markdown.Length > 0 ? Markdig.Markdown.ToPlainText(block.Markdown, Pipeline).Trim() : "Wycena");
+                sb.AppendLine().AppendLine(block.Markdown.Trim().Length > 0 ? Markdig.Markdown.ToPlainText(block.Markdown, Pipeline).Trim() : "Wycena");
                 foreach (var line in offer.Lines)
                 {
                     sb.Append(line.Position).Append(". ").Append(line.Name).Append(" — ")
@@ -113,7 +113,7 @@ public static class OfferTextExport
         .Replace("<", "&lt;", StringComparison.Ordinal);
 
     private static string Cell(string text) => Escape(text).Replace("|", "\\|", StringComparison.Ordinal)
-        .Replace("\n", " ", StringComparison.Ordinal).Replace("&lt;br>", "<br>", StringComparison.Ordinal);
+        .ReplaceLineEndings(" ").Replace("&lt;br>", "<br>", StringComparison.Ordinal);
 
     private static readonly MarkdownPipeline Pipeline = new MarkdownPipelineBuilder()
         .UsePipeTables().UseEmphasisExtras().DisableHtml().Build();

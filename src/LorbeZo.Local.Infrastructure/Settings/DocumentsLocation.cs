@@ -12,8 +12,8 @@ public sealed class DocumentsLocation(DataPaths paths, AppSettingsStore settings
         if (string.IsNullOrWhiteSpace(target) || !Path.IsPathFullyQualified(target))
             throw new DocumentsLocationException("Wybierz folder na dysku (pełna ścieżka).");
 
-        var destination = Path.GetFullPath(target).TrimEnd(Path.DirectorySeparatorChar);
-        var source = Path.GetFullPath(Current).TrimEnd(Path.DirectorySeparatorChar);
+        var destination = Path.TrimEndingDirectorySeparator(Path.GetFullPath(target));
+        var source = Path.TrimEndingDirectorySeparator(Path.GetFullPath(Current));
         if (string.Equals(destination, source, StringComparison.OrdinalIgnoreCase))
             throw new DocumentsLocationException("To jest obecny folder dokumentów.");
         if (IsInside(destination, source) || IsInside(source, destination))
@@ -74,5 +74,5 @@ public sealed class DocumentsLocation(DataPaths paths, AppSettingsStore settings
     }
 
     private static bool IsInside(string path, string folder) =>
-        path.StartsWith(folder + Path.DirectorySeparatorChar, StringComparison.OrdinalIgnoreCase);
+        path.StartsWith(folder.TrimEnd(Path.DirectorySeparatorChar) + Path.DirectorySeparatorChar, StringComparison.OrdinalIgnoreCase);
 }

@@ -377,7 +377,7 @@ public sealed class SyncCoordinatorService
 
                 return await UpsertFromServerDtoAsync(server, ct).ConfigureAwait(false);
             }
-            catch (LicenseServerException)
+            catch (LicenseServerException ex) when (!ex.ReachedServer || ex.Code == "pairing_not_found")
             {
                 // offline fallback below
             }

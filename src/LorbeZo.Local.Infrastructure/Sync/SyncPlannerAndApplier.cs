@@ -652,17 +652,17 @@ public sealed class SyncPlannerAndApplier
           && local.SalePriceNet == incoming.SalePriceNet
           && (incoming.PurchasePriceNet is null || local.PurchasePriceNet == incoming.PurchasePriceNet)
           && string.Equals(local.Unit, incoming.Unit, StringComparison.Ordinal)
-          && string.Equals(local.Category, incoming.Category, StringComparison.Ordinal)
-          && string.Equals(local.Sku, incoming.Sku, StringComparison.Ordinal)
+          && (incoming.Category is null || string.Equals(local.Category, incoming.Category, StringComparison.Ordinal))
+          && (incoming.Sku is null || string.Equals(local.Sku, incoming.Sku, StringComparison.Ordinal))
           && local.Archived == incoming.Archived);
 
     private static bool ClientChanged(Client local, ClientSyncDto incoming) =>
         !(string.Equals(local.Name, incoming.Name, StringComparison.Ordinal)
-          && string.Equals(local.TaxId, incoming.TaxId, StringComparison.Ordinal)
-          && string.Equals(local.Email, incoming.Email, StringComparison.Ordinal)
-          && string.Equals(local.Phone, incoming.Phone, StringComparison.Ordinal)
-          && string.Equals(local.Address, incoming.Address, StringComparison.Ordinal)
-          && local.Investments.Count == incoming.Investments.Count);
+          && (incoming.TaxId is null || string.Equals(local.TaxId, incoming.TaxId, StringComparison.Ordinal))
+          && (incoming.Email is null || string.Equals(local.Email, incoming.Email, StringComparison.Ordinal))
+          && (incoming.Phone is null || string.Equals(local.Phone, incoming.Phone, StringComparison.Ordinal))
+          && (incoming.Address is null || string.Equals(local.Address, incoming.Address, StringComparison.Ordinal))
+          && incoming.Investments.All(i => local.Investments.Any(l => l.Id == i.Id)));
 
     private static Product FromProductDto(ProductSyncDto d, DateTime now) => new()
     {
@@ -790,6 +790,7 @@ public sealed class SyncPlannerAndApplier
         target.Address = before.Address;
         target.Notes = before.Notes;
         target.Archived = before.Archived;
+        target.Investments.RemoveAll(i => before.Investments.All(b => b.Id != i.Id));
         target.UpdatedAt = now;
         target.Version += 1;
     }
