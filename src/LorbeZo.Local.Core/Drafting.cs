@@ -192,7 +192,7 @@ public sealed partial class DraftingService
             return (sharedOk, sharedReason, payload.Body);
         }
 
-        if (trimmedStdout.Contains("\\\\\\n", StringComparison.Ordinal) || trimmedStdout.Contains("<br", StringComparison.OrdinalIgnoreCase))
+        if (trimmedStdout.Contains("\\n", StringComparison.Ordinal) || trimmedStdout.Contains("<br", StringComparison.OrdinalIgnoreCase))
         {
             return (false, "Odpowiedź zawiera escaped HTML/!ewline.", null);
         }

@@ -334,6 +334,6 @@ public static partial class Tone
     [GeneratedRegex(@"[ \u00A0]{2,}")]
     private static partial Regex NbspMultiSpace();
 
-    [GeneratedRegex(@"\b(wysyl\w*|wiad\w*|informuj\w*|przesl\w*|potwierdz\w*|dostarcz\w*)\b", RegexOptions.IgnoreCase)]
+    [GeneratedRegex(@"\b(wysy[lł]\w*|wiad\w*|informuj\w*|prze[sś][lł]\w*|potwierd[zź]\w*|dostarcz\w*)\b", RegexOptions.IgnoreCase)]
     private static partial Regex SendingVerb();
 }

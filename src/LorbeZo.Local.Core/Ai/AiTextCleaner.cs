@@ -41,7 +41,7 @@ public static partial class AiTextCleaner
     private static partial Regex InlineGreeting();
 
     // Zwrot pożegnalny lub podpis zespołu jako osobna linia.
-    [GeneratedRegex(@"^(z poważaniem|pozdrawiam\w*|pozdrawiamy|z wyrazami szacunku|z góry dziękuj\w*|życzymy\b.*|–?\s*zespół\b.*)[,.!]?$",
+    [GeneratedRegex(@"^(z poważaniem|pozdrawiam\w*|pozdrawiamy|z wyrazami szacunku|z góry dziękuj\w*|życzymy\b.*|–?\s*zespół\b[^.!?]{0,60}(?=,?$))[,.!]?$",
         RegexOptions.IgnoreCase)]
     private static partial Regex SignOff();
 

@@ -57,9 +57,9 @@ public static class CatalogImportPlanner
         if (Has("cena", "det", "sprzed", "netto", "brutto")) return ImportField.SalePrice;
         if (Has("vat", "stawka", "ptu")) return ImportField.TaxCode;
         if (Has("j.m", "jm", "jedn", "unit")) return ImportField.Unit;
+        if (Has("kategoria", "grupa")) return ImportField.Category;
         if (Has("nazwa", "towar", "produkt", "opis towaru")) return ImportField.Name;
         if (Has("producent", "marka")) return ImportField.Manufacturer;
-        if (Has("kategoria", "grupa")) return ImportField.Category;
         return ImportField.Skip;
     }
 

@@ -97,7 +97,7 @@ public static class UnitCatalog
 			: All.FirstOrDefault(u =>
 				u.Code == bare
 				|| u.Symbol.TrimEnd('.') == bare
-				|| u.Name == bare);
+				|| u.Name.Replace(" ", "", StringComparison.Ordinal) == bare);
 
 		if (hit is null && Aliases.TryGetValue(bare, out var canonical))
 		{
